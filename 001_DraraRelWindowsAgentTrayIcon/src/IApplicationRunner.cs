@@ -1,0 +1,10 @@
+namespace DraraRel.WindowsAgent.TrayIcon
+{
+    public interface IApplicationRunner
+    {
+        /// <summary>
+        /// Entry point that starts the tray application.
+        /// </summary>
+        void Start();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DraraRel.WindowsAgent.Diagnostics
+{
+    public interface IRemoteDiagnosticsRunner : IDisposable
+    {
+        void Run(int reportId);
+    }
+}

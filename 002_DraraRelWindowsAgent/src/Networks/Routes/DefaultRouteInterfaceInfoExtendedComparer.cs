@@ -1,0 +1,30 @@
+using System;
+
+namespace DraraRel.WindowsAgent.Networks.Routes
+{
+    /// <summary>
+    /// Equal only when the base comparison holds and both IPv4 and IPv6 addresses match, so an
+    /// address change counts as a difference.
+    /// </summary>
+    public class DefaultRouteInterfaceInfoExtendedComparer : DefaultRouteInterfaceInfoComparer
+    {
+        public bool Equals(DefaultRouteInterfaceInfo info1, DefaultRouteInterfaceInfo info2)
+        {
+            return base.Equals(info1, info2) && 
+                   info1.IpV4Address == info2.IpV4Address &&
+                   info1.IpV6Address == info2.IpV6Address;
+        }
+
+        public int GetHashCode(DefaultRouteInterfaceInfo obj)
+        {
+            // A null entry hashes to zero.
+            if (obj == null)
+                return 0;
+
+            return 
+                base.GetHashCode() ^
+                obj.IpV4Address.GetHashCode() ^
+                obj.IpV6Address.GetHashCode();
+        }
+    }
+}

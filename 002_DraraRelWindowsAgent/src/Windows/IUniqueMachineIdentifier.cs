@@ -1,0 +1,10 @@
+namespace DraraRel.WindowsAgent.Windows
+{
+    public interface IUniqueMachineIdentifier
+    {
+        /// <summary>
+        /// Produces an identifier for this machine.
+        /// </summary>
+        string Generate();
+    }
+}
