@@ -481,7 +481,7 @@ namespace DraraRel.WindowsAgent
             if (_client.IsValidSetup)
             {
                 var response = _windowsAgentRegistrator.Register();
-                // Only EXCEPTION stops the service and only OK starts the proxy. Any other return
+                // Only EXCEPTION stops the service and only SUCCESS starts the proxy. Any other return
                 // code leaves the service running with no proxy started.
                 if (response.ReturnCode == ReturnCode.EXCEPTION)
                 {
@@ -495,7 +495,7 @@ namespace DraraRel.WindowsAgent
                 }
                 else
                 {
-                    if (response.ReturnCode == ReturnCode.OK)
+                    if (response.ReturnCode == ReturnCode.SUCCESS)
                     {
                         _logger.Info("Starting Windows service ...");
                         StartProxy();

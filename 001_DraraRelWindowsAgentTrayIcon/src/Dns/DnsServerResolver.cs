@@ -42,7 +42,7 @@ namespace DraraRel.WindowsAgent.TrayIcon.Dns
         public void InitializeClients()
         {
             Clients = new ConcurrentDictionary<DnsClientType, List<DnsClientWrapper>>();
-            Clients[DnsClientType.LocalNetworkDns] = new List<DnsClientWrapper>();
+            Clients[DnsClientType.Local] = new List<DnsClientWrapper>();
         }
 
         public string GetClientListeningAddress()
@@ -141,7 +141,7 @@ namespace DraraRel.WindowsAgent.TrayIcon.Dns
             {
                 // Only non-null clients are cached, so a failed creation is retried on the next
                 // lookup.
-                Clients[DnsClientType.LocalNetworkDns].Add(new DnsClientWrapper(client, address));
+                Clients[DnsClientType.Local].Add(new DnsClientWrapper(client, address));
             }
 
             return client;

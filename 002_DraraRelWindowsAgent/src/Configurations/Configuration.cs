@@ -62,7 +62,7 @@ namespace DraraRel.WindowsAgent.Configurations
         private const int DEFAULT_SPECIAL_ADDRESS_RESOLVE_COUNT = 5;
         private const int DEFAULT_INVALID_STATE_COUNT = 2; // 2 invalid states detected
 
-        private static readonly ImmutableArray<DnsClientType> DEFAULT_PROTOCOL_ORDER = ImmutableArray.Create(DnsClientType.HTTPS, DnsClientType.TCP, DnsClientType.UDP);
+        private static readonly ImmutableArray<DnsClientType> DEFAULT_PROTOCOL_ORDER = ImmutableArray.Create(DnsClientType.DnsOverTls, DnsClientType.Tcp, DnsClientType.Udp);
 
         private static int UPIN = -1;
         private static bool REGCLEAN = false;
@@ -411,7 +411,7 @@ namespace DraraRel.WindowsAgent.Configurations
                     }
                 }
 
-                // The fallback order is HTTPS, then TCP, then UDP.
+                // The fallback order is DNS over TLS, then TCP, then UDP.
                 return DEFAULT_PROTOCOL_ORDER;
             }
         }

@@ -1,7 +1,6 @@
 using log4net;
 using DraraRel.WindowsAgent.Common.Diagnostics;
 using DraraRel.WindowsAgent.Common.Extensions;
-using DraraRel.WindowsAgent.Common.Terminal;
 using DraraRel.WindowsAgent.Common.Windows;
 using DraraRel.WindowsAgent.Common.WindowsRegistries;
 using DraraRel.WindowsAgent.Configurations;
@@ -121,9 +120,9 @@ namespace DraraRel.WindowsAgent.Diagnostics
         {
             _logger.Debug($"Remote diagnostics completed for report [{e.ReportId}] with status {e.Status}");
 
-            // A Failed completion sends nothing here; the Error handler reports with the error
+            // An Error completion sends nothing here; the Error handler reports with the error
             // message instead. Events without a report id are never reported to the backend.
-            if (e.ReportId.HasValue && e.Status != DiagnosticsStatus.Failed)
+            if (e.ReportId.HasValue && e.Status != DiagnosticsStatus.Error)
                 await _client.SendRemoteDiagnosticsStatusAsync(e.ReportId.Value, "completed", null);
         }
 

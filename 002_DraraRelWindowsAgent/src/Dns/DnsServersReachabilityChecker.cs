@@ -82,15 +82,15 @@ namespace DraraRel.WindowsAgent.Dns
             // empty.
             Clients = new ConcurrentDictionary<DnsClientType, List<DnsClientWrapper>>
             {
-                [DnsClientType.OverTls] = GetTcpTlsClients(ipVersion).ToList(),
-                [DnsClientType.OverUdp] = GetUdpClients(ipVersion).ToList(),
-                [DnsClientType.OverTcp] = GetTcpClients(ipVersion).ToList()
+                [DnsClientType.DnsOverTls] = GetTcpTlsClients(ipVersion).ToList(),
+                [DnsClientType.Udp] = GetUdpClients(ipVersion).ToList(),
+                [DnsClientType.Tcp] = GetTcpClients(ipVersion).ToList()
             };
 
             _logger.Debug($"DNS servers clients for ipv6 & ipv4 initialized:");
-            _logger.Debug($"  - DNS Over TLS: [{string.Join(", ", Clients[DnsClientType.OverTls].Select(o => o.Server))}]");
-            _logger.Debug($"  - DNS Over UDP: [{string.Join(", ", Clients[DnsClientType.OverUdp].Select(o => o.Server))}]");
-            _logger.Debug($"  - DNS Over TCP: [{string.Join(", ", Clients[DnsClientType.OverTcp].Select(o => o.Server))}]");
+            _logger.Debug($"  - DNS Over TLS: [{string.Join(", ", Clients[DnsClientType.DnsOverTls].Select(o => o.Server))}]");
+            _logger.Debug($"  - DNS Over UDP: [{string.Join(", ", Clients[DnsClientType.Udp].Select(o => o.Server))}]");
+            _logger.Debug($"  - DNS Over TCP: [{string.Join(", ", Clients[DnsClientType.Tcp].Select(o => o.Server))}]");
         }
 
         private IEnumerable<DnsClientWrapper> GetTcpTlsClients(string ipVersion)
@@ -237,7 +237,7 @@ namespace DraraRel.WindowsAgent.Dns
             // The options built for UDP are sent over every transport. Their UnknownOption entries
             // are what IsValidResponse expects to be echoed back.
             var options = _eDns0OptionsProvider.GetEdns0Options(
-                DnsClientType.OverUdp, localHost, true);
+                DnsClientType.Udp, localHost, true);
             var currentClientType = (DnsClientType)LocalHostManager.HostInfo[EDns0LocalOptionType.AvailableDnsClientType];
 
             // The transport in use is tried first. A success keeps it without probing the others.
@@ -297,7 +297,7 @@ namespace DraraRel.WindowsAgent.Dns
         private string GetPortForClientType(DnsClientType clientType)
         {
             // Used only in log messages here: 853 for TLS, 53 otherwise.
-            return clientType == DnsClientType.OverTls ? 853.ToString() : 53.ToString();
+            return clientType == DnsClientType.DnsOverTls ? 853.ToString() : 53.ToString();
         }
 
         private bool ShouldCancelOperation(bool checkCancellation)
@@ -366,9 +366,9 @@ namespace DraraRel.WindowsAgent.Dns
             var edns0OptionsCount = options.EDnsOptions.Options.Count(o => o is UnknownOption);
             DnsMessage answer = null;
 
-            if (protocolOrder == DnsClientType.OverUdp ||
-                protocolOrder == DnsClientType.OverTcp ||
-                protocolOrder == DnsClientType.OverTls)
+            if (protocolOrder == DnsClientType.Udp ||
+                protocolOrder == DnsClientType.Tcp ||
+                protocolOrder == DnsClientType.DnsOverTls)
             {
                 answer = await client.Client.ResolveAsync(question, RecordType.Txt, options: options);
             }

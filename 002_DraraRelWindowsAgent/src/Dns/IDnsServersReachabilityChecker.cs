@@ -6,7 +6,6 @@ using DraraRel.WindowsAgent.Common.Dns;
 using DraraRel.WindowsAgent.Common.Windows;
 using DraraRel.WindowsAgent.Configurations;
 using DraraRel.WindowsAgent.Clients;
-using DraraRel.WindowsAgent.Networks.AdapterManagers.Interfaces;
 using DraraRel.WindowsAgent.Windows;
 using System;
 

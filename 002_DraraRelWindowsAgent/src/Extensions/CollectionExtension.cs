@@ -8,10 +8,10 @@ namespace DraraRel.WindowsAgent.Extensions
 {
     public static class CollectionExtension
     {
-        // return a collection of dns client types removing DnsClientType.Any
+        // return a collection of dns client types removing DnsClientType.None
         public static IEnumerable<DnsClientType> ToValidDnsClientTypes(this IEnumerable<string> @this)
         {
-            return @this.ToDnsClientTypes().Where(o => o != DnsClientType.Any);
+            return @this.ToDnsClientTypes().Where(o => o != DnsClientType.None);
         }
 
         // return a collection of dns client types

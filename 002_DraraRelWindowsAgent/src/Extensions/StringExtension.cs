@@ -32,13 +32,13 @@ namespace DraraRel.WindowsAgent.Extensions
 
         public static DnsClientType ToDnsClientType(this string @this)
         {
-            // Matching is case-sensitive and exact; "TCP" or null returns Any.
+            // Matching is case-sensitive and exact; "TCP" or null returns None.
             switch (@this)
             {
                 case "tcp-tls": return DnsClientType.DnsOverTls;
-                case "udp": return DnsClientType.DnsOverUdp;
-                case "tcp": return DnsClientType.DnsOverTcp;
-                default: return DnsClientType.Any;
+                case "udp": return DnsClientType.Udp;
+                case "tcp": return DnsClientType.Tcp;
+                default: return DnsClientType.None;
             }
         }
 

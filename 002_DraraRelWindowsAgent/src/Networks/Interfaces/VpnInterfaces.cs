@@ -3,8 +3,6 @@ using DraraRel.WindowsAgent.Configurations;
 using DraraRel.WindowsAgent.Common.WindowsRegistries;
 using log4net;
 using System.Collections.Generic;
-using static DraraRel.WindowsAgent.Common.Utils.CollectionExtensions;
-using static DraraRel.WindowsAgent.Common.Network.Interfaces.InterfacesConstants;
 
 namespace DraraRel.WindowsAgent.Networks.Interfaces
 {
