@@ -82,7 +82,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : ICollection, IDisposable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         readonly List<ManagementObject> _items;
 
@@ -93,18 +93,9 @@ namespace System.Management
 
         public int Count => _items.Count;
 
-        public bool IsSynchronized => false;
-
-        public object SyncRoot => this;
-
-        public void CopyTo(Array array, int index)
-        {
-            ((ICollection)_items).CopyTo(array, index);
-        }
-
         public void CopyTo(ManagementBaseObject[] objectCollection, int index)
         {
-            CopyTo((Array)objectCollection, index);
+            ((ICollection)_items).CopyTo(objectCollection, index);
         }
 
         public IEnumerator GetEnumerator()

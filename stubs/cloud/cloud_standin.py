@@ -13,7 +13,7 @@ CLI) and admin endpoints under /_admin. DNS: the filtering upstream on 127.0.0.1
 answering from zone.json. State, logs (requests.jsonl, dns.jsonl) and uploads live in the state dir.
 """
 import argparse, base64, datetime, errno, hashlib, json, os, re, signal, socket, socketserver
-import ssl, struct, subprocess, sys, threading, urllib.parse, uuid
+import ssl, struct, subprocess, threading, urllib.parse, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -34,7 +34,7 @@ def state_path(*parts):
     return os.path.join(ARGS.state, *parts)
 
 
-# ---------------------------------------------------------------- state
+# --- state
 
 def default_state():
     return {
@@ -134,7 +134,7 @@ def read_log(name):
         return []
 
 
-# ---------------------------------------------------------------- download site signing
+# --- download site signing
 
 def gpg(args, data):
     with GPG_LOCK:
@@ -185,12 +185,12 @@ def find_download(rel):
     return None
 
 
-# ---------------------------------------------------------------- HTTP: agent API, downloads, admin
+# --- HTTP: agent API, downloads, admin
 
 class Api(BaseHTTPRequestHandler):
     protocol_version = 'HTTP/1.1'
 
-    def log_message(self, *args):
+    def log_message(self, *args):   # quiet: every request goes to requests.jsonl
         pass
 
     def do_GET(self):
@@ -198,6 +198,8 @@ class Api(BaseHTTPRequestHandler):
             self.handle_any()
         except (ConnectionError, socket.timeout):
             self.close_connection = True
+        except Exception as e:   # a malformed body: answer instead of dropping the connection
+            self.send(500, {'success': False, 'errors': [repr(e)]})
 
     do_POST = do_PUT = do_PATCH = do_DELETE = do_HEAD = do_GET
 
@@ -288,6 +290,10 @@ class Api(BaseHTTPRequestHandler):
             agent = agents[cid] = {'id': cid, 'network_key': key, 'machine_id': ua['client_id'],
                                    'registered_at': now(), 'info': ua, 'current_user': None}
             return 200, dict(common_fields(agent), id=cid)
+        um = re.fullmatch(r'/v1/user_agents/([^/]+)/diagnostics/upload', path)
+        if um and m in ('POST', 'PUT'):   # the agent's and the tray's diagnostics uploader
+            report = STATE['reports'].setdefault(um.group(1), {'status': None, 'history': [], 'uploads': []})
+            return 200, self.store_upload(um.group(1), report, raw)
         if path == '/v1/user_agents/validate' and m == 'POST':
             agent = agents.get(str(body.get('id')))
             if not agent:
@@ -392,7 +398,7 @@ class Api(BaseHTTPRequestHandler):
         info = {'time': now(), 'file': os.path.join(folder, name), 'size': len(data),
                 'sha256': hashlib.sha256(data).hexdigest()}
         report['uploads'].append(info)
-        return dict(info, success=True, id=int(rid))
+        return dict(info, success=True, id=rid)
 
     def admin(self, path, body, query):
         if path == '/_admin/config':
@@ -418,7 +424,7 @@ class Api(BaseHTTPRequestHandler):
         self.send(404, {'success': False, 'errors': ['Not found']})
 
 
-# ---------------------------------------------------------------- DNS wire format
+# --- DNS wire format
 
 TYPES = {1: 'A', 2: 'NS', 5: 'CNAME', 6: 'SOA', 12: 'PTR', 15: 'MX', 16: 'TXT', 28: 'AAAA', 33: 'SRV',
          41: 'OPT', 64: 'SVCB', 65: 'HTTPS', 255: 'ANY'}
@@ -486,7 +492,7 @@ def build_message(q, rcode, answers, echo_options, limit):
     head = lambda tc, an: struct.pack('>6H', q['id'], flags | tc, len(q['questions']), an, 0, 1 if opt else 0)
     msg = head(0, len(records)) + question + b''.join(records) + opt
     if limit and len(msg) > limit:   # UDP reply too big: truncated, the client retries over TCP
-        msg = head(0x0200, 0) + question + opt
+        msg = head(0x0200, 0) + question + (opt and b'\0' + struct.pack('>HHIH', 41, 4096, 0, 0))
     return msg
 
 
@@ -542,8 +548,7 @@ def dns_reply(server, wire, proto, client):
     try:
         q = parse_message(wire)
     except (ValueError, IndexError, struct.error):
-        log_line('dns.jsonl', {'time': now(), 'server': server.address, 'proto': proto, 'client': client,
-                               'error': 'unparsable message', 'bytes': len(wire)})
+        log_line('dns.jsonl', {'time': now(), 'server': server.address, 'proto': proto, 'error': 'unparsable'})
         return None
     name, qtype = (q['questions'][0][0].lower().rstrip('.'), q['questions'][0][1]) if q['questions'] else ('', 0)
     options = q['opt']['options'] if q['opt'] else []
@@ -605,16 +610,19 @@ class TcpDns(socketserver.BaseRequestHandler):
 
 class UdpServer(socketserver.ThreadingUDPServer):
     daemon_threads = True
+    request_queue_size = 64
     allow_reuse_address = True
 
 
 class TcpServer(socketserver.ThreadingTCPServer):
     daemon_threads = True
+    request_queue_size = 64
     allow_reuse_address = True
 
 
 class HttpServer(ThreadingHTTPServer):
     daemon_threads = True
+    request_queue_size = 64
     allow_reuse_address = True
 
 
@@ -634,7 +642,7 @@ def bind(label, cls, address, handler, **attributes):
     return f'{label} {address[0]}:{address[1]}'
 
 
-# ---------------------------------------------------------------- main
+# --- main
 
 def main():
     global ARGS, ZONE, GNUPGHOME
@@ -648,7 +656,6 @@ def main():
     p.add_argument('--tls-port', type=int, default=853)
     p.add_argument('--files', default=os.path.join(HERE, 'files'), help='download site files')
     p.add_argument('--zone', default=os.path.join(HERE, 'zone.json'))
-    p.add_argument('--cert', default=os.path.join(HERE, 'dns-tls.crt'), help='TLS certificate (key beside it, .key)')
     p.add_argument('--only-http', action='store_true')
     p.add_argument('--only-dns', action='store_true')
     ARGS = p.parse_args()
@@ -666,7 +673,7 @@ def main():
         listening.append(bind('http', HttpServer, (host, int(port)), Api))
     if not ARGS.only_http:
         tls = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
-        tls.load_cert_chain(ARGS.cert, os.path.splitext(ARGS.cert)[0] + '.key')
+        tls.load_cert_chain(os.path.join(HERE, 'dns-tls.crt'), os.path.join(HERE, 'dns-tls.key'))
         for role, addr in (('upstream', ARGS.upstream), ('original', ARGS.original), ('local', ARGS.local)):
             listening.append(bind('udp', UdpServer, (addr, ARGS.dns_port), UdpDns, role=role))
             listening.append(bind('tcp', TcpServer, (addr, ARGS.dns_port), TcpDns, role=role))

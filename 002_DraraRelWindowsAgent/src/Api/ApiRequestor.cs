@@ -35,7 +35,8 @@ namespace DraraRel.WindowsAgent.Api
         }
 
         /// <summary>
-        /// Any method other than POST or GET sends nothing and deserializes an empty string.
+        /// POST and PATCH send the request as a JSON body; any other method than these and GET sends
+        /// nothing and deserializes an empty string.
         /// </summary>
         public async Task<T> PerformApiRequestAsync<T>(string endpoint, string method, IApiRequest request)
         {
@@ -57,7 +58,7 @@ namespace DraraRel.WindowsAgent.Api
 
                 var response = string.Empty;
 
-                if (method == "POST")
+                if (method == "POST" || method == "PATCH")
                 {
                     _logger.Info("Request to " + endpoint);
                     // ApiUrl and endpoint are joined as plain strings, so the slash between them

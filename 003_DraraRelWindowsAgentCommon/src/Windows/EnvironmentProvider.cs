@@ -42,8 +42,9 @@ namespace DraraRel.WindowsAgent.Common.Windows
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
 
     /// <summary>
-    /// Reads the user-level Temp variable only; returns null when it is not set at that level.
+    /// Reads the user-level Temp variable; where it is not set at that level (hosts without
+    /// user-level variables) the process temp path is used.
     /// </summary>
-    public string TemporaryDirectory => Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.User);
+    public string TemporaryDirectory => Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.User) ?? Path.GetTempPath();
   }
 }

@@ -119,7 +119,7 @@ namespace ARSoft.Tools.Net.Dns
 
         public DomainName Name { get; }
         public RecordType RecordType { get; }
-        public RecordClass RecordClass { get; protected set; }
+        public RecordClass RecordClass { get; protected internal set; }
         public int TimeToLive { get; set; }
 
         /// <summary>

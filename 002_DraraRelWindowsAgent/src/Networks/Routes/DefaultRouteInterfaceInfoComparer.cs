@@ -7,7 +7,7 @@ namespace DraraRel.WindowsAgent.Networks.Routes
     /// </summary>
     public class DefaultRouteInterfaceInfoComparer : IEqualityComparer<DefaultRouteInterfaceInfo>
     {
-        public bool Equals(DefaultRouteInterfaceInfo info1, DefaultRouteInterfaceInfo info2)
+        public virtual bool Equals(DefaultRouteInterfaceInfo info1, DefaultRouteInterfaceInfo info2)
         {
             if (ReferenceEquals(info1, info2))
                 return true;
@@ -19,7 +19,7 @@ namespace DraraRel.WindowsAgent.Networks.Routes
                    info1.Guid == info2.Guid;
         }
 
-        public int GetHashCode(DefaultRouteInterfaceInfo obj)
+        public virtual int GetHashCode(DefaultRouteInterfaceInfo obj)
         {
             return obj == null ? 0 : obj.Index ^ (int)obj.InterfaceProtocol;
         }

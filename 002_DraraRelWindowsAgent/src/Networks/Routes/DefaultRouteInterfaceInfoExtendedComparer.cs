@@ -8,23 +8,23 @@ namespace DraraRel.WindowsAgent.Networks.Routes
     /// </summary>
     public class DefaultRouteInterfaceInfoExtendedComparer : DefaultRouteInterfaceInfoComparer
     {
-        public bool Equals(DefaultRouteInterfaceInfo info1, DefaultRouteInterfaceInfo info2)
+        public override bool Equals(DefaultRouteInterfaceInfo info1, DefaultRouteInterfaceInfo info2)
         {
-            return base.Equals(info1, info2) && 
+            return ReferenceEquals(info1, info2) || base.Equals(info1, info2) &&
                    info1.IpV4Address == info2.IpV4Address &&
                    info1.IpV6Address == info2.IpV6Address;
         }
 
-        public int GetHashCode(DefaultRouteInterfaceInfo obj)
+        public override int GetHashCode(DefaultRouteInterfaceInfo obj)
         {
             // A null entry hashes to zero.
             if (obj == null)
                 return 0;
 
             return 
-                base.GetHashCode() ^
-                obj.IpV4Address.GetHashCode() ^
-                obj.IpV6Address.GetHashCode();
+                base.GetHashCode(obj) ^
+                (obj.IpV4Address?.GetHashCode() ?? 0) ^
+                (obj.IpV6Address?.GetHashCode() ?? 0);
         }
     }
 }
