@@ -22,6 +22,7 @@ using DraraRel.WindowsAgent.Utils;
 using DraraRel.WindowsAgent.Windows;
 using DraraRel.WindowsAgent.WindowsRegistries;
 using log4net;
+using Unity;
 
 namespace DraraRel.WindowsAgent.Configurations
 {

@@ -10,7 +10,7 @@ namespace DraraRel.WindowsAgent.Networks.Routes
     {
         public override bool Equals(DefaultRouteInterfaceInfo info1, DefaultRouteInterfaceInfo info2)
         {
-            return ReferenceEquals(info1, info2) || base.Equals(info1, info2) &&
+            return base.Equals(info1, info2) && 
                    info1.IpV4Address == info2.IpV4Address &&
                    info1.IpV6Address == info2.IpV6Address;
         }
@@ -22,9 +22,9 @@ namespace DraraRel.WindowsAgent.Networks.Routes
                 return 0;
 
             return 
-                base.GetHashCode(obj) ^
-                (obj.IpV4Address?.GetHashCode() ?? 0) ^
-                (obj.IpV6Address?.GetHashCode() ?? 0);
+                base.GetHashCode() ^
+                obj.IpV4Address.GetHashCode() ^
+                obj.IpV6Address.GetHashCode();
         }
     }
 }

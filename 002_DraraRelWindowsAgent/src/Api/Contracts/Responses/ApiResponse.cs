@@ -1,3 +1,4 @@
+using DraraRel.WindowsAgent.Common.Extensions;
 using DraraRel.WindowsAgent.Common.Serialization.Converters;
 using DraraRel.WindowsAgent.Extensions;
 using Newtonsoft.Json;

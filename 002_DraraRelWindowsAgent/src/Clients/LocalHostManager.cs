@@ -1,0 +1,948 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using ARSoft.Tools.Net.Dns;
+using DraraRel.WindowsAgent.Common.Dns;
+using DraraRel.WindowsAgent.Common.Extensions;
+using DraraRel.WindowsAgent.Common.Network.Interfaces;
+using DraraRel.WindowsAgent.Common.Windows;
+using DraraRel.WindowsAgent.Common.WindowsRegistries;
+using DraraRel.WindowsAgent.Configurations;
+using DraraRel.WindowsAgent.Dns;
+using DraraRel.WindowsAgent.Dns.Edns0;
+using DraraRel.WindowsAgent.Extensions;
+using DraraRel.WindowsAgent.LocalDomains;
+using DraraRel.WindowsAgent.Networks.Adapters;
+using DraraRel.WindowsAgent.Networks.Routes;
+using DraraRel.WindowsAgent.Windows;
+using log4net;
+
+namespace DraraRel.WindowsAgent.Clients
+{
+    /// <summary>
+    /// The host side of the proxy. It takes over the DNS settings of the default-route adapters
+    /// (their original servers are backed up in BackupData and in the registry value InterfaceInfo,
+    /// so a crash is repaired at the next start) and puts them back on restore. From the original
+    /// servers it builds the fallback clients (LocalClients) and, with the adapters' suffixes and
+    /// the dashboard local domains, the local domains managers. It also keeps HostInfo, the values
+    /// sent as EDNS0 options, including the logged-in user synced with the API.
+    /// </summary>
+    public class LocalHostManager : ILocalHostManager
+    {
+        /// <summary>
+        /// Name of the fake interface holding the dashboard local domains; it keys their set in
+        /// ILocalDomainsManager.OtherDomains.
+        /// </summary>
+        private const string DashboardInterfaceName = "Dashboard";
+
+        private static readonly InterfaceProtocolType[] Protocols = { InterfaceProtocolType.Ipv4, InterfaceProtocolType.Ipv6 };
+
+        private readonly object _hostLocker = new object();
+        private readonly object _userLocker = new object();
+        private readonly object _timerLocker = new object();
+        private readonly ILog _logger;
+        private readonly IConfiguration _configuration;
+        private readonly IWindowsRegistry _windowsRegistry;
+        private readonly IEnvironmentProvider _environmentProvider;
+        private readonly IManagementInstrumentation _managementInstrumentation;
+        private readonly INetworkRoutesProvider _networkRoutesProvider;
+        private readonly IDnsServersManager _dnsServersManager;
+        private readonly IDnsSettingsManager _dnsSettingsManager;
+        private readonly IRouteInterfaceInfoStorage _routeInterfaceInfoStorage;
+        private readonly INetworkAdapterProvider _networkAdapterProvider;
+        private readonly ILocalDomainsManagerFactory _localDomainsManagerFactory;
+        private readonly IDnsClientFactory _dnsClientFactory;
+        private readonly IInconclusiveDNSResolutionStrategy _inconclusiveDnsResolutionStrategy;
+        private readonly IUserAccountProvider _userAccountProvider;
+        private readonly IClient _client;
+        private readonly IWindowsAgentRegistrator _windowsAgentRegistrator;
+
+        private System.Timers.Timer _interfaceChangeTimer;
+        private System.Timers.Timer _userCheckTimer;
+        private List<DefaultRouteInterfaceInfo> _routeInterfaces = new List<DefaultRouteInterfaceInfo>();
+        private string _clientId;
+        private bool _running;
+        private bool _disposed;
+
+        public LocalHostManager(ILog logger, IConfiguration configuration, IWindowsRegistry windowsRegistry,
+            IEnvironmentProvider environmentProvider, IManagementInstrumentation managementInstrumentation,
+            INetworkRoutesProvider networkRoutesProvider, IDnsServersManager dnsServersManager,
+            IDnsSettingsManager dnsSettingsManager, IRouteInterfaceInfoStorage routeInterfaceInfoStorage,
+            INetworkAdapterProvider networkAdapterProvider, ILocalDomainsManagerFactory localDomainsManagerFactory,
+            IDnsClientFactory dnsClientFactory, IInconclusiveDNSResolutionStrategy inconclusiveDnsResolutionStrategy,
+            IUserAccountProvider userAccountProvider, IClient client, IWindowsAgentRegistrator windowsAgentRegistrator)
+        {
+            _logger = logger;
+            _configuration = configuration;
+            _windowsRegistry = windowsRegistry;
+            _environmentProvider = environmentProvider;
+            _managementInstrumentation = managementInstrumentation;
+            _networkRoutesProvider = networkRoutesProvider;
+            _dnsServersManager = dnsServersManager;
+            _dnsSettingsManager = dnsSettingsManager;
+            _routeInterfaceInfoStorage = routeInterfaceInfoStorage;
+            _networkAdapterProvider = networkAdapterProvider;
+            _localDomainsManagerFactory = localDomainsManagerFactory;
+            _dnsClientFactory = dnsClientFactory;
+            _inconclusiveDnsResolutionStrategy = inconclusiveDnsResolutionStrategy;
+            _userAccountProvider = userAccountProvider;
+            _client = client;
+            _windowsAgentRegistrator = windowsAgentRegistrator;
+
+            // The reachability checker reads the client type by indexer, so it exists from the
+            // start: Local (the original DNS servers) until an upstream transport is found.
+            HostInfo[EDns0LocalOptionType.AvailableDnsClientType] = DnsClientType.Local;
+            LocalDomains = new DashboardLocalDomains
+            {
+                Domains = new List<string>(),
+                ResolversIpV4 = new List<string>(),
+                ResolversIpV6 = new List<string>()
+            };
+        }
+
+        public IWindowsAgent WindowsAgent { get; set; }
+        public IDnsProxy DnsProxy { get; set; }
+        public CancellationTokenSource ThreadCancelToken { get; set; }
+
+        /// <summary>
+        /// Read from the registry value ClientId until set; never null, as the reachability check
+        /// compares the upstream's TXT answer with it.
+        /// </summary>
+        public string ClientId
+        {
+            get => _clientId ?? (_clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false) ?? string.Empty);
+            set
+            {
+                _clientId = value ?? string.Empty;
+                SetHostValue(EDns0LocalOptionType.ClientId, _clientId);
+            }
+        }
+
+        public ConcurrentDictionary<EDns0LocalOptionType, object> HostInfo { get; } = new ConcurrentDictionary<EDns0LocalOptionType, object>();
+        public ConcurrentDictionary<int, IEnumerable<DefaultRouteInterfaceInfo>> BackupData { get; } = new ConcurrentDictionary<int, IEnumerable<DefaultRouteInterfaceInfo>>();
+        public ConcurrentDictionary<InterfaceProtocolType, ILocalDomainsManager> LocalDomainsManagers { get; } = new ConcurrentDictionary<InterfaceProtocolType, ILocalDomainsManager>();
+        public DashboardLocalDomains LocalDomains { get; private set; }
+        public ConcurrentDictionary<InterfaceProtocolType, IDnsClientBase> LocalClients { get; } = new ConcurrentDictionary<InterfaceProtocolType, IDnsClientBase>();
+        public ConcurrentDictionary<string, int> LocalIpAddresses { get; } = new ConcurrentDictionary<string, int>();
+
+        public bool IsDnsServerReachable =>
+            HostInfo.TryGetValue(EDns0LocalOptionType.AvailableDnsClientType, out var value) &&
+            value is DnsClientType clientType &&
+            clientType != DnsClientType.Local && clientType != DnsClientType.LocalIpv6 && clientType != DnsClientType.None;
+
+        /// <summary>
+        /// Called by the proxy once its listeners run: takes over the default-route adapters, builds
+        /// the local clients and managers, and starts the interface and user timers. Validation (for
+        /// the dashboard local domains) and the first user sync run on a pool thread, so an API that
+        /// keeps failing never holds up the proxy.
+        /// </summary>
+        public void Start()
+        {
+            _logger.Info("Starting local host manager ...");
+
+            lock (_hostLocker)
+            {
+                try
+                {
+                    ApplyInterfaces(GetDefaultRoutes());
+                }
+                catch (Exception e)
+                {
+                    // The interface timer tries again.
+                    _logger.Error("Failed to apply the agent DNS settings to the default route interfaces", e);
+                }
+            }
+
+            lock (_timerLocker)
+            {
+                _running = true;
+                _interfaceChangeTimer = _interfaceChangeTimer ?? CreateTimer(_configuration.InterfaceChangeInterval, CheckInterfaces);
+                _userCheckTimer = _userCheckTimer ?? CreateTimer(_configuration.UserCheckInterval, () => UpdateUserInfo(null));
+                _interfaceChangeTimer.Start();
+                _userCheckTimer.Start();
+            }
+
+            LogLocalDomains();
+
+            var validate = WindowsAgent != null && !WindowsAgent.Validated;
+            var token = ThreadCancelToken?.Token ?? CancellationToken.None;
+            Task.Run(() =>
+            {
+                if (validate && ValidateClient() && !token.IsCancellationRequested)
+                {
+                    RefreshLocalDomainsManagers();
+                }
+
+                if (!token.IsCancellationRequested)
+                {
+                    UpdateUserInfo(null);
+                }
+            });
+
+            _logger.Info("Local host manager started");
+        }
+
+        /// <summary>
+        /// Stops the timers. The adapters are put back by RestoreOriginalSettings, which the proxy
+        /// calls after this.
+        /// </summary>
+        public void Stop()
+        {
+            lock (_timerLocker)
+            {
+                _running = false;
+                _interfaceChangeTimer?.Stop();
+                _userCheckTimer?.Stop();
+            }
+
+            _logger.Info("Local host manager stopped");
+        }
+
+        /// <summary>
+        /// Refreshes the host values; checkIpVersionChange has the proxy detect the IP version
+        /// again. force (or an agent not validated) validates again and rebuilds the local domains
+        /// managers with the dashboard local domains of the reply.
+        /// </summary>
+        public void UpdateHostInfo(bool force, bool checkIpVersionChange)
+        {
+            RefreshHostValues();
+
+            if (checkIpVersionChange)
+            {
+                DnsProxy?.DetectIpVersionChange();
+            }
+
+            if (!force && (WindowsAgent == null || WindowsAgent.Validated))
+            {
+                return;
+            }
+
+            if (ValidateClient())
+            {
+                RefreshLocalDomainsManagers();
+            }
+        }
+
+        /// <summary>
+        /// Finds the user of the session (or the active one when null), sends the login sync and
+        /// keeps the user: registry Username, HostInfo Username, Domain, LoggedInUserSessionId and the
+        /// returned remote id (through the proxy's SetUserRemoteId). A failed sync keeps the remote
+        /// id of the same user and clears that of a previous one.
+        /// </summary>
+        public void UpdateUserInfo(int? sessionId)
+        {
+            lock (_userLocker)
+            {
+                try
+                {
+                    var user = sessionId.HasValue
+                        ? _userAccountProvider.GetUserInfo(sessionId.Value)
+                        : _userAccountProvider.GetUserInfo();
+                    if (user == null)
+                    {
+                        _logger.Info(sessionId.HasValue ? $"No user found for session {sessionId}" : "No logged-in user found");
+                        return;
+                    }
+
+                    var username = user.Caption.IsNotEmpty() ? user.Caption : user.Name;
+                    var previousUsername = HostInfo.TryGetValue(EDns0LocalOptionType.Username, out var previous) ? previous as string : null;
+                    var userId = Task.Run(async () => await _client.SendApiLoginSync(user)).Result;
+
+                    _windowsRegistry.SetKeyValue(WindowsRegistryKey.Username, username ?? string.Empty);
+                    SetHostValue(EDns0LocalOptionType.Username, username);
+                    SetHostValue(EDns0LocalOptionType.Domain, user.Domain);
+                    if (sessionId.HasValue)
+                    {
+                        HostInfo[EDns0LocalOptionType.LoggedInUserSessionId] = sessionId.Value;
+                    }
+
+                    if (userId.HasValue)
+                    {
+                        SetUserRemoteId(userId);
+                        HostInfo[EDns0LocalOptionType.LastApiSync] = DateTime.Now;
+                    }
+                    else if (!string.Equals(previousUsername, username, StringComparison.OrdinalIgnoreCase))
+                    {
+                        SetUserRemoteId(null);
+                    }
+
+                    _logger.Info($"User [{username}] synced, remote id [{userId?.ToString() ?? string.Empty}]");
+                }
+                catch (Exception e)
+                {
+                    _logger.Error("Failed to update the user info", e);
+                }
+            }
+        }
+
+        public void LogLocalDomains()
+        {
+            foreach (var pair in LocalDomainsManagers.OrderBy(o => o.Key))
+            {
+                var protocol = pair.Key.ToIpString();
+                _logger.Info($"Local domains ({protocol}) global: [{string.Join(", ", pair.Value.GlobalDomains?.GetSortedDomains() ?? Enumerable.Empty<string>())}]");
+                foreach (var other in pair.Value.OtherDomains.OrEmpty().OrderBy(o => o.Key))
+                {
+                    _logger.Info($"Local domains ({protocol}) {other.Key}: [{string.Join(", ", other.Value?.GetSortedDomains() ?? Enumerable.Empty<string>())}]");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Fills the host values for a new start; the client type goes back to Local until the
+        /// reachability check finds an upstream transport. The adapter values come with Start.
+        /// </summary>
+        public void InitializeHostInfo()
+        {
+            RefreshHostValues();
+            HostInfo[EDns0LocalOptionType.AvailableDnsClientType] = DnsClientType.Local;
+
+            _logger.Info($"Host info initialized: client [{ClientId}], host [{GetHostValue(EDns0LocalOptionType.HostName)}], " +
+                         $"OS [{GetHostValue(EDns0LocalOptionType.OsName)} {GetHostValue(EDns0LocalOptionType.OsVersion)}], " +
+                         $"version [{GetHostValue(EDns0LocalOptionType.ClientVersion)}], user [{GetHostValue(EDns0LocalOptionType.Username)}]");
+        }
+
+        /// <summary>
+        /// The domains become the fake interface's own suffixes (UniqueDnsSuffixes), so they get a
+        /// client for the given servers that wins over the global one, and are listed under
+        /// "Dashboard" in the manager's OtherDomains.
+        /// </summary>
+        public DefaultRouteInterfaceInfo BuildFakeInterfaceInfo(InterfaceProtocolType protocol,
+            IEnumerable<string> localDomains, IEnumerable<string> dnsServers)
+        {
+            return new DefaultRouteInterfaceInfo
+            {
+                Index = -1,
+                Name = DashboardInterfaceName,
+                Description = "Dashboard local domains",
+                Guid = string.Empty,
+                InterfaceProtocol = protocol,
+                DnsServerType = DnsServerType.Static,
+                DnsServers = dnsServers.OrEmpty().Where(o => o.IsNotEmpty()).Distinct().ToList(),
+                DnsSuffixes = new List<string>(),
+                UniqueDnsSuffixes = localDomains.OrEmpty().Where(o => o.IsNotEmpty()).Distinct().ToList(),
+                Fake = true
+            };
+        }
+
+        /// <summary>
+        /// No failure counts are kept here; the proxy's reachability checker keeps its own.
+        /// </summary>
+        public void ResetFailCounts()
+        {
+            _logger.Debug("Resetting local host manager fail counts (none kept) ...");
+        }
+
+        /// <summary>
+        /// Writes the backed-up servers back to every adapter in BackupData (filled by Start, or by
+        /// InitializeInMemoryBackups from a previous run). Failures are tried again
+        /// RestoreSettingsRetries times, RestoreSettingsRetriesInterval seconds apart; an adapter WMI
+        /// no longer knows gets its servers through the registry instead. What could not be restored
+        /// stays in InterfaceInfo for the next start, which is empty once all is restored.
+        /// </summary>
+        public void RestoreOriginalSettings()
+        {
+            lock (_hostLocker)
+            {
+                var pending = BackupData.Values.SelectMany(o => o.OrEmpty()).Where(o => o != null && !o.Fake).ToList();
+                if (pending.Count == 0)
+                {
+                    _logger.Info("No backed-up DNS settings to restore");
+                    return;
+                }
+
+                _logger.Info($"Restoring original DNS settings of {pending.Count} interface(s) ...");
+                PauseNetworkChangeEventHandler(true);
+                try
+                {
+                    var retries = Math.Max(1, _configuration.RestoreSettingsRetries);
+                    for (var attempt = 1; ; attempt++)
+                    {
+                        pending = pending.Where(o => !RestoreInterface(o, attempt == retries)).ToList();
+                        if (pending.Count == 0 || attempt >= retries)
+                        {
+                            break;
+                        }
+
+                        _logger.Warn($"Failed to restore {pending.Count} interface(s) (attempt {attempt} of {retries}), retrying ...");
+                        Thread.Sleep(_configuration.RestoreSettingsRetriesInterval * 1000);
+                    }
+
+                    _networkAdapterProvider.FlushDns();
+                }
+                finally
+                {
+                    PauseNetworkChangeEventHandler(false);
+                }
+
+                _routeInterfaceInfoStorage.StoreInterfaceInfo(pending, WindowsRegistryKey.InterfaceInfo);
+                if (pending.Count == 0)
+                {
+                    _logger.Info("Original DNS settings restored");
+                }
+                else
+                {
+                    _logger.Error($"Failed to restore the original DNS settings of: {string.Join(", ", pending.Select(Describe))}");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Loads the backups a previous run left in the registry value InterfaceInfo (after a crash
+        /// or a failed restore), keyed by interface index, without replacing those held in memory.
+        /// </summary>
+        public void InitializeInMemoryBackups()
+        {
+            var stored = _routeInterfaceInfoStorage.GetStoredInterfaceInfos(WindowsRegistryKey.InterfaceInfo).OrEmpty()
+                .Where(o => o != null && !o.Fake);
+            foreach (var group in stored.GroupBy(o => o.Index))
+            {
+                BackupData.TryAdd(group.Key, group.ToList());
+            }
+
+            _logger.Info($"In-memory backups initialized with {BackupData.Count} interface(s)");
+        }
+
+        public void ResetInMemoryBackups()
+        {
+            BackupData.Clear();
+            _logger.Debug("In-memory backups reset");
+        }
+
+        public void Dispose()
+        {
+            if (_disposed)
+            {
+                return;
+            }
+
+            _disposed = true;
+            Stop();
+            lock (_timerLocker)
+            {
+                _interfaceChangeTimer?.Dispose();
+                _userCheckTimer?.Dispose();
+                _interfaceChangeTimer = null;
+                _userCheckTimer = null;
+            }
+        }
+
+        /// <summary>
+        /// Backs up the adapters (BackupData, registry InterfaceInfo and CumulativeInterfaceInfo),
+        /// points them at the agent, and rebuilds what depends on them. Caller holds _hostLocker.
+        /// </summary>
+        private void ApplyInterfaces(List<DefaultRouteInterfaceInfo> routes)
+        {
+            var agentAddresses = GetAgentAddresses();
+            foreach (var group in routes.GroupBy(o => o.Index))
+            {
+                var previous = BackupData.TryGetValue(group.Key, out var saved) ? saved.OrEmpty().ToList() : new List<DefaultRouteInterfaceInfo>();
+                var backups = group.Select(o => ToBackup(o, agentAddresses, previous)).ToList();
+                BackupData[group.Key] = previous.Where(o => backups.All(b => b.InterfaceProtocol != o.InterfaceProtocol)).Concat(backups).ToList();
+            }
+
+            _routeInterfaceInfoStorage.StoreInterfaceInfo(BackupData.Values.SelectMany(o => o), WindowsRegistryKey.InterfaceInfo);
+            _dnsSettingsManager.UnionDnsSettings(routes);
+
+            SetAgentDnsServers(routes);
+            _routeInterfaces = routes;
+
+            var originals = GetCurrentBackups();
+            BuildLocalClients(originals, agentAddresses);
+            BuildLocalDomainsManagers(originals);
+            UpdateInterfaceHostInfo(routes, originals);
+        }
+
+        /// <summary>
+        /// The adapter's settings without the agent's own addresses. An adapter already pointing at
+        /// the agent keeps the backup taken before.
+        /// </summary>
+        private static DefaultRouteInterfaceInfo ToBackup(DefaultRouteInterfaceInfo info, ICollection<IPAddress> agentAddresses,
+            IEnumerable<DefaultRouteInterfaceInfo> previous)
+        {
+            var servers = info.DnsServers.OrEmpty().ToList();
+            var originalServers = servers.Where(o => !IsOneOf(o, agentAddresses)).ToList();
+            var saved = previous.FirstOrDefault(o => o.InterfaceProtocol == info.InterfaceProtocol);
+            if (originalServers.Count < servers.Count && saved != null)
+            {
+                return saved;
+            }
+
+            return new DefaultRouteInterfaceInfo
+            {
+                Index = info.Index,
+                Name = info.Name,
+                Description = info.Description,
+                Guid = info.Guid,
+                InterfaceProtocol = info.InterfaceProtocol,
+                IpV4Address = info.IpV4Address,
+                IpV6Address = info.IpV6Address,
+                MacAddress = info.MacAddress,
+                DnsServerType = info.DnsServerType,
+                DhcpNetworkHint = info.DhcpNetworkHint,
+                DnsServers = originalServers,
+                DnsSuffixes = info.DnsSuffixes.OrEmpty().ToList(),
+                UniqueDnsSuffixes = info.UniqueDnsSuffixes.OrEmpty().ToList(),
+                Fake = false
+            };
+        }
+
+        /// <summary>
+        /// Sets each adapter's DNS servers to the agent's listening address of its protocol (left as
+        /// it is when there is no listener of that protocol), tried SetDnsServersOnDhcpNetworkHintRetries
+        /// times, that many milliseconds apart, until the proxy's threads are cancelled.
+        /// </summary>
+        private void SetAgentDnsServers(IEnumerable<DefaultRouteInterfaceInfo> routes)
+        {
+            var pending = routes.Where(o => GetListeningAddress(o.InterfaceProtocol) != null && !PointsToAgent(o)).ToList();
+            if (pending.Count == 0)
+            {
+                return;
+            }
+
+            PauseNetworkChangeEventHandler(true);
+            try
+            {
+                var retries = Math.Max(1, _configuration.SetDnsServersOnDhcpNetworkHintRetries);
+                foreach (var info in pending)
+                {
+                    var listening = GetListeningAddress(info.InterfaceProtocol).ToString();
+                    for (var attempt = 1; ; attempt++)
+                    {
+                        if (SetDnsServers(info, new[] { listening }, info.DnsServerType == DnsServerType.DHCP))
+                        {
+                            _logger.Info($"DNS servers of {Describe(info)} set to [{listening}]");
+                            break;
+                        }
+
+                        if (attempt >= retries || IsCancelled(_configuration.SetDnsServersOnDhcpNetworkHintRetriesInterval))
+                        {
+                            _logger.Error($"Failed to set the DNS servers of {Describe(info)} to [{listening}]");
+                            break;
+                        }
+                    }
+                }
+
+                _networkAdapterProvider.FlushDns();
+            }
+            finally
+            {
+                PauseNetworkChangeEventHandler(false);
+            }
+        }
+
+        private bool RestoreInterface(DefaultRouteInterfaceInfo info, bool lastAttempt)
+        {
+            var dhcp = info.DnsServerType == DnsServerType.DHCP;
+            var servers = dhcp ? null : info.DnsServers.OrEmpty().ToList();
+            if (SetDnsServers(info, servers, dhcp))
+            {
+                _logger.Info($"DNS servers of {Describe(info)} restored to [{(dhcp ? "automatic" : string.Join(", ", servers))}]");
+                return true;
+            }
+
+            // An adapter WMI does not know (gone or down) cannot be set by it; its settings are
+            // written to the registry at once instead of waiting through every retry.
+            try
+            {
+                if (!lastAttempt && info.InterfaceProtocol == InterfaceProtocolType.Ipv4 &&
+                    _networkAdapterProvider.GetNetworkAdapterConfiguration(info.Index) != null)
+                {
+                    return false;
+                }
+
+                _dnsServersManager.SetDnsServersOnProblematicInterface(info.InterfaceProtocol, info.Guid, info.DhcpNetworkHint, servers.OrEmpty());
+                _logger.Info($"DNS servers of {Describe(info)} restored through the registry");
+                return true;
+            }
+            catch (Exception e)
+            {
+                _logger.Debug($"Failed to restore {Describe(info)} through the registry", e);
+                return false;
+            }
+        }
+
+        private bool SetDnsServers(DefaultRouteInterfaceInfo info, IEnumerable<string> servers, bool dhcp)
+        {
+            try
+            {
+                return _dnsServersManager.SetDnsServers(info.Index, info.InterfaceProtocol, servers, info.DhcpNetworkHint, dhcp);
+            }
+            catch (Exception e)
+            {
+                _logger.Debug($"Failed to set the DNS servers of {Describe(info)}", e);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// One client per protocol over the adapters' original servers of that family (UDP, then
+        /// TCP), used while no upstream transport is reachable.
+        /// </summary>
+        private void BuildLocalClients(IEnumerable<DefaultRouteInterfaceInfo> originals, ICollection<IPAddress> agentAddresses)
+        {
+            foreach (var protocol in Protocols)
+            {
+                var family = protocol == InterfaceProtocolType.Ipv4 ? AddressFamily.InterNetwork : AddressFamily.InterNetworkV6;
+                var servers = originals.Where(o => o.InterfaceProtocol == protocol)
+                    .SelectMany(o => o.DnsServers.OrEmpty())
+                    .Select(ParseAddress)
+                    .Where(o => o != null && o.AddressFamily == family && !agentAddresses.Contains(o))
+                    .Distinct()
+                    .ToList();
+
+                if (servers.Count == 0)
+                {
+                    LocalClients.TryRemove(protocol, out _);
+                    continue;
+                }
+
+                LocalClients[protocol] = _dnsClientFactory.Create(servers, _configuration.DnsQueryTimeout, true, true, false,
+                    _inconclusiveDnsResolutionStrategy.Ignore);
+                _logger.Info($"Local ({protocol.ToIpString()}) DNS servers: [{string.Join(", ", servers)}]");
+            }
+        }
+
+        /// <summary>
+        /// New managers replace the old ones whole, so queries never see one half built. The
+        /// dashboard's fake interface goes first: the adapters added after it decide the global
+        /// client, while its own domains keep their client.
+        /// </summary>
+        private void BuildLocalDomainsManagers(IEnumerable<DefaultRouteInterfaceInfo> originals)
+        {
+            var dashboard = LocalDomains;
+            foreach (var protocol in Protocols)
+            {
+                var manager = _localDomainsManagerFactory.Create(protocol);
+                if (dashboard.HasLocalDomains)
+                {
+                    var resolvers = protocol == InterfaceProtocolType.Ipv4 ? dashboard.ResolversIpV4 : dashboard.ResolversIpV6;
+                    manager.AddInterface(BuildFakeInterfaceInfo(protocol, dashboard.Domains, resolvers));
+                }
+
+                foreach (var info in originals.Where(o => o.InterfaceProtocol == protocol))
+                {
+                    manager.AddInterface(info);
+                }
+
+                LocalDomainsManagers[protocol] = manager;
+            }
+        }
+
+        private void RefreshLocalDomainsManagers()
+        {
+            lock (_hostLocker)
+            {
+                BuildLocalDomainsManagers(GetCurrentBackups());
+            }
+
+            LogLocalDomains();
+        }
+
+        /// <summary>
+        /// LocalIpAddresses maps each adapter address to its interface index; the first IPv4
+        /// default-route adapter gives the host's address, MAC and DefaultRouteInterface values.
+        /// </summary>
+        private void UpdateInterfaceHostInfo(List<DefaultRouteInterfaceInfo> routes, List<DefaultRouteInterfaceInfo> originals)
+        {
+            LocalIpAddresses.Clear();
+            foreach (var info in routes)
+            {
+                foreach (var address in new[] { info.IpV4Address, info.IpV6Address }.Where(o => o.IsNotEmpty()))
+                {
+                    LocalIpAddresses[address] = info.Index;
+                }
+            }
+
+            var primary = routes.FirstOrDefault(o => o.InterfaceProtocol == InterfaceProtocolType.Ipv4) ?? routes.FirstOrDefault();
+            var ipv6Address = primary?.IpV6Address ?? routes.FirstOrDefault(o => o.IpV6Address.IsNotEmpty())?.IpV6Address;
+            SetHostValue(EDns0LocalOptionType.IpV4Address, primary?.IpV4Address);
+            SetHostValue(EDns0LocalOptionType.IpV6Address, ipv6Address);
+            SetHostValue(EDns0LocalOptionType.ClientMac, primary?.MacAddress);
+            SetHostValue(EDns0LocalOptionType.DefaultRouteInterface, primary?.Guid);
+            SetHostValue(EDns0LocalOptionType.DefaultRouteInterfaceName, primary?.Name);
+            SetHostValue(EDns0LocalOptionType.DefaultRouteInterfaceIpV4Address, primary?.IpV4Address);
+            SetHostValue(EDns0LocalOptionType.DefaultRouteInterfaceIpV6Address, ipv6Address);
+            SetHostValue(EDns0LocalOptionType.DefaultRouteInterfaceDhcpNetworkHint, primary?.DhcpNetworkHint);
+            SetHostValue(EDns0LocalOptionType.IpV4DnsServers, JoinServers(originals, InterfaceProtocolType.Ipv4));
+            SetHostValue(EDns0LocalOptionType.IpV6DnsServers, JoinServers(originals, InterfaceProtocolType.Ipv6));
+        }
+
+        /// <summary>
+        /// Interface timer: a changed set of default-route adapters (or one no longer pointing at
+        /// the agent, e.g. after a DHCP renewal) is backed up and taken over again.
+        /// </summary>
+        private void CheckInterfaces()
+        {
+            if (Configuration._systemIsSleeping || !Monitor.TryEnter(_hostLocker))
+            {
+                return;
+            }
+
+            bool interfacesChanged;
+            try
+            {
+                var current = GetDefaultRoutes();
+                var update = _networkRoutesProvider.IsNetworkUpdateRequired(current, _routeInterfaces);
+                interfacesChanged = update?.UpdateRequired == true;
+                if (interfacesChanged)
+                {
+                    _networkRoutesProvider.PrintNetworkChanges(current, _routeInterfaces);
+                }
+                else if (current.All(o => GetListeningAddress(o.InterfaceProtocol) == null || PointsToAgent(o)))
+                {
+                    return;
+                }
+
+                _logger.Info("Default route interfaces changed, applying the agent DNS settings again ...");
+                ApplyInterfaces(current);
+            }
+            finally
+            {
+                Monitor.Exit(_hostLocker);
+            }
+
+            LogLocalDomains();
+            if (interfacesChanged)
+            {
+                DnsProxy?.DetectIpVersionChange();
+            }
+        }
+
+        /// <summary>
+        /// Dashboard local domains come from the validate reply, along with the diagnostics
+        /// switches the remote diagnostics runner and the tray read from the registry.
+        /// </summary>
+        private bool ValidateClient()
+        {
+            try
+            {
+                var response = _windowsAgentRegistrator.Validate();
+                if (response == null || !response.Success)
+                {
+                    _logger.Warn("Client validation failed, dashboard local domains not refreshed");
+                    return false;
+                }
+
+                LocalDomains = new DashboardLocalDomains
+                {
+                    Domains = response.LocalDomains.OrEmpty().ToList(),
+                    ResolversIpV4 = response.LocalResolversIpV4.OrEmpty().ToList(),
+                    ResolversIpV6 = response.LocalResolversIpV6.OrEmpty().ToList()
+                };
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.DiagnosticsSharingEnabled, response.DiagnosticsSharingEnabled.ToString());
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.RemoteDiagnosticsEnabled, response.RemoteDiagnosticsEnabled.ToString());
+                HostInfo[EDns0LocalOptionType.LastApiSync] = DateTime.Now;
+                if (WindowsAgent != null)
+                {
+                    WindowsAgent.Validated = true;
+                }
+
+                _logger.Info($"Client validated, dashboard local domains [{string.Join(", ", LocalDomains.Domains)}] " +
+                             $"resolved by [{string.Join(", ", LocalDomains.ResolversIpV4.Concat(LocalDomains.ResolversIpV6))}]");
+                return true;
+            }
+            catch (Exception e)
+            {
+                _logger.Error("Failed to validate the client", e);
+                return false;
+            }
+        }
+
+        private void RefreshHostValues()
+        {
+            ClientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
+            SetHostValue(EDns0LocalOptionType.Guid, _windowsRegistry.GetKeyValue(WindowsRegistryKey.OrganizationId, false));
+
+            var hostname = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Hostname, false);
+            SetHostValue(EDns0LocalOptionType.HostName, hostname.IsNotEmpty() ? hostname : _environmentProvider.MachineName);
+
+            try
+            {
+                SetHostValue(EDns0LocalOptionType.OsName, _managementInstrumentation.GetOsCaption());
+            }
+            catch (Exception e)
+            {
+                _logger.Debug("Failed to read the OS caption", e);
+            }
+
+            SetHostValue(EDns0LocalOptionType.OsVersion, _environmentProvider.OSVersion?.Version.ToString());
+            SetHostValue(EDns0LocalOptionType.ClientVersion, _configuration.Version.ToString(3));
+            SetHostValue(EDns0LocalOptionType.ClientType, Convert.ToString(ClientType.Windows).ToLowerInvariant());
+            SetHostValue(EDns0LocalOptionType.Username, _windowsRegistry.GetKeyValue(WindowsRegistryKey.Username, false));
+        }
+
+        private void SetUserRemoteId(int? userId)
+        {
+            if (DnsProxy != null)
+            {
+                DnsProxy.SetUserRemoteId(userId);
+            }
+            else if (userId.HasValue)
+            {
+                HostInfo[EDns0LocalOptionType.UserId] = userId.Value;
+            }
+            else
+            {
+                HostInfo.TryRemove(EDns0LocalOptionType.UserId, out _);
+            }
+        }
+
+        /// <summary>
+        /// Empty values are removed, so no empty EDNS0 option is sent.
+        /// </summary>
+        private void SetHostValue(EDns0LocalOptionType type, string value)
+        {
+            if (value.IsNotEmpty())
+            {
+                HostInfo[type] = value;
+            }
+            else
+            {
+                HostInfo.TryRemove(type, out _);
+            }
+        }
+
+        private string GetHostValue(EDns0LocalOptionType type)
+        {
+            return HostInfo.TryGetValue(type, out var value) ? Convert.ToString(value) : string.Empty;
+        }
+
+        private List<DefaultRouteInterfaceInfo> GetDefaultRoutes()
+        {
+            return _networkRoutesProvider.GetNetDefaultRoutes(false).OrEmpty().Where(o => o != null && !o.Fake).ToList();
+        }
+
+        /// <summary>
+        /// The backups of the adapters now on a default route.
+        /// </summary>
+        private List<DefaultRouteInterfaceInfo> GetCurrentBackups()
+        {
+            return _routeInterfaces
+                .Select(info => BackupData.TryGetValue(info.Index, out var saved)
+                    ? saved.OrEmpty().FirstOrDefault(o => o.InterfaceProtocol == info.InterfaceProtocol)
+                    : null)
+                .Where(o => o != null)
+                .ToList();
+        }
+
+        /// <summary>
+        /// The agent's addresses: configured listening addresses, those in the registry Address
+        /// values and those the proxy listens on now.
+        /// </summary>
+        private HashSet<IPAddress> GetAgentAddresses()
+        {
+            var addresses = _configuration.ListeningAddresses.OrEmpty()
+                .Concat(_configuration.ListeningAddressesIpv6.OrEmpty())
+                .Concat(new[]
+                {
+                    _windowsRegistry.GetKeyValue(WindowsRegistryKey.Address, false),
+                    _windowsRegistry.GetKeyValue(WindowsRegistryKey.AddressIpv6, false)
+                })
+                .Select(ParseAddress)
+                .Concat(Protocols.Select(GetListeningAddress))
+                .Where(o => o != null);
+
+            return new HashSet<IPAddress>(addresses);
+        }
+
+        private IPAddress GetListeningAddress(InterfaceProtocolType protocol)
+        {
+            var proxy = DnsProxy;
+            if (proxy == null)
+            {
+                return null;
+            }
+
+            var listener = protocol == InterfaceProtocolType.Ipv4
+                ? proxy.ListeningDnsServerIpv4
+                : proxy.Ipv6Enabled ? proxy.ListeningDnsServerIpv6 : null;
+            return listener?.Address;
+        }
+
+        private bool PointsToAgent(DefaultRouteInterfaceInfo info)
+        {
+            var listening = GetListeningAddress(info.InterfaceProtocol);
+            var servers = info.DnsServers.OrEmpty().ToList();
+            return listening != null && servers.Count > 0 && servers.All(o => listening.Equals(ParseAddress(o)));
+        }
+
+        /// <summary>
+        /// Waits, and tells whether the proxy's threads were cancelled meanwhile.
+        /// </summary>
+        private bool IsCancelled(int waitMilliseconds)
+        {
+            var source = ThreadCancelToken;
+            if (source == null)
+            {
+                Thread.Sleep(Math.Max(0, waitMilliseconds));
+                return false;
+            }
+
+            return source.Token.WaitHandle.WaitOne(Math.Max(0, waitMilliseconds));
+        }
+
+        private void PauseNetworkChangeEventHandler(bool pause)
+        {
+            if (DnsProxy != null)
+            {
+                DnsProxy.PauseNetworkChangeEventHandler = pause;
+            }
+        }
+
+        /// <summary>
+        /// One-shot timer started again after each run, so runs never overlap.
+        /// </summary>
+        private System.Timers.Timer CreateTimer(int intervalSeconds, Action handler)
+        {
+            var timer = new System.Timers.Timer(Math.Max(1, intervalSeconds) * 1000) { AutoReset = false };
+            timer.Elapsed += (sender, e) =>
+            {
+                try
+                {
+                    handler();
+                }
+                catch (Exception ex)
+                {
+                    _logger.Debug("Local host manager timer failed", ex);
+                }
+
+                lock (_timerLocker)
+                {
+                    if (_running && !_disposed)
+                    {
+                        timer.Start();
+                    }
+                }
+            };
+
+            return timer;
+        }
+
+        private static string JoinServers(IEnumerable<DefaultRouteInterfaceInfo> infos, InterfaceProtocolType protocol)
+        {
+            return string.Join(",", infos.Where(o => o.InterfaceProtocol == protocol).SelectMany(o => o.DnsServers.OrEmpty()).Distinct());
+        }
+
+        private static bool IsOneOf(string server, ICollection<IPAddress> addresses)
+        {
+            var address = ParseAddress(server);
+            return address != null && addresses.Contains(address);
+        }
+
+        private static IPAddress ParseAddress(string text)
+        {
+            return IPAddress.TryParse(text?.Trim() ?? string.Empty, out var address) ? address : null;
+        }
+
+        private static string Describe(DefaultRouteInterfaceInfo info)
+        {
+            return $"{info.Name} ({info.InterfaceProtocol.ToIpString()}, index {info.Index})";
+        }
+    }
+}
