@@ -38,6 +38,7 @@ namespace DraraRel.WindowsAgent.Tests
             Environment.SetEnvironmentVariable("MSIEXEC_LOG", MsiexecLog);
             Environment.SetEnvironmentVariable("CMD_LOG", Path.Combine(StateDir, "cmd.log"));
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "host") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            log4net.Config.XmlConfigurator.Configure();
             ResetMachine();
 
             _process = Process.Start(new ProcessStartInfo("python3",

@@ -25,17 +25,17 @@ using log4net;
 namespace DraraRel.WindowsAgent.Clients
 {
     /// <summary>
-    /// The host side of the proxy. It takes over the DNS settings of the default-route adapters
-    /// (their original servers are backed up in BackupData and in the registry value InterfaceInfo,
-    /// so a crash is repaired at the next start) and puts them back on restore. From the original
-    /// servers it builds the fallback clients (LocalClients) and, with the adapters' suffixes and
-    /// the dashboard local domains, the local domains managers. It also keeps HostInfo, the values
-    /// sent as EDNS0 options, including the logged-in user synced with the API.
+    /// The host side of the proxy. It points the default-route adapters at the agent, keeping their
+    /// original DNS settings in BackupData and in the registry value InterfaceInfo (so a crash is
+    /// repaired at the next start), and puts them back on restore. From the original servers it
+    /// builds the fallback clients (LocalClients) and, with the adapters' suffixes and the dashboard
+    /// local domains, the local domains managers. HostInfo holds the values sent as EDNS0 options,
+    /// the logged-in user included.
     /// </summary>
     public class LocalHostManager : ILocalHostManager
     {
         /// <summary>
-        /// Name of the fake interface holding the dashboard local domains; it keys their set in
+        /// Name of the fake interface of the dashboard local domains; it keys their set in
         /// ILocalDomainsManager.OtherDomains.
         /// </summary>
         private const string DashboardInterfaceName = "Dashboard";
@@ -95,14 +95,9 @@ namespace DraraRel.WindowsAgent.Clients
             _windowsAgentRegistrator = windowsAgentRegistrator;
 
             // The reachability checker reads the client type by indexer, so it exists from the
-            // start: Local (the original DNS servers) until an upstream transport is found.
+            // start: Local (the original DNS servers) until an upstream transport answers.
             HostInfo[EDns0LocalOptionType.AvailableDnsClientType] = DnsClientType.Local;
-            LocalDomains = new DashboardLocalDomains
-            {
-                Domains = new List<string>(),
-                ResolversIpV4 = new List<string>(),
-                ResolversIpV6 = new List<string>()
-            };
+            LocalDomains = new DashboardLocalDomains { Domains = new List<string>(), ResolversIpV4 = new List<string>(), ResolversIpV6 = new List<string>() };
         }
 
         public IWindowsAgent WindowsAgent { get; set; }
@@ -110,8 +105,8 @@ namespace DraraRel.WindowsAgent.Clients
         public CancellationTokenSource ThreadCancelToken { get; set; }
 
         /// <summary>
-        /// Read from the registry value ClientId until set; never null, as the reachability check
-        /// compares the upstream's TXT answer with it.
+        /// The registry value ClientId until set; never null, since the reachability check compares
+        /// the upstream's TXT answer with it.
         /// </summary>
         public string ClientId
         {
@@ -131,20 +126,18 @@ namespace DraraRel.WindowsAgent.Clients
         public ConcurrentDictionary<string, int> LocalIpAddresses { get; } = new ConcurrentDictionary<string, int>();
 
         public bool IsDnsServerReachable =>
-            HostInfo.TryGetValue(EDns0LocalOptionType.AvailableDnsClientType, out var value) &&
-            value is DnsClientType clientType &&
-            clientType != DnsClientType.Local && clientType != DnsClientType.LocalIpv6 && clientType != DnsClientType.None;
+            HostInfo.TryGetValue(EDns0LocalOptionType.AvailableDnsClientType, out var value) && value is DnsClientType type &&
+            type != DnsClientType.Local && type != DnsClientType.LocalIpv6 && type != DnsClientType.None;
 
         /// <summary>
-        /// Called by the proxy once its listeners run: takes over the default-route adapters, builds
-        /// the local clients and managers, and starts the interface and user timers. Validation (for
-        /// the dashboard local domains) and the first user sync run on a pool thread, so an API that
+        /// Called by the proxy once it listens: takes over the default-route adapters, builds the
+        /// local clients and managers and starts the interface and user timers. Validation (for the
+        /// dashboard local domains) and the first user sync run on a pool thread, so an API that
         /// keeps failing never holds up the proxy.
         /// </summary>
         public void Start()
         {
             _logger.Info("Starting local host manager ...");
-
             lock (_hostLocker)
             {
                 try
@@ -153,8 +146,7 @@ namespace DraraRel.WindowsAgent.Clients
                 }
                 catch (Exception e)
                 {
-                    // The interface timer tries again.
-                    _logger.Error("Failed to apply the agent DNS settings to the default route interfaces", e);
+                    _logger.Error("Failed to apply the agent DNS settings, the interface timer tries again", e);
                 }
             }
 
@@ -173,23 +165,13 @@ namespace DraraRel.WindowsAgent.Clients
             var token = ThreadCancelToken?.Token ?? CancellationToken.None;
             Task.Run(() =>
             {
-                if (validate && ValidateClient() && !token.IsCancellationRequested)
-                {
-                    RefreshLocalDomainsManagers();
-                }
-
-                if (!token.IsCancellationRequested)
-                {
-                    UpdateUserInfo(null);
-                }
+                if (validate && ValidateClient() && !token.IsCancellationRequested) RefreshLocalDomainsManagers();
+                if (!token.IsCancellationRequested) UpdateUserInfo(null);
             });
-
-            _logger.Info("Local host manager started");
         }
 
         /// <summary>
-        /// Stops the timers. The adapters are put back by RestoreOriginalSettings, which the proxy
-        /// calls after this.
+        /// Stops the timers; the proxy then calls RestoreOriginalSettings to put the adapters back.
         /// </summary>
         public void Stop()
         {
@@ -204,35 +186,29 @@ namespace DraraRel.WindowsAgent.Clients
         }
 
         /// <summary>
-        /// Refreshes the host values; checkIpVersionChange has the proxy detect the IP version
-        /// again. force (or an agent not validated) validates again and rebuilds the local domains
-        /// managers with the dashboard local domains of the reply.
+        /// Refreshes the host values; checkIpVersionChange has the proxy detect the IP version again.
+        /// force (or an agent not validated) validates again and rebuilds the local domains managers
+        /// with the dashboard local domains of the reply.
         /// </summary>
         public void UpdateHostInfo(bool force, bool checkIpVersionChange)
         {
             RefreshHostValues();
-
             if (checkIpVersionChange)
             {
                 DnsProxy?.DetectIpVersionChange();
             }
 
-            if (!force && (WindowsAgent == null || WindowsAgent.Validated))
-            {
-                return;
-            }
-
-            if (ValidateClient())
+            if ((force || WindowsAgent?.Validated == false) && ValidateClient())
             {
                 RefreshLocalDomainsManagers();
             }
         }
 
         /// <summary>
-        /// Finds the user of the session (or the active one when null), sends the login sync and
-        /// keeps the user: registry Username, HostInfo Username, Domain, LoggedInUserSessionId and the
-        /// returned remote id (through the proxy's SetUserRemoteId). A failed sync keeps the remote
-        /// id of the same user and clears that of a previous one.
+        /// Finds the user of the session (the active one when null), sends the login sync and keeps
+        /// the user: registry Username, HostInfo Username and LoggedInUserSessionId, and the returned
+        /// remote id through the proxy's SetUserRemoteId. A failed sync keeps the remote id of the
+        /// same user and clears that of another one.
         /// </summary>
         public void UpdateUserInfo(int? sessionId)
         {
@@ -240,12 +216,10 @@ namespace DraraRel.WindowsAgent.Clients
             {
                 try
                 {
-                    var user = sessionId.HasValue
-                        ? _userAccountProvider.GetUserInfo(sessionId.Value)
-                        : _userAccountProvider.GetUserInfo();
+                    var user = sessionId.HasValue ? _userAccountProvider.GetUserInfo(sessionId.Value) : _userAccountProvider.GetUserInfo();
                     if (user == null)
                     {
-                        _logger.Info(sessionId.HasValue ? $"No user found for session {sessionId}" : "No logged-in user found");
+                        _logger.Info($"No logged-in user found (session {sessionId?.ToString() ?? "active"})");
                         return;
                     }
 
@@ -255,7 +229,6 @@ namespace DraraRel.WindowsAgent.Clients
 
                     _windowsRegistry.SetKeyValue(WindowsRegistryKey.Username, username ?? string.Empty);
                     SetHostValue(EDns0LocalOptionType.Username, username);
-                    SetHostValue(EDns0LocalOptionType.Domain, user.Domain);
                     if (sessionId.HasValue)
                     {
                         HostInfo[EDns0LocalOptionType.LoggedInUserSessionId] = sessionId.Value;
@@ -294,23 +267,20 @@ namespace DraraRel.WindowsAgent.Clients
         }
 
         /// <summary>
-        /// Fills the host values for a new start; the client type goes back to Local until the
-        /// reachability check finds an upstream transport. The adapter values come with Start.
+        /// Host values for a new start; the client type is Local until the reachability check finds
+        /// an upstream transport. The adapter values come with Start.
         /// </summary>
         public void InitializeHostInfo()
         {
             RefreshHostValues();
             HostInfo[EDns0LocalOptionType.AvailableDnsClientType] = DnsClientType.Local;
-
-            _logger.Info($"Host info initialized: client [{ClientId}], host [{GetHostValue(EDns0LocalOptionType.HostName)}], " +
-                         $"OS [{GetHostValue(EDns0LocalOptionType.OsName)} {GetHostValue(EDns0LocalOptionType.OsVersion)}], " +
-                         $"version [{GetHostValue(EDns0LocalOptionType.ClientVersion)}], user [{GetHostValue(EDns0LocalOptionType.Username)}]");
+            _logger.Info($"Host info initialized: {string.Join(", ", HostInfo.OrderBy(o => o.Key).Select(o => $"{o.Key}={o.Value}"))}");
         }
 
         /// <summary>
-        /// The domains become the fake interface's own suffixes (UniqueDnsSuffixes), so they get a
-        /// client for the given servers that wins over the global one, and are listed under
-        /// "Dashboard" in the manager's OtherDomains.
+        /// The domains become the fake interface's own suffixes (UniqueDnsSuffixes): they get a client
+        /// for the given servers that wins over the global one, listed under "Dashboard" in the
+        /// manager's OtherDomains.
         /// </summary>
         public DefaultRouteInterfaceInfo BuildFakeInterfaceInfo(InterfaceProtocolType protocol,
             IEnumerable<string> localDomains, IEnumerable<string> dnsServers)
@@ -331,19 +301,19 @@ namespace DraraRel.WindowsAgent.Clients
         }
 
         /// <summary>
-        /// No failure counts are kept here; the proxy's reachability checker keeps its own.
+        /// No failure counts are kept here; the reachability checker keeps its own.
         /// </summary>
         public void ResetFailCounts()
         {
-            _logger.Debug("Resetting local host manager fail counts (none kept) ...");
+            _logger.Debug("Resetting local host manager fail counts (none kept)");
         }
 
         /// <summary>
         /// Writes the backed-up servers back to every adapter in BackupData (filled by Start, or by
-        /// InitializeInMemoryBackups from a previous run). Failures are tried again
-        /// RestoreSettingsRetries times, RestoreSettingsRetriesInterval seconds apart; an adapter WMI
-        /// no longer knows gets its servers through the registry instead. What could not be restored
-        /// stays in InterfaceInfo for the next start, which is empty once all is restored.
+        /// InitializeInMemoryBackups from a previous run); failures are tried again
+        /// RestoreSettingsRetries times, RestoreSettingsRetriesInterval seconds apart. Not cancelled:
+        /// the proxy cancels its threads before restoring. What could not be restored stays in
+        /// InterfaceInfo for the next start (empty once all is restored).
         /// </summary>
         public void RestoreOriginalSettings()
         {
@@ -356,18 +326,15 @@ namespace DraraRel.WindowsAgent.Clients
                     return;
                 }
 
-                _logger.Info($"Restoring original DNS settings of {pending.Count} interface(s) ...");
+                _logger.Info($"Restoring the original DNS settings of {pending.Count} interface(s) ...");
                 PauseNetworkChangeEventHandler(true);
                 try
                 {
                     var retries = Math.Max(1, _configuration.RestoreSettingsRetries);
                     for (var attempt = 1; ; attempt++)
                     {
-                        pending = pending.Where(o => !RestoreInterface(o, attempt == retries)).ToList();
-                        if (pending.Count == 0 || attempt >= retries)
-                        {
-                            break;
-                        }
+                        pending = pending.Where(o => !RestoreInterface(o, attempt >= retries)).ToList();
+                        if (pending.Count == 0 || attempt >= retries) break;
 
                         _logger.Warn($"Failed to restore {pending.Count} interface(s) (attempt {attempt} of {retries}), retrying ...");
                         Thread.Sleep(_configuration.RestoreSettingsRetriesInterval * 1000);
@@ -381,25 +348,20 @@ namespace DraraRel.WindowsAgent.Clients
                 }
 
                 _routeInterfaceInfoStorage.StoreInterfaceInfo(pending, WindowsRegistryKey.InterfaceInfo);
-                if (pending.Count == 0)
+                if (pending.Count > 0)
                 {
-                    _logger.Info("Original DNS settings restored");
-                }
-                else
-                {
-                    _logger.Error($"Failed to restore the original DNS settings of: {string.Join(", ", pending.Select(Describe))}");
+                    _logger.Error($"Failed to restore the original DNS settings of {string.Join(", ", pending.Select(Describe))}");
                 }
             }
         }
 
         /// <summary>
-        /// Loads the backups a previous run left in the registry value InterfaceInfo (after a crash
-        /// or a failed restore), keyed by interface index, without replacing those held in memory.
+        /// Loads the backups a previous run left in the registry value InterfaceInfo (crash or failed
+        /// restore), keyed by interface index, keeping those already in memory.
         /// </summary>
         public void InitializeInMemoryBackups()
         {
-            var stored = _routeInterfaceInfoStorage.GetStoredInterfaceInfos(WindowsRegistryKey.InterfaceInfo).OrEmpty()
-                .Where(o => o != null && !o.Fake);
+            var stored = _routeInterfaceInfoStorage.GetStoredInterfaceInfos(WindowsRegistryKey.InterfaceInfo).OrEmpty().Where(o => o != null && !o.Fake);
             foreach (var group in stored.GroupBy(o => o.Index))
             {
                 BackupData.TryAdd(group.Key, group.ToList());
@@ -411,45 +373,49 @@ namespace DraraRel.WindowsAgent.Clients
         public void ResetInMemoryBackups()
         {
             BackupData.Clear();
-            _logger.Debug("In-memory backups reset");
         }
 
         public void Dispose()
         {
-            if (_disposed)
-            {
-                return;
-            }
+            if (_disposed) return;
 
-            _disposed = true;
             Stop();
             lock (_timerLocker)
             {
+                _disposed = true;
                 _interfaceChangeTimer?.Dispose();
                 _userCheckTimer?.Dispose();
-                _interfaceChangeTimer = null;
-                _userCheckTimer = null;
+                _interfaceChangeTimer = _userCheckTimer = null;
             }
         }
 
         /// <summary>
         /// Backs up the adapters (BackupData, registry InterfaceInfo and CumulativeInterfaceInfo),
-        /// points them at the agent, and rebuilds what depends on them. Caller holds _hostLocker.
+        /// points them at the agent and rebuilds what depends on them. Caller holds _hostLocker.
         /// </summary>
         private void ApplyInterfaces(List<DefaultRouteInterfaceInfo> routes)
         {
             var agentAddresses = GetAgentAddresses();
+            var toSet = routes.Where(o => GetListeningAddress(o.InterfaceProtocol) != null && !PointsToAgent(o)).ToList();
+            _dnsSettingsManager.UnionDnsSettings(routes);
+
+            // The backup is the adapter without the agent's addresses; one already pointing at the
+            // agent keeps the backup taken before.
             foreach (var group in routes.GroupBy(o => o.Index))
             {
                 var previous = BackupData.TryGetValue(group.Key, out var saved) ? saved.OrEmpty().ToList() : new List<DefaultRouteInterfaceInfo>();
-                var backups = group.Select(o => ToBackup(o, agentAddresses, previous)).ToList();
+                var backups = group.Select(info =>
+                {
+                    var servers = info.DnsServers.OrEmpty().ToList();
+                    var earlier = previous.FirstOrDefault(o => o.InterfaceProtocol == info.InterfaceProtocol);
+                    info.DnsServers = servers.Where(o => !agentAddresses.Contains(ParseAddress(o))).ToList();
+                    return info.DnsServers.Count() < servers.Count && earlier != null ? earlier : info;
+                }).ToList();
                 BackupData[group.Key] = previous.Where(o => backups.All(b => b.InterfaceProtocol != o.InterfaceProtocol)).Concat(backups).ToList();
             }
 
             _routeInterfaceInfoStorage.StoreInterfaceInfo(BackupData.Values.SelectMany(o => o), WindowsRegistryKey.InterfaceInfo);
-            _dnsSettingsManager.UnionDnsSettings(routes);
-
-            SetAgentDnsServers(routes);
+            SetAgentDnsServers(toSet);
             _routeInterfaces = routes;
 
             var originals = GetCurrentBackups();
@@ -459,57 +425,19 @@ namespace DraraRel.WindowsAgent.Clients
         }
 
         /// <summary>
-        /// The adapter's settings without the agent's own addresses. An adapter already pointing at
-        /// the agent keeps the backup taken before.
+        /// Sets the adapters' DNS servers to the agent's listening address of their protocol, tried
+        /// SetDnsServersOnDhcpNetworkHintRetries times that many milliseconds apart, until the proxy's
+        /// threads are cancelled.
         /// </summary>
-        private static DefaultRouteInterfaceInfo ToBackup(DefaultRouteInterfaceInfo info, ICollection<IPAddress> agentAddresses,
-            IEnumerable<DefaultRouteInterfaceInfo> previous)
+        private void SetAgentDnsServers(List<DefaultRouteInterfaceInfo> routes)
         {
-            var servers = info.DnsServers.OrEmpty().ToList();
-            var originalServers = servers.Where(o => !IsOneOf(o, agentAddresses)).ToList();
-            var saved = previous.FirstOrDefault(o => o.InterfaceProtocol == info.InterfaceProtocol);
-            if (originalServers.Count < servers.Count && saved != null)
-            {
-                return saved;
-            }
-
-            return new DefaultRouteInterfaceInfo
-            {
-                Index = info.Index,
-                Name = info.Name,
-                Description = info.Description,
-                Guid = info.Guid,
-                InterfaceProtocol = info.InterfaceProtocol,
-                IpV4Address = info.IpV4Address,
-                IpV6Address = info.IpV6Address,
-                MacAddress = info.MacAddress,
-                DnsServerType = info.DnsServerType,
-                DhcpNetworkHint = info.DhcpNetworkHint,
-                DnsServers = originalServers,
-                DnsSuffixes = info.DnsSuffixes.OrEmpty().ToList(),
-                UniqueDnsSuffixes = info.UniqueDnsSuffixes.OrEmpty().ToList(),
-                Fake = false
-            };
-        }
-
-        /// <summary>
-        /// Sets each adapter's DNS servers to the agent's listening address of its protocol (left as
-        /// it is when there is no listener of that protocol), tried SetDnsServersOnDhcpNetworkHintRetries
-        /// times, that many milliseconds apart, until the proxy's threads are cancelled.
-        /// </summary>
-        private void SetAgentDnsServers(IEnumerable<DefaultRouteInterfaceInfo> routes)
-        {
-            var pending = routes.Where(o => GetListeningAddress(o.InterfaceProtocol) != null && !PointsToAgent(o)).ToList();
-            if (pending.Count == 0)
-            {
-                return;
-            }
+            if (routes.Count == 0) return;
 
             PauseNetworkChangeEventHandler(true);
             try
             {
                 var retries = Math.Max(1, _configuration.SetDnsServersOnDhcpNetworkHintRetries);
-                foreach (var info in pending)
+                foreach (var info in routes)
                 {
                     var listening = GetListeningAddress(info.InterfaceProtocol).ToString();
                     for (var attempt = 1; ; attempt++)
@@ -536,18 +464,20 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
+        /// <summary>
+        /// An adapter WMI no longer knows (gone or down), or one still failing at the last attempt,
+        /// gets its servers written to the registry instead.
+        /// </summary>
         private bool RestoreInterface(DefaultRouteInterfaceInfo info, bool lastAttempt)
         {
             var dhcp = info.DnsServerType == DnsServerType.DHCP;
-            var servers = dhcp ? null : info.DnsServers.OrEmpty().ToList();
-            if (SetDnsServers(info, servers, dhcp))
+            var servers = dhcp ? new List<string>() : info.DnsServers.OrEmpty().ToList();
+            if (SetDnsServers(info, dhcp ? null : servers, dhcp))
             {
                 _logger.Info($"DNS servers of {Describe(info)} restored to [{(dhcp ? "automatic" : string.Join(", ", servers))}]");
                 return true;
             }
 
-            // An adapter WMI does not know (gone or down) cannot be set by it; its settings are
-            // written to the registry at once instead of waiting through every retry.
             try
             {
                 if (!lastAttempt && info.InterfaceProtocol == InterfaceProtocolType.Ipv4 &&
@@ -556,7 +486,7 @@ namespace DraraRel.WindowsAgent.Clients
                     return false;
                 }
 
-                _dnsServersManager.SetDnsServersOnProblematicInterface(info.InterfaceProtocol, info.Guid, info.DhcpNetworkHint, servers.OrEmpty());
+                _dnsServersManager.SetDnsServersOnProblematicInterface(info.InterfaceProtocol, info.Guid, info.DhcpNetworkHint, servers);
                 _logger.Info($"DNS servers of {Describe(info)} restored through the registry");
                 return true;
             }
@@ -584,36 +514,31 @@ namespace DraraRel.WindowsAgent.Clients
         /// One client per protocol over the adapters' original servers of that family (UDP, then
         /// TCP), used while no upstream transport is reachable.
         /// </summary>
-        private void BuildLocalClients(IEnumerable<DefaultRouteInterfaceInfo> originals, ICollection<IPAddress> agentAddresses)
+        private void BuildLocalClients(List<DefaultRouteInterfaceInfo> originals, HashSet<IPAddress> agentAddresses)
         {
             foreach (var protocol in Protocols)
             {
                 var family = protocol == InterfaceProtocolType.Ipv4 ? AddressFamily.InterNetwork : AddressFamily.InterNetworkV6;
-                var servers = originals.Where(o => o.InterfaceProtocol == protocol)
-                    .SelectMany(o => o.DnsServers.OrEmpty())
-                    .Select(ParseAddress)
-                    .Where(o => o != null && o.AddressFamily == family && !agentAddresses.Contains(o))
-                    .Distinct()
-                    .ToList();
-
+                var servers = originals.Where(o => o.InterfaceProtocol == protocol).SelectMany(o => o.DnsServers.OrEmpty())
+                    .Select(ParseAddress).Where(o => o != null && o.AddressFamily == family && !agentAddresses.Contains(o))
+                    .Distinct().ToList();
                 if (servers.Count == 0)
                 {
                     LocalClients.TryRemove(protocol, out _);
                     continue;
                 }
 
-                LocalClients[protocol] = _dnsClientFactory.Create(servers, _configuration.DnsQueryTimeout, true, true, false,
-                    _inconclusiveDnsResolutionStrategy.Ignore);
+                LocalClients[protocol] = _dnsClientFactory.Create(servers, _configuration.DnsQueryTimeout, true, true, false, _inconclusiveDnsResolutionStrategy.Ignore);
                 _logger.Info($"Local ({protocol.ToIpString()}) DNS servers: [{string.Join(", ", servers)}]");
             }
         }
 
         /// <summary>
-        /// New managers replace the old ones whole, so queries never see one half built. The
-        /// dashboard's fake interface goes first: the adapters added after it decide the global
-        /// client, while its own domains keep their client.
+        /// New managers replace the old ones whole, so no query sees one half built. The dashboard's
+        /// fake interface goes first: the adapters added after it decide the global client, while its
+        /// own domains keep their client.
         /// </summary>
-        private void BuildLocalDomainsManagers(IEnumerable<DefaultRouteInterfaceInfo> originals)
+        private void BuildLocalDomainsManagers(List<DefaultRouteInterfaceInfo> originals)
         {
             var dashboard = LocalDomains;
             foreach (var protocol in Protocols)
@@ -646,7 +571,7 @@ namespace DraraRel.WindowsAgent.Clients
 
         /// <summary>
         /// LocalIpAddresses maps each adapter address to its interface index; the first IPv4
-        /// default-route adapter gives the host's address, MAC and DefaultRouteInterface values.
+        /// default-route adapter gives the host's addresses, MAC and DefaultRouteInterface values.
         /// </summary>
         private void UpdateInterfaceHostInfo(List<DefaultRouteInterfaceInfo> routes, List<DefaultRouteInterfaceInfo> originals)
         {
@@ -669,27 +594,26 @@ namespace DraraRel.WindowsAgent.Clients
             SetHostValue(EDns0LocalOptionType.DefaultRouteInterfaceIpV4Address, primary?.IpV4Address);
             SetHostValue(EDns0LocalOptionType.DefaultRouteInterfaceIpV6Address, ipv6Address);
             SetHostValue(EDns0LocalOptionType.DefaultRouteInterfaceDhcpNetworkHint, primary?.DhcpNetworkHint);
-            SetHostValue(EDns0LocalOptionType.IpV4DnsServers, JoinServers(originals, InterfaceProtocolType.Ipv4));
-            SetHostValue(EDns0LocalOptionType.IpV6DnsServers, JoinServers(originals, InterfaceProtocolType.Ipv6));
+            foreach (var protocol in Protocols)
+            {
+                var servers = originals.Where(o => o.InterfaceProtocol == protocol).SelectMany(o => o.DnsServers.OrEmpty()).Distinct();
+                SetHostValue(protocol == InterfaceProtocolType.Ipv4 ? EDns0LocalOptionType.IpV4DnsServers : EDns0LocalOptionType.IpV6DnsServers, string.Join(",", servers));
+            }
         }
 
         /// <summary>
-        /// Interface timer: a changed set of default-route adapters (or one no longer pointing at
-        /// the agent, e.g. after a DHCP renewal) is backed up and taken over again.
+        /// Interface timer: a changed set of default-route adapters, or one no longer pointing at the
+        /// agent (a DHCP renewal), is backed up and taken over again.
         /// </summary>
         private void CheckInterfaces()
         {
-            if (Configuration._systemIsSleeping || !Monitor.TryEnter(_hostLocker))
-            {
-                return;
-            }
+            if (Configuration._systemIsSleeping || !Monitor.TryEnter(_hostLocker)) return;
 
             bool interfacesChanged;
             try
             {
                 var current = GetDefaultRoutes();
-                var update = _networkRoutesProvider.IsNetworkUpdateRequired(current, _routeInterfaces);
-                interfacesChanged = update?.UpdateRequired == true;
+                interfacesChanged = _networkRoutesProvider.IsNetworkUpdateRequired(current, _routeInterfaces)?.UpdateRequired == true;
                 if (interfacesChanged)
                 {
                     _networkRoutesProvider.PrintNetworkChanges(current, _routeInterfaces);
@@ -715,8 +639,8 @@ namespace DraraRel.WindowsAgent.Clients
         }
 
         /// <summary>
-        /// Dashboard local domains come from the validate reply, along with the diagnostics
-        /// switches the remote diagnostics runner and the tray read from the registry.
+        /// The validate reply gives the dashboard local domains and the diagnostics switches that the
+        /// remote diagnostics runner and the tray read from the registry.
         /// </summary>
         private bool ValidateClient()
         {
@@ -758,10 +682,8 @@ namespace DraraRel.WindowsAgent.Clients
         {
             ClientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
             SetHostValue(EDns0LocalOptionType.Guid, _windowsRegistry.GetKeyValue(WindowsRegistryKey.OrganizationId, false));
-
             var hostname = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Hostname, false);
             SetHostValue(EDns0LocalOptionType.HostName, hostname.IsNotEmpty() ? hostname : _environmentProvider.MachineName);
-
             try
             {
                 SetHostValue(EDns0LocalOptionType.OsName, _managementInstrumentation.GetOsCaption());
@@ -798,19 +720,8 @@ namespace DraraRel.WindowsAgent.Clients
         /// </summary>
         private void SetHostValue(EDns0LocalOptionType type, string value)
         {
-            if (value.IsNotEmpty())
-            {
-                HostInfo[type] = value;
-            }
-            else
-            {
-                HostInfo.TryRemove(type, out _);
-            }
-        }
-
-        private string GetHostValue(EDns0LocalOptionType type)
-        {
-            return HostInfo.TryGetValue(type, out var value) ? Convert.ToString(value) : string.Empty;
+            if (value.IsNotEmpty()) HostInfo[type] = value;
+            else HostInfo.TryRemove(type, out _);
         }
 
         private List<DefaultRouteInterfaceInfo> GetDefaultRoutes()
@@ -824,44 +735,30 @@ namespace DraraRel.WindowsAgent.Clients
         private List<DefaultRouteInterfaceInfo> GetCurrentBackups()
         {
             return _routeInterfaces
-                .Select(info => BackupData.TryGetValue(info.Index, out var saved)
-                    ? saved.OrEmpty().FirstOrDefault(o => o.InterfaceProtocol == info.InterfaceProtocol)
-                    : null)
+                .Select(info => BackupData.TryGetValue(info.Index, out var saved) ? saved.OrEmpty().FirstOrDefault(o => o.InterfaceProtocol == info.InterfaceProtocol) : null)
                 .Where(o => o != null)
                 .ToList();
         }
 
         /// <summary>
-        /// The agent's addresses: configured listening addresses, those in the registry Address
-        /// values and those the proxy listens on now.
+        /// Configured listening addresses, those in the registry Address values and those the proxy
+        /// listens on now.
         /// </summary>
         private HashSet<IPAddress> GetAgentAddresses()
         {
-            var addresses = _configuration.ListeningAddresses.OrEmpty()
-                .Concat(_configuration.ListeningAddressesIpv6.OrEmpty())
-                .Concat(new[]
-                {
-                    _windowsRegistry.GetKeyValue(WindowsRegistryKey.Address, false),
-                    _windowsRegistry.GetKeyValue(WindowsRegistryKey.AddressIpv6, false)
-                })
+            var addresses = _configuration.ListeningAddresses.OrEmpty().Concat(_configuration.ListeningAddressesIpv6.OrEmpty())
+                .Concat(new[] { _windowsRegistry.GetKeyValue(WindowsRegistryKey.Address, false), _windowsRegistry.GetKeyValue(WindowsRegistryKey.AddressIpv6, false) })
                 .Select(ParseAddress)
                 .Concat(Protocols.Select(GetListeningAddress))
                 .Where(o => o != null);
-
             return new HashSet<IPAddress>(addresses);
         }
 
         private IPAddress GetListeningAddress(InterfaceProtocolType protocol)
         {
             var proxy = DnsProxy;
-            if (proxy == null)
-            {
-                return null;
-            }
-
-            var listener = protocol == InterfaceProtocolType.Ipv4
-                ? proxy.ListeningDnsServerIpv4
-                : proxy.Ipv6Enabled ? proxy.ListeningDnsServerIpv6 : null;
+            var listener = protocol == InterfaceProtocolType.Ipv4 ? proxy?.ListeningDnsServerIpv4
+                : proxy?.Ipv6Enabled == true ? proxy.ListeningDnsServerIpv6 : null;
             return listener?.Address;
         }
 
@@ -878,21 +775,15 @@ namespace DraraRel.WindowsAgent.Clients
         private bool IsCancelled(int waitMilliseconds)
         {
             var source = ThreadCancelToken;
-            if (source == null)
-            {
-                Thread.Sleep(Math.Max(0, waitMilliseconds));
-                return false;
-            }
+            if (source != null) return source.Token.WaitHandle.WaitOne(Math.Max(0, waitMilliseconds));
 
-            return source.Token.WaitHandle.WaitOne(Math.Max(0, waitMilliseconds));
+            Thread.Sleep(Math.Max(0, waitMilliseconds));
+            return false;
         }
 
         private void PauseNetworkChangeEventHandler(bool pause)
         {
-            if (DnsProxy != null)
-            {
-                DnsProxy.PauseNetworkChangeEventHandler = pause;
-            }
+            if (DnsProxy != null) DnsProxy.PauseNetworkChangeEventHandler = pause;
         }
 
         /// <summary>
@@ -909,30 +800,15 @@ namespace DraraRel.WindowsAgent.Clients
                 }
                 catch (Exception ex)
                 {
-                    _logger.Debug("Local host manager timer failed", ex);
+                    _logger.Debug("Local host manager timer run failed", ex);
                 }
 
                 lock (_timerLocker)
                 {
-                    if (_running && !_disposed)
-                    {
-                        timer.Start();
-                    }
+                    if (_running && !_disposed) timer.Start();
                 }
             };
-
             return timer;
-        }
-
-        private static string JoinServers(IEnumerable<DefaultRouteInterfaceInfo> infos, InterfaceProtocolType protocol)
-        {
-            return string.Join(",", infos.Where(o => o.InterfaceProtocol == protocol).SelectMany(o => o.DnsServers.OrEmpty()).Distinct());
-        }
-
-        private static bool IsOneOf(string server, ICollection<IPAddress> addresses)
-        {
-            var address = ParseAddress(server);
-            return address != null && addresses.Contains(address);
         }
 
         private static IPAddress ParseAddress(string text)
