@@ -94,7 +94,7 @@ namespace DraraRel.WindowsAgent.Tests
                 var text = body == null
                     ? client.DownloadString(url)
                     : client.UploadString(url, JsonConvert.SerializeObject(body));
-                return JToken.Parse(text);
+                return JsonConvert.DeserializeObject<JToken>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             }
         }
 

@@ -117,6 +117,7 @@ namespace DraraRel.WindowsAgent.Tests
             Cloud.Admin("config", new { local_domains = new[] { "corp.standin.test" }, local_resolvers = new[] { CloudFixture.LocalResolver } });
 
             StartRegistered();
+            CloudFixture.WaitUntil(() => Resolve<ILocalHostManager>().LocalDomains?.HasLocalDomains == true);
 
             Assert.Equal("127.0.0.96", FirstAddress(Query("host.corp.standin.test", RecordType.A)));
             Assert.All(Cloud.DnsLog("host.corp.standin.test"), o => Assert.Equal("local", (string)o["role"]));

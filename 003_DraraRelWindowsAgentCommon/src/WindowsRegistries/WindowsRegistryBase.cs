@@ -47,9 +47,11 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
             try
             {
                 var value = default(T);
-                // The default of T is passed as the fallback, so a missing value or key yields
-                // default(T) before conversion.
-                return (T)Registry.GetValue(keyPath, keyName, value).To<T>();
+                // The default of T is passed as the fallback, so a missing value yields default(T)
+                // before conversion. The key is opened and closed on each read, so values another
+                // process wrote since are seen.
+                using (var key = GetRegistryKey(keyPath))
+                    return (T)(key == null ? null : key.GetValue(keyName, value)).To<T>();
             }
             catch
             {
