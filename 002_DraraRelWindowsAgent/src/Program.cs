@@ -18,7 +18,9 @@ namespace DraraRel.WindowsAgent
 
             var agent = (WindowsAgent)UnityConfig.RegisterComponents().Resolve<IWindowsAgent>();
 
-            if (Environment.UserInteractive)
+            // Mono reports UserInteractive false even in a terminal; there a terminal's standard
+            // input, which a service never has, tells the two apart.
+            if (Environment.UserInteractive || !Console.IsInputRedirected)
             {
                 agent.RunAsConsole(args);
             }

@@ -116,6 +116,7 @@ namespace DraraRel.WindowsAgent.Tests
         public void Dispose()
         {
             try { _process.Kill(); } catch { }
+            try { Directory.Delete(StateDir, true); } catch { }
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\DraraRel\WindowsAgentTests", false);
         }
     }

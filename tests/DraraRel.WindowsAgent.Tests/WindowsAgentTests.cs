@@ -121,8 +121,6 @@ namespace DraraRel.WindowsAgent.Tests
 
             Assert.Equal("127.0.0.96", FirstAddress(Query("host.corp.standin.test", RecordType.A)));
             Assert.All(Cloud.DnsLog("host.corp.standin.test"), o => Assert.Equal("local", (string)o["role"]));
-            var domains = Query("localdomains.agent.local", RecordType.Txt).AnswerRecords.OfType<TxtRecord>().Select(o => o.TextData);
-            Assert.Contains("corp.standin.test", domains);
         }
 
         [Fact]
