@@ -38,7 +38,12 @@ namespace DraraRel.WindowsAgent.Tests
 
             Assert.Equal("127.0.0.98", FirstAddress(Query("www.standin.test", RecordType.A)));
             var upstream = Cloud.DnsLog("www.standin.test").Single(o => (string)o["role"] == "upstream");
-            Assert.Equal(clientId, (string)upstream["options"][((int)EDns0LocalOptionType.ClientId).ToString()]);
+            var options = upstream["options"];
+            Assert.Equal(clientId, (string)options[((int)EDns0LocalOptionType.ClientId).ToString()]);
+            Assert.Equal(Environment.MachineName, (string)options[((int)EDns0LocalOptionType.HostName).ToString()]);
+            Assert.Equal("1.0.0", (string)options[((int)EDns0LocalOptionType.ClientVersion).ToString()]);
+            Assert.Equal(((int)DnsClientType.DnsOverTls).ToString(), (string)options[((int)EDns0LocalOptionType.AvailableDnsClientType).ToString()]);
+            Assert.Equal("tls", (string)upstream["proto"]);
         }
 
         [Fact]

@@ -25,19 +25,15 @@ using log4net;
 namespace DraraRel.WindowsAgent.Clients
 {
     /// <summary>
-    /// The host side of the proxy. It points the default-route adapters at the agent, keeping their
-    /// original DNS settings in BackupData and in the registry value InterfaceInfo (so a crash is
-    /// repaired at the next start), and puts them back on restore. From the original servers it
-    /// builds the fallback clients (LocalClients) and, with the adapters' suffixes and the dashboard
-    /// local domains, the local domains managers. HostInfo holds the values sent as EDNS0 options,
-    /// the logged-in user included.
+    /// Points the default-route adapters at the agent, keeping their original DNS settings in
+    /// BackupData and the registry value InterfaceInfo (a crash is repaired at the next start), and
+    /// puts them back on restore. The original servers give the fallback clients (LocalClients) and,
+    /// with the adapters' suffixes and the dashboard local domains, the local domains managers.
+    /// HostInfo holds the values sent as EDNS0 options.
     /// </summary>
     public class LocalHostManager : ILocalHostManager
     {
-        /// <summary>
-        /// Name of the fake interface of the dashboard local domains; it keys their set in
-        /// ILocalDomainsManager.OtherDomains.
-        /// </summary>
+        // Fake interface of the dashboard local domains; keys their set in OtherDomains.
         private const string DashboardInterfaceName = "Dashboard";
 
         private static readonly InterfaceProtocolType[] Protocols = { InterfaceProtocolType.Ipv4, InterfaceProtocolType.Ipv6 };
@@ -94,8 +90,7 @@ namespace DraraRel.WindowsAgent.Clients
             _client = client;
             _windowsAgentRegistrator = windowsAgentRegistrator;
 
-            // The reachability checker reads the client type by indexer, so it exists from the
-            // start: Local (the original DNS servers) until an upstream transport answers.
+            // Read by indexer in the reachability checker: Local until an upstream transport answers.
             HostInfo[EDns0LocalOptionType.AvailableDnsClientType] = DnsClientType.Local;
             LocalDomains = new DashboardLocalDomains { Domains = new List<string>(), ResolversIpV4 = new List<string>(), ResolversIpV6 = new List<string>() };
         }
@@ -104,10 +99,7 @@ namespace DraraRel.WindowsAgent.Clients
         public IDnsProxy DnsProxy { get; set; }
         public CancellationTokenSource ThreadCancelToken { get; set; }
 
-        /// <summary>
-        /// The registry value ClientId until set; never null, since the reachability check compares
-        /// the upstream's TXT answer with it.
-        /// </summary>
+        // Never null: the reachability check compares the upstream's TXT answer with it.
         public string ClientId
         {
             get => _clientId ?? (_clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false) ?? string.Empty);
@@ -130,10 +122,8 @@ namespace DraraRel.WindowsAgent.Clients
             type != DnsClientType.Local && type != DnsClientType.LocalIpv6 && type != DnsClientType.None;
 
         /// <summary>
-        /// Called by the proxy once it listens: takes over the default-route adapters, builds the
-        /// local clients and managers and starts the interface and user timers. Validation (for the
-        /// dashboard local domains) and the first user sync run on a pool thread, so an API that
-        /// keeps failing never holds up the proxy.
+        /// Called by the proxy once it listens. Validation (dashboard local domains) and the first
+        /// user sync run on a pool thread, so a failing API never holds up the proxy.
         /// </summary>
         public void Start()
         {
@@ -170,9 +160,7 @@ namespace DraraRel.WindowsAgent.Clients
             });
         }
 
-        /// <summary>
-        /// Stops the timers; the proxy then calls RestoreOriginalSettings to put the adapters back.
-        /// </summary>
+        // The proxy then calls RestoreOriginalSettings to put the adapters back.
         public void Stop()
         {
             lock (_timerLocker)
@@ -186,7 +174,6 @@ namespace DraraRel.WindowsAgent.Clients
         }
 
         /// <summary>
-        /// Refreshes the host values; checkIpVersionChange has the proxy detect the IP version again.
         /// force (or an agent not validated) validates again and rebuilds the local domains managers
         /// with the dashboard local domains of the reply.
         /// </summary>
@@ -205,10 +192,9 @@ namespace DraraRel.WindowsAgent.Clients
         }
 
         /// <summary>
-        /// Finds the user of the session (the active one when null), sends the login sync and keeps
-        /// the user: registry Username, HostInfo Username and LoggedInUserSessionId, and the returned
-        /// remote id through the proxy's SetUserRemoteId. A failed sync keeps the remote id of the
-        /// same user and clears that of another one.
+        /// User of the session (the active one when null) -> login sync -> registry Username, HostInfo
+        /// Username/LoggedInUserSessionId and the remote id (proxy's SetUserRemoteId). A failed sync
+        /// keeps the remote id of the same user and clears that of another one.
         /// </summary>
         public void UpdateUserInfo(int? sessionId)
         {
@@ -266,10 +252,7 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
-        /// <summary>
-        /// Host values for a new start; the client type is Local until the reachability check finds
-        /// an upstream transport. The adapter values come with Start.
-        /// </summary>
+        // The adapter values come with Start.
         public void InitializeHostInfo()
         {
             RefreshHostValues();
@@ -278,9 +261,8 @@ namespace DraraRel.WindowsAgent.Clients
         }
 
         /// <summary>
-        /// The domains become the fake interface's own suffixes (UniqueDnsSuffixes): they get a client
-        /// for the given servers that wins over the global one, listed under "Dashboard" in the
-        /// manager's OtherDomains.
+        /// The domains become the fake interface's own suffixes (UniqueDnsSuffixes), so their client
+        /// wins over the global one.
         /// </summary>
         public DefaultRouteInterfaceInfo BuildFakeInterfaceInfo(InterfaceProtocolType protocol,
             IEnumerable<string> localDomains, IEnumerable<string> dnsServers)
@@ -300,20 +282,16 @@ namespace DraraRel.WindowsAgent.Clients
             };
         }
 
-        /// <summary>
-        /// No failure counts are kept here; the reachability checker keeps its own.
-        /// </summary>
+        // No failure counts are kept here; the reachability checker keeps its own.
         public void ResetFailCounts()
         {
             _logger.Debug("Resetting local host manager fail counts (none kept)");
         }
 
         /// <summary>
-        /// Writes the backed-up servers back to every adapter in BackupData (filled by Start, or by
-        /// InitializeInMemoryBackups from a previous run); failures are tried again
-        /// RestoreSettingsRetries times, RestoreSettingsRetriesInterval seconds apart. Not cancelled:
-        /// the proxy cancels its threads before restoring. What could not be restored stays in
-        /// InterfaceInfo for the next start (empty once all is restored).
+        /// Restores BackupData (from Start, or from InitializeInMemoryBackups), retried
+        /// RestoreSettingsRetries times, RestoreSettingsRetriesInterval s apart; not cancellable, the
+        /// proxy cancels before restoring. What failed stays in InterfaceInfo for the next start.
         /// </summary>
         public void RestoreOriginalSettings()
         {
@@ -355,10 +333,7 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
-        /// <summary>
-        /// Loads the backups a previous run left in the registry value InterfaceInfo (crash or failed
-        /// restore), keyed by interface index, keeping those already in memory.
-        /// </summary>
+        // What a previous run left in InterfaceInfo (crash, failed restore), by interface index.
         public void InitializeInMemoryBackups()
         {
             var stored = _routeInterfaceInfoStorage.GetStoredInterfaceInfos(WindowsRegistryKey.InterfaceInfo).OrEmpty().Where(o => o != null && !o.Fake);
@@ -389,18 +364,14 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
-        /// <summary>
-        /// Backs up the adapters (BackupData, registry InterfaceInfo and CumulativeInterfaceInfo),
-        /// points them at the agent and rebuilds what depends on them. Caller holds _hostLocker.
-        /// </summary>
+        // Caller holds _hostLocker.
         private void ApplyInterfaces(List<DefaultRouteInterfaceInfo> routes)
         {
             var agentAddresses = GetAgentAddresses();
             var toSet = routes.Where(o => GetListeningAddress(o.InterfaceProtocol) != null && !PointsToAgent(o)).ToList();
             _dnsSettingsManager.UnionDnsSettings(routes);
 
-            // The backup is the adapter without the agent's addresses; one already pointing at the
-            // agent keeps the backup taken before.
+            // Backup = adapter without the agent's addresses; one pointing at the agent keeps its backup.
             foreach (var group in routes.GroupBy(o => o.Index))
             {
                 var previous = BackupData.TryGetValue(group.Key, out var saved) ? saved.OrEmpty().ToList() : new List<DefaultRouteInterfaceInfo>();
@@ -424,11 +395,7 @@ namespace DraraRel.WindowsAgent.Clients
             UpdateInterfaceHostInfo(routes, originals);
         }
 
-        /// <summary>
-        /// Sets the adapters' DNS servers to the agent's listening address of their protocol, tried
-        /// SetDnsServersOnDhcpNetworkHintRetries times that many milliseconds apart, until the proxy's
-        /// threads are cancelled.
-        /// </summary>
+        // Tried SetDnsServersOnDhcpNetworkHintRetries times, RetriesInterval ms apart, until cancelled.
         private void SetAgentDnsServers(List<DefaultRouteInterfaceInfo> routes)
         {
             if (routes.Count == 0) return;
@@ -464,10 +431,7 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
-        /// <summary>
-        /// An adapter WMI no longer knows (gone or down), or one still failing at the last attempt,
-        /// gets its servers written to the registry instead.
-        /// </summary>
+        // An adapter WMI no longer knows, or failing at the last attempt, is written in the registry.
         private bool RestoreInterface(DefaultRouteInterfaceInfo info, bool lastAttempt)
         {
             var dhcp = info.DnsServerType == DnsServerType.DHCP;
@@ -510,10 +474,6 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
-        /// <summary>
-        /// One client per protocol over the adapters' original servers of that family (UDP, then
-        /// TCP), used while no upstream transport is reachable.
-        /// </summary>
         private void BuildLocalClients(List<DefaultRouteInterfaceInfo> originals, HashSet<IPAddress> agentAddresses)
         {
             foreach (var protocol in Protocols)
@@ -533,11 +493,7 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
-        /// <summary>
-        /// New managers replace the old ones whole, so no query sees one half built. The dashboard's
-        /// fake interface goes first: the adapters added after it decide the global client, while its
-        /// own domains keep their client.
-        /// </summary>
+        // Replaced whole. The fake interface goes first, so the adapters decide the global client.
         private void BuildLocalDomainsManagers(List<DefaultRouteInterfaceInfo> originals)
         {
             var dashboard = LocalDomains;
@@ -569,10 +525,7 @@ namespace DraraRel.WindowsAgent.Clients
             LogLocalDomains();
         }
 
-        /// <summary>
-        /// LocalIpAddresses maps each adapter address to its interface index; the first IPv4
-        /// default-route adapter gives the host's addresses, MAC and DefaultRouteInterface values.
-        /// </summary>
+        // The first IPv4 default-route adapter gives the host's addresses, MAC and DefaultRoute* values.
         private void UpdateInterfaceHostInfo(List<DefaultRouteInterfaceInfo> routes, List<DefaultRouteInterfaceInfo> originals)
         {
             LocalIpAddresses.Clear();
@@ -601,10 +554,7 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
-        /// <summary>
-        /// Interface timer: a changed set of default-route adapters, or one no longer pointing at the
-        /// agent (a DHCP renewal), is backed up and taken over again.
-        /// </summary>
+        // Changed adapters, or one no longer pointing at the agent (DHCP renewal), are taken over again.
         private void CheckInterfaces()
         {
             if (Configuration._systemIsSleeping || !Monitor.TryEnter(_hostLocker)) return;
@@ -638,10 +588,7 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
-        /// <summary>
-        /// The validate reply gives the dashboard local domains and the diagnostics switches that the
-        /// remote diagnostics runner and the tray read from the registry.
-        /// </summary>
+        // Also stores the diagnostics switches the remote diagnostics runner and the tray read.
         private bool ValidateClient()
         {
             try
@@ -715,9 +662,7 @@ namespace DraraRel.WindowsAgent.Clients
             }
         }
 
-        /// <summary>
-        /// Empty values are removed, so no empty EDNS0 option is sent.
-        /// </summary>
+        // Empty values are removed, so no empty EDNS0 option is sent.
         private void SetHostValue(EDns0LocalOptionType type, string value)
         {
             if (value.IsNotEmpty()) HostInfo[type] = value;
@@ -729,9 +674,7 @@ namespace DraraRel.WindowsAgent.Clients
             return _networkRoutesProvider.GetNetDefaultRoutes(false).OrEmpty().Where(o => o != null && !o.Fake).ToList();
         }
 
-        /// <summary>
-        /// The backups of the adapters now on a default route.
-        /// </summary>
+        // The backups of the adapters now on a default route.
         private List<DefaultRouteInterfaceInfo> GetCurrentBackups()
         {
             return _routeInterfaces
@@ -740,10 +683,7 @@ namespace DraraRel.WindowsAgent.Clients
                 .ToList();
         }
 
-        /// <summary>
-        /// Configured listening addresses, those in the registry Address values and those the proxy
-        /// listens on now.
-        /// </summary>
+        // Configured listening addresses, registry Address/AddressIPv6 and the proxy's listeners.
         private HashSet<IPAddress> GetAgentAddresses()
         {
             var addresses = _configuration.ListeningAddresses.OrEmpty().Concat(_configuration.ListeningAddressesIpv6.OrEmpty())
@@ -769,16 +709,10 @@ namespace DraraRel.WindowsAgent.Clients
             return listening != null && servers.Count > 0 && servers.All(o => listening.Equals(ParseAddress(o)));
         }
 
-        /// <summary>
-        /// Waits, and tells whether the proxy's threads were cancelled meanwhile.
-        /// </summary>
+        // Waits, and tells whether the proxy's threads were cancelled meanwhile.
         private bool IsCancelled(int waitMilliseconds)
         {
-            var source = ThreadCancelToken;
-            if (source != null) return source.Token.WaitHandle.WaitOne(Math.Max(0, waitMilliseconds));
-
-            Thread.Sleep(Math.Max(0, waitMilliseconds));
-            return false;
+            return (ThreadCancelToken?.Token ?? CancellationToken.None).WaitHandle.WaitOne(Math.Max(0, waitMilliseconds));
         }
 
         private void PauseNetworkChangeEventHandler(bool pause)
@@ -786,9 +720,7 @@ namespace DraraRel.WindowsAgent.Clients
             if (DnsProxy != null) DnsProxy.PauseNetworkChangeEventHandler = pause;
         }
 
-        /// <summary>
-        /// One-shot timer started again after each run, so runs never overlap.
-        /// </summary>
+        // One-shot, started again after each run, so runs never overlap.
         private System.Timers.Timer CreateTimer(int intervalSeconds, Action handler)
         {
             var timer = new System.Timers.Timer(Math.Max(1, intervalSeconds) * 1000) { AutoReset = false };
