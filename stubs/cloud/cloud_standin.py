@@ -11,6 +11,12 @@ HTTP on 127.0.0.10:8080: the agent API under /v1, the download site under /downl
 CLI) and admin endpoints under /_admin. DNS: the filtering upstream on 127.0.0.11 (UDP/TCP 53, TLS
 853), the original resolver on 127.0.0.20:53 and the local-domain resolver on 127.0.0.21:53, all
 answering from zone.json. State, logs (requests.jsonl, dns.jsonl) and uploads live in the state dir.
+
+POST /_admin/config merges JSON into the settings: local_domains, local_resolvers, updated_at,
+request_diagnostic, update, update_url, tamper {file: "signature"|"checksum"}, dns_down, the
+dashboard flags, reset, and fail {path or suffix: code or [code, times]} (code 0: the connection is
+closed with no response). GET /_admin/config, /_admin/state, /_admin/requests?path=, /_admin/dns?name=;
+POST /_admin/clear_logs.
 """
 import argparse, base64, datetime, errno, hashlib, json, os, re, signal, socket, socketserver
 import ssl, struct, subprocess, threading, urllib.parse, uuid
@@ -255,6 +261,9 @@ class Api(BaseHTTPRequestHandler):
                 elif times > 1:
                     fail[key] = [code, times - 1]
                 save_state()
+        if key and int(code) == 0:   # no response at all: the connection is closed
+            self.close_connection = True
+            return
         if key:
             return self.send(int(code), {'success': False, 'errors': [f'Forced HTTP error {code}']})
         if path.startswith('/downloads/'):

@@ -53,6 +53,7 @@ namespace DraraRel.WindowsAgent.Tests
         [InlineData(429, ReturnCode.RETRY, "Too Many Requests")]
         [InlineData(524, ReturnCode.RETRY, "Cloudflare Request Timeout")]
         [InlineData(500, ReturnCode.EXCEPTION, "Unknown error")]
+        [InlineData(0, ReturnCode.RETRY, "Retriable Web Exception: ")]
         public void ApiErrorsMapToReturnCodes(int status, ReturnCode expected, string error)
         {
             Cloud.Admin("config", new { fail = new JObject { ["/v1/user_agents/register"] = status } });
@@ -61,7 +62,7 @@ namespace DraraRel.WindowsAgent.Tests
 
             Assert.False(response.Success);
             Assert.Equal(expected, response.ErrorCode);
-            Assert.Equal(new[] { error }, response.Errors);
+            Assert.StartsWith(error, response.Errors.Single());
         }
 
         [Fact]
