@@ -140,9 +140,18 @@ namespace ARSoft.Tools.Net.Dns
         /// <summary>
         /// Wraps a connected TCP stream; DNS over TLS puts an SslStream around it.
         /// </summary>
-        protected virtual Task<Stream> CreateStreamAsync(NetworkStream stream) => Task.FromResult<Stream>(stream);
+        protected virtual Stream CreateStream(NetworkStream stream) => stream;
 
-        private async Task<DnsMessage> SendAsync(byte[] query, ushort id, CancellationToken token)
+        /// <summary>
+        /// The exchange runs on a thread of its own with blocking socket calls and socket timeouts
+        /// instead of awaited socket operations: a socket is then never closed while an operation on
+        /// it is still pending, which Mono does not handle safely (a later socket that reuses the
+        /// descriptor can receive the pending operation's data).
+        /// </summary>
+        private Task<DnsMessage> SendAsync(byte[] query, ushort id, CancellationToken token) =>
+            Task.Factory.StartNew(() => Send(query, id, token), token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+
+        private DnsMessage Send(byte[] query, ushort id, CancellationToken token)
         {
             foreach (var server in Servers)
             {
@@ -152,12 +161,12 @@ namespace ARSoft.Tools.Net.Dns
                     DnsMessage answer = null;
                     if (IsUdpEnabled)
                     {
-                        answer = await QueryUdpAsync(server, query, id, token).ConfigureAwait(false);
+                        answer = QueryUdp(server, query, id);
                     }
 
                     if (IsTcpEnabled && (!IsUdpEnabled || answer.IsTruncated))
                     {
-                        answer = await QueryTcpAsync(server, query, id, token).ConfigureAwait(false);
+                        answer = QueryTcp(server, query, id);
                     }
 
                     if (answer == null)
@@ -182,43 +191,41 @@ namespace ARSoft.Tools.Net.Dns
             return null;
         }
 
-        private async Task<DnsMessage> QueryUdpAsync(IPAddress server, byte[] query, ushort id, CancellationToken token)
+        private DnsMessage QueryUdp(IPAddress server, byte[] query, ushort id)
         {
             using (var udp = new UdpClient(server.AddressFamily))
             {
-                return await WithTimeout(Exchange(), udp, token).ConfigureAwait(false);
-
-                async Task<DnsMessage> Exchange()
+                var deadline = DateTime.UtcNow.AddMilliseconds(QueryTimeout);
+                udp.Connect(server, Port);
+                udp.Send(query, query.Length);
+                while (true)
                 {
-                    udp.Connect(server, Port);
-                    await udp.SendAsync(query, query.Length).ConfigureAwait(false);
-                    while (true)
+                    // Datagrams that are not the answer to this query are skipped.
+                    udp.Client.ReceiveTimeout = RemainingMilliseconds(deadline);
+                    IPEndPoint remote = null;
+                    var data = udp.Receive(ref remote);
+                    try
                     {
-                        // Datagrams that are not the answer to this query are skipped.
-                        var result = await udp.ReceiveAsync().ConfigureAwait(false);
-                        try
+                        var answer = DnsMessage.Parse(data);
+                        if (!answer.IsQuery && answer.TransactionID == id)
                         {
-                            var answer = DnsMessage.Parse(result.Buffer);
-                            if (!answer.IsQuery && answer.TransactionID == id)
-                            {
-                                return answer;
-                            }
+                            return answer;
                         }
-                        catch (Exception)
-                        {
-                        }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }
         }
 
-        private async Task<DnsMessage> QueryTcpAsync(IPAddress server, byte[] query, ushort id, CancellationToken token)
+        private DnsMessage QueryTcp(IPAddress server, byte[] query, ushort id)
         {
             if (!IsReuseTcpEnabled || !_reuseLock.Wait(0))
             {
                 using (var connection = new Connection(server))
                 {
-                    return await WithTimeout(OpenAndExchange(connection), connection, token).ConfigureAwait(false);
+                    return OpenAndExchange(connection);
                 }
             }
 
@@ -233,14 +240,14 @@ namespace ARSoft.Tools.Net.Dns
 
                 try
                 {
-                    return await WithTimeout(reused ? Exchange(_reused.Stream, query, id) : OpenAndExchange(_reused), _reused, token).ConfigureAwait(false);
+                    return reused ? Exchange(_reused, query, id, DateTime.UtcNow.AddMilliseconds(QueryTimeout)) : OpenAndExchange(_reused);
                 }
-                catch (Exception e) when (reused && !(e is TimeoutException) && !token.IsCancellationRequested)
+                catch (IOException) when (reused)
                 {
                     // The kept connection was closed by the server meanwhile: one fresh attempt.
                     _reused.Dispose();
                     _reused = new Connection(server);
-                    return await WithTimeout(OpenAndExchange(_reused), _reused, token).ConfigureAwait(false);
+                    return OpenAndExchange(_reused);
                 }
             }
             catch
@@ -254,18 +261,23 @@ namespace ARSoft.Tools.Net.Dns
                 _reuseLock.Release();
             }
 
-            async Task<DnsMessage> OpenAndExchange(Connection connection)
+            DnsMessage OpenAndExchange(Connection connection)
             {
-                await connection.Tcp.ConnectAsync(connection.Server, Port).ConfigureAwait(false);
-                connection.Stream = await CreateStreamAsync(connection.Tcp.GetStream()).ConfigureAwait(false);
-                return await Exchange(connection.Stream, query, id).ConfigureAwait(false);
+                var deadline = DateTime.UtcNow.AddMilliseconds(QueryTimeout);
+                // The send timeout also bounds the connect.
+                connection.Tcp.SendTimeout = RemainingMilliseconds(deadline);
+                connection.Tcp.Connect(connection.Server, Port);
+                connection.Tcp.ReceiveTimeout = connection.Tcp.SendTimeout = RemainingMilliseconds(deadline);
+                connection.Stream = CreateStream(connection.Tcp.GetStream());
+                return Exchange(connection, query, id, deadline);
             }
         }
 
-        private static async Task<DnsMessage> Exchange(Stream stream, byte[] query, ushort id)
+        private static DnsMessage Exchange(Connection connection, byte[] query, ushort id, DateTime deadline)
         {
-            await WriteFrameAsync(stream, query).ConfigureAwait(false);
-            var data = await ReadFrameAsync(stream).ConfigureAwait(false) ?? throw new IOException("Connection closed by the DNS server");
+            connection.Tcp.ReceiveTimeout = connection.Tcp.SendTimeout = RemainingMilliseconds(deadline);
+            WriteFrame(connection.Stream, query);
+            var data = ReadFrame(connection.Stream) ?? throw new IOException("Connection closed by the DNS server");
             var answer = DnsMessage.Parse(data);
             if (answer.IsQuery || answer.TransactionID != id)
             {
@@ -276,56 +288,49 @@ namespace ARSoft.Tools.Net.Dns
         }
 
         /// <summary>
-        /// Waits QueryTimeout for the task; on timeout closes the resource, which ends the task.
+        /// Milliseconds left until the deadline, for socket timeouts (0 would mean no timeout).
         /// </summary>
-        private async Task<T> WithTimeout<T>(Task<T> task, IDisposable resource, CancellationToken token)
+        private static int RemainingMilliseconds(DateTime deadline)
         {
-            using (var cts = CancellationTokenSource.CreateLinkedTokenSource(token))
+            var left = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
+            if (left <= 0)
             {
-                var done = await Task.WhenAny(task, Task.Delay(QueryTimeout > 0 ? QueryTimeout : Timeout.Infinite, cts.Token)).ConfigureAwait(false);
-                cts.Cancel();
-                if (done != task)
-                {
-                    resource.Dispose();
-                    _ = task.ContinueWith(o => o.Exception, TaskContinuationOptions.OnlyOnFaulted);
-                    token.ThrowIfCancellationRequested();
-                    throw new TimeoutException($"No answer within {QueryTimeout} ms");
-                }
-
-                return await task.ConfigureAwait(false);
+                throw new TimeoutException("No answer in time");
             }
+
+            return left;
         }
 
-        internal static async Task WriteFrameAsync(Stream stream, byte[] message)
+        internal static void WriteFrame(Stream stream, byte[] message)
         {
             var frame = new byte[message.Length + 2];
             frame[0] = (byte)(message.Length >> 8);
             frame[1] = (byte)message.Length;
             Array.Copy(message, 0, frame, 2, message.Length);
-            await stream.WriteAsync(frame, 0, frame.Length).ConfigureAwait(false);
-            await stream.FlushAsync().ConfigureAwait(false);
+            stream.Write(frame, 0, frame.Length);
+            stream.Flush();
         }
 
         /// <summary>
         /// Reads one length-prefixed message; null when the peer closed before a new message.
         /// </summary>
-        internal static async Task<byte[]> ReadFrameAsync(Stream stream)
+        internal static byte[] ReadFrame(Stream stream)
         {
-            var prefix = await ReadExactAsync(stream, 2).ConfigureAwait(false);
+            var prefix = ReadExact(stream, 2);
             if (prefix == null)
             {
                 return null;
             }
 
-            return await ReadExactAsync(stream, (prefix[0] << 8) | prefix[1]).ConfigureAwait(false) ?? throw new IOException("Connection closed inside a message");
+            return ReadExact(stream, (prefix[0] << 8) | prefix[1]) ?? throw new IOException("Connection closed inside a message");
         }
 
-        private static async Task<byte[]> ReadExactAsync(Stream stream, int count)
+        private static byte[] ReadExact(Stream stream, int count)
         {
             var buffer = new byte[count];
             for (var read = 0; read < count;)
             {
-                var n = await stream.ReadAsync(buffer, read, count - read).ConfigureAwait(false);
+                var n = stream.Read(buffer, read, count - read);
                 if (n == 0)
                 {
                     return read == 0 ? null : throw new IOException("Connection closed inside a message");
@@ -387,10 +392,10 @@ namespace ARSoft.Tools.Net.Dns
             IsTcpEnabled = true;
         }
 
-        protected override async Task<Stream> CreateStreamAsync(NetworkStream stream)
+        protected override Stream CreateStream(NetworkStream stream)
         {
             var ssl = new SslStream(stream, false, ValidateServerCertificate);
-            await ssl.AuthenticateAsClientAsync(_server.AuthName ?? _server.IPAddress.ToString(), null, SslProtocols.Tls12, false).ConfigureAwait(false);
+            ssl.AuthenticateAsClient(_server.AuthName ?? _server.IPAddress.ToString(), null, SslProtocols.Tls12, false);
             return ssl;
         }
 

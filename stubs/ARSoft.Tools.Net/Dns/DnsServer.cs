@@ -1,11 +1,11 @@
 // Stand-in for DnsServer and its event types of the maker's private fork of the ARSoft.Tools.Net
 // DNS library (the served ARSoft.Tools.Net 3.6.1 is net6.0-only). Written from the callers' use.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace ARSoft.Tools.Net.Dns
@@ -45,16 +45,27 @@ namespace ARSoft.Tools.Net.Dns
 
     /// <summary>
     /// Answers DNS queries over UDP and TCP on one endpoint. udpListenerCount receive loops and
-    /// tcpListenerCount accept loops run at once; each loop handles its query or connection before
-    /// taking the next, so the counts bound how many queries (UDP) and connections (TCP) are served
-    /// concurrently.
+    /// tcpListenerCount accept loops run at once, each on its own thread; each loop handles its
+    /// query or connection before taking the next, so the counts bound how many queries (UDP) and
+    /// connections (TCP) are served concurrently. The loops wait on their sockets with short
+    /// timeouts and Stop closes the sockets only after every loop has ended, so no socket is
+    /// closed while an operation on it is pending (Mono does not handle that safely).
     /// </summary>
     public class DnsServer : IDisposable
     {
+        private const int PollMilliseconds = 250;
+
+        /// <summary>
+        /// Milliseconds to read the rest of a TCP message once it started, or to write an answer;
+        /// also how long Stop waits for a loop that is busy with a query.
+        /// </summary>
+        private const int TransferMilliseconds = 10000;
+
         private readonly IPEndPoint _bindEndPoint;
         private readonly int _udpListenerCount;
         private readonly int _tcpListenerCount;
-        private readonly ConcurrentDictionary<TcpClient, bool> _tcpClients = new ConcurrentDictionary<TcpClient, bool>();
+        private readonly object _acceptLock = new object();
+        private readonly List<Thread> _loops = new List<Thread>();
         private UdpClient _udp;
         private TcpListener _tcp;
         private volatile bool _running;
@@ -91,6 +102,7 @@ namespace ARSoft.Tools.Net.Dns
                 {
                     _udp = new UdpClient(_bindEndPoint.AddressFamily);
                     _udp.Client.Bind(_bindEndPoint);
+                    _udp.Client.ReceiveTimeout = PollMilliseconds;
                 }
 
                 if (_tcpListenerCount > 0)
@@ -106,74 +118,129 @@ namespace ARSoft.Tools.Net.Dns
             }
 
             _running = true;
+            var udp = _udp;
+            var tcp = _tcp;
             for (var i = 0; i < _udpListenerCount; i++)
             {
-                Task.Run(UdpLoopAsync);
+                StartLoop(() => UdpLoop(udp));
             }
 
             for (var i = 0; i < _tcpListenerCount; i++)
             {
-                Task.Run(TcpLoopAsync);
+                StartLoop(() => TcpLoop(tcp));
             }
         }
 
         public void Stop()
         {
             _running = false;
+            lock (_loops)
+            {
+                var until = DateTime.UtcNow.AddMilliseconds(TransferMilliseconds);
+                foreach (var loop in _loops.Where(o => o != Thread.CurrentThread))
+                {
+                    loop.Join(TimeSpan.FromMilliseconds(Math.Max(0, (until - DateTime.UtcNow).TotalMilliseconds)));
+                }
+
+                _loops.Clear();
+            }
+
             _udp?.Close();
             _udp = null;
             _tcp?.Stop();
             _tcp = null;
-            foreach (var client in _tcpClients.Keys.ToList())
-            {
-                client.Close();
-            }
         }
 
         public void Dispose() => Stop();
 
-        private async Task UdpLoopAsync()
+        private void StartLoop(ThreadStart loop)
         {
-            var udp = _udp;
-            while (_running && udp == _udp)
+            var thread = new Thread(loop) { IsBackground = true, Name = "DNS server " + _bindEndPoint };
+            lock (_loops)
             {
+                _loops.Add(thread);
+            }
+
+            thread.Start();
+        }
+
+        private void UdpLoop(UdpClient udp)
+        {
+            while (_running)
+            {
+                IPEndPoint remote = null;
+                byte[] data;
                 try
                 {
-                    var received = await udp.ReceiveAsync().ConfigureAwait(false);
-                    var response = await HandleAsync(received.Buffer, ProtocolType.Udp, received.RemoteEndPoint).ConfigureAwait(false);
-                    if (response != null)
-                    {
-                        await udp.SendAsync(response, response.Length, received.RemoteEndPoint).ConfigureAwait(false);
-                    }
-                }
-                catch (Exception e) when (e is ObjectDisposedException || !_running || udp != _udp)
-                {
-                    return;
+                    data = udp.Receive(ref remote);
                 }
                 catch (SocketException)
                 {
-                    // An ICMP error for an earlier answer (client gone) surfaces on the next receive.
+                    // The poll timeout, or an ICMP error for an earlier answer (client gone).
+                    continue;
                 }
-                catch (Exception e)
+
+                var response = HandleAsync(data, ProtocolType.Udp, remote).GetAwaiter().GetResult();
+                if (response != null)
                 {
-                    await OnExceptionAsync(e).ConfigureAwait(false);
+                    try
+                    {
+                        udp.Send(response, response.Length, remote);
+                    }
+                    catch (SocketException)
+                    {
+                    }
                 }
             }
         }
 
-        private async Task TcpLoopAsync()
+        private void TcpLoop(TcpListener listener)
         {
-            var listener = _tcp;
-            while (_running && listener == _tcp)
+            while (_running)
             {
-                TcpClient client;
+                TcpClient client = null;
+                lock (_acceptLock)
+                {
+                    if (_running && listener.Server.Poll(PollMilliseconds * 1000, SelectMode.SelectRead) && _running)
+                    {
+                        client = listener.AcceptTcpClient();
+                    }
+                }
+
+                if (client == null)
+                {
+                    continue;
+                }
+
                 try
                 {
-                    client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
+                    ServeTcpClient(client);
+                }
+                catch (Exception e) when (!(e is ObjectDisposedException || e is System.IO.IOException || e is SocketException))
+                {
+                    _ = OnExceptionAsync(e);
                 }
                 catch (Exception)
                 {
-                    if (!_running || listener != _tcp)
+                }
+                finally
+                {
+                    client.Close();
+                }
+            }
+        }
+
+        private void ServeTcpClient(TcpClient client)
+        {
+            var stream = client.GetStream();
+            var remote = (IPEndPoint)client.Client.RemoteEndPoint;
+            client.ReceiveTimeout = client.SendTimeout = TransferMilliseconds;
+            var idleSince = DateTime.UtcNow;
+            while (_running)
+            {
+                if (!client.Client.Poll(PollMilliseconds * 1000, SelectMode.SelectRead))
+                {
+                    if ((DateTime.UtcNow - idleSince).TotalMilliseconds > Timeout)
                     {
                         return;
                     }
@@ -181,49 +248,19 @@ namespace ARSoft.Tools.Net.Dns
                     continue;
                 }
 
-                _tcpClients[client] = true;
-                try
-                {
-                    await ServeTcpClientAsync(client).ConfigureAwait(false);
-                }
-                catch (Exception e) when (!(e is ObjectDisposedException || e is System.IO.IOException || e is SocketException))
-                {
-                    await OnExceptionAsync(e).ConfigureAwait(false);
-                }
-                catch (Exception)
-                {
-                }
-                finally
-                {
-                    _tcpClients.TryRemove(client, out _);
-                    client.Close();
-                }
-            }
-        }
-
-        private async Task ServeTcpClientAsync(TcpClient client)
-        {
-            var stream = client.GetStream();
-            var remote = (IPEndPoint)client.Client.RemoteEndPoint;
-            while (_running)
-            {
-                var read = DnsClientBase.ReadFrameAsync(stream);
-                if (await Task.WhenAny(read, Task.Delay(Timeout)).ConfigureAwait(false) != read)
-                {
-                    return;
-                }
-
-                var query = await read.ConfigureAwait(false);
+                var query = DnsClientBase.ReadFrame(stream);
                 if (query == null)
                 {
                     return;
                 }
 
-                var response = await HandleAsync(query, ProtocolType.Tcp, remote).ConfigureAwait(false);
+                var response = HandleAsync(query, ProtocolType.Tcp, remote).GetAwaiter().GetResult();
                 if (response != null)
                 {
-                    await DnsClientBase.WriteFrameAsync(stream, response).ConfigureAwait(false);
+                    DnsClientBase.WriteFrame(stream, response);
                 }
+
+                idleSince = DateTime.UtcNow;
             }
         }
 
