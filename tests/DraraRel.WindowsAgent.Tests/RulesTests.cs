@@ -56,9 +56,10 @@ namespace DraraRel.WindowsAgent.Tests
         [InlineData(0, ReturnCode.RETRY, "Retriable Web Exception: ")]
         public void ApiErrorsMapToReturnCodes(int status, ReturnCode expected, string error)
         {
-            Cloud.Admin("config", new { fail = new JObject { ["/v1/user_agents/register"] = status } });
+            Cloud.Admin("config", new { fail = new JObject { ["/v1/user_agents/register"] = new JArray(status, 0) } });
 
             var response = Resolve<IApiAgent>().RegisterClientAsync("machine", "key", null, "os", "host", false).Result;
+            Cloud.Admin("config", new { fail = new JObject { ["/v1/user_agents/register"] = null } });
 
             Assert.False(response.Success);
             Assert.Equal(expected, response.ErrorCode);
