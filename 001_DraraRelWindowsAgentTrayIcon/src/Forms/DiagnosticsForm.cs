@@ -116,8 +116,7 @@ namespace DraraRel.WindowsAgent.TrayIcon.Forms
                 DiagnosticsFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DiagnosticsConfig.SCRIPT_FILE_NAME),
                 Info = info,
                 InfoFileName = DiagnosticsConfig.INFO_FILE_NAME,
-                // The user-level Temp variable is unset off Windows; the process temp path is used then.
-                TargetFolder = _environmentProvider.TemporaryDirectory ?? Path.GetTempPath(),
+                TargetFolder = _environmentProvider.TemporaryDirectory,
                 TargetFileName = string.Format(DiagnosticsConfig.TARGET_FILE_NAME, info.Timestamp.ToString("yyyyMMddHHmmss")),
                 ShareResult = false,
                 NotifyBackend = false,

@@ -686,9 +686,7 @@ namespace DraraRel.WindowsAgent.Clients
         // Configured listening addresses, registry Address/AddressIPv6 and the proxy's listeners.
         private HashSet<IPAddress> GetAgentAddresses()
         {
-            var addresses = _configuration.ListeningAddresses.OrEmpty().Concat(_configuration.ListeningAddressesIpv6.OrEmpty())
-                .Concat(new[] { _windowsRegistry.GetKeyValue(WindowsRegistryKey.Address, false), _windowsRegistry.GetKeyValue(WindowsRegistryKey.AddressIpv6, false) })
-                .Select(ParseAddress)
+            var addresses = DnsSettingsManager.GetAgentAddresses(_configuration, _windowsRegistry)
                 .Concat(Protocols.Select(GetListeningAddress))
                 .Where(o => o != null);
             return new HashSet<IPAddress>(addresses);

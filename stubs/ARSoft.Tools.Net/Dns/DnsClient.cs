@@ -13,7 +13,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
-using Newtonsoft.Json;
 
 namespace ARSoft.Tools.Net.Dns
 {
@@ -446,7 +445,6 @@ namespace ARSoft.Tools.Net.Dns
             AuthName = authName;
         }
 
-        [JsonConverter(typeof(IPAddressJsonConverter))]
         public IPAddress IPAddress { get; set; }
 
         /// <summary>
@@ -455,18 +453,5 @@ namespace ARSoft.Tools.Net.Dns
         public string AuthName { get; set; }
 
         public override string ToString() => $"{IPAddress} ({AuthName})";
-    }
-
-    /// <summary>
-    /// Reads and writes an IPAddress as its text form.
-    /// </summary>
-    public class IPAddressJsonConverter : JsonConverter
-    {
-        public override bool CanConvert(Type objectType) => objectType == typeof(IPAddress);
-
-        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) =>
-            reader.TokenType == JsonToken.Null ? null : IPAddress.Parse((string)reader.Value);
-
-        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(value?.ToString());
     }
 }
