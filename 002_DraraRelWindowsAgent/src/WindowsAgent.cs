@@ -414,8 +414,8 @@ namespace DraraRel.WindowsAgent
 
         private void ResumeAgent()
         {
-            // The proxy is restarted only if it is stopped. The sleeping flag is cleared in every
-            // case.
+            // The proxy is restarted only if it is stopped. The standby handler that the pause
+            // detached is attached again and the sleeping flag is cleared in every case.
             if (_dnsProxy.Stopped)
             {
                 // In this case we need to restart service. For some shutdown cases () host go offline. We need to restart this case
@@ -426,6 +426,7 @@ namespace DraraRel.WindowsAgent
                 _diagnosticsDownloader.Start();
             }
 
+            _eventLogger.EventRaised += EventRaised;
             Configuration._systemIsSleeping = false;
         }
 
@@ -449,6 +450,7 @@ namespace DraraRel.WindowsAgent
             Task.Delay(_configuration.RestartServiceDelay * 1000).Wait();
 
             StartProxy();
+            _eventLogger.EventRaised += EventRaised;
         }
 
         /// <summary>
@@ -557,8 +559,8 @@ namespace DraraRel.WindowsAgent
             _logger.Info("Stopping RC Windows threads ...");
 
             _autoUpdateRunner.Stop();
-            // Detaching here means standby events from the event log are no longer handled after a
-            // stop or pause.
+            // Detaching here means standby events from the event log are not handled while stopped or
+            // paused; continue and restart attach the handler again.
             _eventLogger.EventRaised -= EventRaised;
 
             // Addresses are cleared only when the proxy was actually running.

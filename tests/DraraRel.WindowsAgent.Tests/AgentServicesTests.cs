@@ -142,6 +142,10 @@ namespace DraraRel.WindowsAgent.Tests
             var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "diagnostics.bat");
             File.Delete(script);
 
+            // A copy that fails on a locked script is no installed file.
+            using (new FileStream(script, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                Assert.Empty(Resolve<IClient>().DownloadAndVerifyDiagnosticsFileAsync("http://127.0.0.60:18080/downloads/User_Agent/Windows/diagnostics.bat", "diagnostics.bat").Result);
+
             Resolve<IDiagnosticsDownloader>().DownloadDiagnosticsFile(null, null);
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(Cloud.Root, "stubs", "cloud", "files", "diagnostics.bat")), File.ReadAllBytes(script));

@@ -2,14 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Threading.Tasks;
 using DraraRel.WindowsAgent.Api;
 using DraraRel.WindowsAgent.Clients;
 using DraraRel.WindowsAgent.Common.Dns;
+using DraraRel.WindowsAgent.Common.Extensions;
 using DraraRel.WindowsAgent.Common.Network.Interfaces;
 using DraraRel.WindowsAgent.Common.Windows;
+using DraraRel.WindowsAgent.Common.WindowsRegistries;
 using DraraRel.WindowsAgent.Configurations;
 using DraraRel.WindowsAgent.LocalDomains;
+using DraraRel.WindowsAgent.Networks.IpVersions;
+using DraraRel.WindowsAgent.Utils;
 using Newtonsoft.Json.Linq;
+using Unity;
 using Xunit;
 using ReturnCode = DraraRel.WindowsAgent.Api.Contracts.Responses.ReturnCode;
 
@@ -90,6 +97,64 @@ namespace DraraRel.WindowsAgent.Tests
             Assert.False(manager.IsLocalDomain("xcorp.test"));
             Assert.Null(manager.GetLocalDomainClients("www.standin.test"));
             Assert.Contains(".corp.test", manager.OtherDomains["Dashboard"].GetSortedDomains());
+        }
+
+        [Fact]
+        public void SharedRulesCompareVersionsCollectionsAndLeakPlugs()
+        {
+            Assert.False(new Version(1, 2, 3, 4).EqualOrLess(new Version(1, 2, 3, 0)));
+            Assert.True(new[] { 1, 2 }.ContainAllItems(new[] { 2, 1 }));
+            Assert.False(new[] { 1 }.ContainAllItems(new[] { 2 }));
+            Assert.True(new[] { "0.0.0.0" }.ContainsDNSLeakPlug(InterfaceProtocolType.Ipv4));
+        }
+
+        [Fact]
+        public void RegistryReadsStoredFlagsAndRaisesWhenAsked()
+        {
+            var registry = Resolve<IWindowsRegistry>();
+            registry.SetBool(registry.DefaultWindowsRegistryKey, "Flag", true);
+
+            Assert.True(registry.GetBool(registry.DefaultWindowsRegistryKey, "Flag", false, false));
+            Assert.Throws<ArgumentException>(() => new WindowsRegistryBase { DefaultWindowsRegistryKey = "bogus" }.GetKeyValue("Flag", true));
+        }
+
+        [Fact]
+        public void IpVersionIsReachableWhenAnyServerAnswersAndKeptWhileSleeping()
+        {
+            var container = UnityConfig.RegisterComponents();
+            var pinger = new LoopbackPinger();
+            container.RegisterInstance<IAddressPinger>(pinger);
+            var configuration = (Configuration)container.Resolve<IConfiguration>();
+            configuration.Environments[configuration.Environment, configuration.IsWhiteLabel].IPv4DnsServers =
+                new[] { IPAddress.Parse("127.0.0.99"), IPAddress.Parse("127.0.0.61") };
+            var detector = container.Resolve<IIpVersionDetector>();
+
+            detector.Detect();
+            Assert.Equal("ipv4", detector.DetectedIpVersion);
+
+            Configuration._systemIsSleeping = true;
+            pinger.Down = true;
+            detector.Detect();
+            Assert.Equal("ipv4", detector.DetectedIpVersion);
+        }
+
+        /// <summary>
+        /// Pings servers for real, a little late; 127.0.0.99 (and every server when Down) fails at
+        /// once.
+        /// </summary>
+        private class LoopbackPinger : IAddressPinger
+        {
+            public bool Down { get; set; }
+
+            public Task<PingReply> PingAddress(Ping ping, string address, int timeout) =>
+                PingAddress(ping, IPAddress.Parse(address), timeout);
+
+            public async Task<PingReply> PingAddress(Ping ping, IPAddress address, int timeout)
+            {
+                if (Down || address.ToString() == "127.0.0.99") return null;
+                await Task.Delay(50);
+                return await ping.SendPingAsync(address, timeout);
+            }
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace DraraRel.WindowsAgent.Tests
 
         [Theory]
         [InlineData("", "", null)]
-        [InlineData("127.0.0.0", "::1", "::1")]
+        [InlineData("0.0.0.0", "::1", "::1")]
         [InlineData("-3", null, null)]
         [InlineData("::", null, null)]
         public void ListeningAddressIsTakenOnlyWhenUsable(string address, string addressIpv6, string expected)

@@ -10,6 +10,8 @@ using DraraRel.WindowsAgent.Common.Dns;
 using DraraRel.WindowsAgent.Dns;
 using DraraRel.WindowsAgent.Dns.Edns0;
 using DraraRel.WindowsAgent.Networks.Routes;
+using DraraRel.WindowsAgent.Utils;
+using DraraRel.WindowsAgent.Windows;
 using Xunit;
 using ReturnCode = DraraRel.WindowsAgent.Api.Contracts.Responses.ReturnCode;
 
@@ -164,6 +166,29 @@ namespace DraraRel.WindowsAgent.Tests
             Service("OnContinue");
             CloudFixture.WaitUntil(() => Cloud.GetRegistry("Address") == CloudFixture.ListeningAddress);
             Assert.Equal("127.0.0.98", FirstAddress(Query("www.standin.test", RecordType.A)));
+
+            // The event log's standby entries are handled again after continue.
+            var eventLogger = Resolve<IEventLogger>();
+            ((EventRaisedEventHandler)typeof(EventLogger).GetField("EventRaised", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(eventLogger))?.Invoke(eventLogger, new EventRaisedEventArgs(EventId.EnterStandBy, null));
+            Assert.True(Configurations.Configuration._systemIsSleeping);
+        }
+
+        [Fact]
+        public void StopWaitsForARunningReachabilityCheck()
+        {
+            StartRegistered();
+            var checker = Resolve<IDnsServersReachabilityChecker>();
+            Cloud.Admin("config", new { dns_down = true });
+
+            var check = System.Threading.Tasks.Task.Run(() => checker.CheckDnsServersReachability(true));
+            System.Threading.Thread.Sleep(500);
+            checker.Stop();
+            check.Wait();
+
+            var timer = (System.Timers.Timer)typeof(DnsServersReachabilityChecker)
+                .GetField("_dnsServersReachabilityCheckTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(checker);
+            Assert.False(timer.Enabled);
         }
 
         [Fact]

@@ -48,7 +48,7 @@ namespace DraraRel.WindowsAgent.TrayIcon.Dns
         public string GetClientListeningAddress()
         {
             var address = _windowsRegistry.GetKeyValue("Address", false);
-            if (string.IsNullOrEmpty(address) || address == "127.0.0.0")
+            if (string.IsNullOrEmpty(address) || address == "0.0.0.0")
             {
                 address = _windowsRegistry.GetKeyValue("AddressIPv6", false);
             }

@@ -190,7 +190,7 @@ namespace DraraRel.WindowsAgent.Clients
         /// <summary>
         /// Downloads into temp, verifies, copies to the application base directory and then deletes
         /// the temp copy. It returns the temp path on success, even though that file has been
-        /// deleted, and an empty string otherwise.
+        /// deleted, and an empty string otherwise, also when the copy fails.
         /// </summary>
         public async Task<string> DownloadAndVerifyDiagnosticsFileAsync(string url, string fileName)
         {
@@ -218,6 +218,7 @@ namespace DraraRel.WindowsAgent.Clients
             }
             catch (Exception exception)
             {
+                result = string.Empty;
                 if (exception is WebException webException)
                 {
                     // A 404 is logged at Info level because a missing diagnostics file is

@@ -155,6 +155,7 @@ namespace DraraRel.WindowsAgent.Dns
                     if (checkCancellation) ThreadCancelToken.Token.ThrowIfCancellationRequested();
 
                     CheckDnsServersReachabilityPerClient(checkCancellation);
+                    HandleDnsServersReachabilityFailure();
                 }
                 else _logger.Debug($"Unable to acquire reachability test lock, another event acquired it first, ignoring");
             }
@@ -184,9 +185,6 @@ namespace DraraRel.WindowsAgent.Dns
                     _logger.Debug("Unable to release reachability test lock", e);
                 }
             }
-
-            if (!cancellableException)
-                HandleDnsServersReachabilityFailure();
 
             // True when this call ran the check or was cancelled. False when another run held the
             // lock, or when an error other than cancellation occurred without the lock.
@@ -412,10 +410,17 @@ namespace DraraRel.WindowsAgent.Dns
             _dnsServersReachabilityCheckTimer?.Start();
         }
 
+        /// <summary>
+        /// Waits for a running check to end, so that it neither sees the cleared clients nor
+        /// restarts the timer afterwards.
+        /// </summary>
         public void Stop()
         {
-            Clients.Clear();
-            _dnsServersReachabilityCheckTimer?.Stop();
+            lock (_dnsServersReachabilityEventLocker)
+            {
+                Clients.Clear();
+                _dnsServersReachabilityCheckTimer?.Stop();
+            }
         }
 
         public async Task<IPHostEntry> ResolveHost(string host)

@@ -135,13 +135,12 @@ namespace DraraRel.WindowsAgent.LocalDomains
                                                         return address;
                                                       }).Where(o => o != null);
 
-        // Only servers of this manager's address family get a per-interface client, yet the global
-        // client below gets every parsed server.
+        // Only servers of this manager's address family get a client, per interface or global.
         var ips = servers.Where(o => (Int32)o.AddressFamily == (Int32)_protocol);
         if (ips.IsNotEmpty())
         {
           SetSettingsPerInterface(interfaceInfo, ips);
-          SetGlobalSettings(interfaceInfo, servers);
+          SetGlobalSettings(interfaceInfo, ips);
         }
       }
       catch (Exception e)

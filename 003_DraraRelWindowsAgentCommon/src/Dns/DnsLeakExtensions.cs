@@ -41,7 +41,7 @@ namespace DraraRel.WindowsAgent.Common.Dns
         /// This value is compared as text against configured DNS server strings and is never
         /// parsed.
         /// </summary>
-        public const string Ipv4 = "127.0.0.0";
+        public const string Ipv4 = "0.0.0.0";
         public const string Ipv6UltraShort = "::";
         public const string Ipv6Short = "::0";
         public const string Ipv6Long = "0:0:0:0:0:0:0:0";

@@ -33,9 +33,9 @@ namespace DraraRel.WindowsAgent.Common.Extensions
 
         public static bool ContainAllItems<T>(this IEnumerable<T> @this, IEnumerable<T> enumerable)
         {
-            // Returns true when @this has at least one item missing from the argument, e.g. {1,2}
-            // against {1} gives true and {1} against {1,2} gives false.
-            return @this.OrEmpty().Except(enumerable).Any();
+            // True when no item of the argument is missing from @this, e.g. {1,2} against {1}
+            // gives true and {1} against {1,2} gives false.
+            return !enumerable.Except(@this.OrEmpty()).Any();
         }
 
         public static IEnumerable<T> OrEmpty<T>(this IEnumerable<T> @this)

@@ -8,7 +8,8 @@ namespace DraraRel.WindowsAgent.Common.Extensions
         {
             return @this.Major == version.Major
                 && @this.Minor == version.Minor
-                && @this.Build == version.Build;
+                && @this.Build == version.Build
+                && (@this.Revision != -1 ? @this.Revision : 0) == (version.Revision != -1 ? version.Revision : 0);
         }
 
         /// <summary>

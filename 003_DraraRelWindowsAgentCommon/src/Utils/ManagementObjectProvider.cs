@@ -16,8 +16,13 @@ namespace DraraRel.WindowsAgent.Common.Utils
         {
             using (var searcher = new ManagementObjectSearcher(query))
             {
-                // Only the first instance is returned; an empty result set gives null.
-                return Task.Run(() => searcher.Get().OfType<ManagementObject>().FirstOrDefault())
+                // Only the first instance is returned; an empty result set gives null. The
+                // collection is disposed once it is read, as in the methods below.
+                return Task.Run(() =>
+                           {
+                               using (var managementObjects = searcher.Get())
+                                   return managementObjects.OfType<ManagementObject>().FirstOrDefault();
+                           })
                            .Result;
             }
         }

@@ -30,8 +30,7 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
         /// </summary>
         public string GetKeyValue(string keyName, bool raiseException = false)
         {
-            // The raiseException argument is not passed on here, so this overload never rethrows.
-            return GetKeyValue<string>(DefaultWindowsRegistryKey, keyName);
+            return GetKeyValue<string>(DefaultWindowsRegistryKey, keyName, raiseException);
         }
 
         public T GetKeyValue<T>(string keyName, bool raiseException = false)
@@ -101,9 +100,10 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
         {
             try
             {
-                // A missing value returns defaultValue; a stored value that is not a boxed bool
-                // fails the cast and also ends in defaultValue unless raiseException is set.
-                return (bool)Registry.GetValue(keyPath, keyName, defaultValue);
+                // A missing value returns defaultValue; a DWORD as SetBool writes it is true when
+                // non-zero. A value that does not convert ends in defaultValue unless
+                // raiseException is set.
+                return Convert.ToBoolean(Registry.GetValue(keyPath, keyName, defaultValue));
             }
             catch
             {
@@ -147,8 +147,8 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
 
         public virtual void SetNumber(string keyPath, string keyName, long keyValue)
         {
-            // Stored as a 32-bit DWORD; a long outside the int range makes the write fail.
-            Registry.SetValue(keyPath, keyName, keyValue, RegistryValueKind.DWord);
+            // Stored as a 64-bit QWORD, so GetNumber reads back any long.
+            Registry.SetValue(keyPath, keyName, keyValue, RegistryValueKind.QWord);
         }
 
         public virtual void SetKeyValue<T>(string keyName, T keyValue)
@@ -168,6 +168,8 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
                     Registry.SetValue(keyPath, keyName, keyValue, RegistryValueKind.String);
                     break;
                 case long _:
+                    Registry.SetValue(keyPath, keyName, keyValue, RegistryValueKind.QWord);
+                    break;
                 case int _:
                     Registry.SetValue(keyPath, keyName, keyValue, RegistryValueKind.DWord);
                     break;
@@ -219,7 +221,7 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
         {
             using (var localKey = Registry.LocalMachine.OpenSubKey(baseKeyStr))
             {
-                foreach (var keyName in localKey.GetSubKeyNames())
+                foreach (var keyName in localKey?.GetSubKeyNames() ?? new string[0])
                 {
                     using (var subKey = localKey.OpenSubKey(keyName))
                     {
@@ -299,9 +301,9 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
         {
             using (var key = Registry.LocalMachine.OpenSubKey(NormalizedPath(keyPath), true))
             {
-                // A missing subtree is ignored because the throw flag is false.
-                key.DeleteSubKeyTree(subkey, false);
-                key.Close();
+                // A missing parent key or subtree is ignored; the throw flag is false.
+                key?.DeleteSubKeyTree(subkey, false);
+                key?.Close();
             }
         }
 

@@ -60,6 +60,7 @@ namespace DraraRel.WindowsAgent.Networks.IpVersions
             {
                 _logger.Debug("System is sleeping, skipping changing protocol type....");
                 DetectedIpVersion = DetectedIpVersion;
+                return;
             }
 
             // Handle dual-stack mode (ipv6-ipv4)
@@ -149,10 +150,10 @@ namespace DraraRel.WindowsAgent.Networks.IpVersions
                 // The budget is twice timeout times retries, e.g. 1000 ms with 3 retries gives
                 // 6000 ms, leaving room for the retry delays.
                 var timeoutTask = Task.Delay(_configuration.PingIpAddressTimeout * _configuration.PingIpAddressRetries * 2);
-                // WhenAny returns on the first finished task, so the result reflects only servers
-                // that had completed at that moment; if that first one failed, slower ones are not
-                // waited for.
-                var completedTask = Task.WhenAny(validateTasks.Concat(new[] { timeoutTask })).Result;
+                // Each server's wait ends when that server answers, or else once every server is
+                // done, so the first to end means one answered or none did.
+                var serverWaits = validateTasks.Select(async t => { if (!await t) await Task.WhenAll(validateTasks); });
+                var completedTask = Task.WhenAny(serverWaits.Concat(new[] { timeoutTask })).Result;
                 if (completedTask == timeoutTask)
                 {
                     _logger.Debug($"Timed out waiting for {ipVersion} address validation");

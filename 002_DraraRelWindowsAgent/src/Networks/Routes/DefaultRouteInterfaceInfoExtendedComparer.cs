@@ -17,14 +17,14 @@ namespace DraraRel.WindowsAgent.Networks.Routes
 
         public override int GetHashCode(DefaultRouteInterfaceInfo obj)
         {
-            // A null entry hashes to zero.
+            // A null entry, like a missing address, hashes to zero.
             if (obj == null)
                 return 0;
 
             return 
-                base.GetHashCode() ^
-                obj.IpV4Address.GetHashCode() ^
-                obj.IpV6Address.GetHashCode();
+                base.GetHashCode(obj) ^
+                (obj.IpV4Address?.GetHashCode() ?? 0) ^
+                (obj.IpV6Address?.GetHashCode() ?? 0);
         }
     }
 }
