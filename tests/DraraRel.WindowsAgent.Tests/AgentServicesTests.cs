@@ -144,7 +144,10 @@ namespace DraraRel.WindowsAgent.Tests
 
             // A copy that fails on a locked script is no installed file.
             using (new FileStream(script, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
-                Assert.Empty(Resolve<IClient>().DownloadAndVerifyDiagnosticsFileAsync("http://127.0.0.60:18080/downloads/User_Agent/Windows/diagnostics.bat", "diagnostics.bat").Result);
+            {
+                var configuration = Resolve<Configurations.IConfiguration>();
+                Assert.Empty(Resolve<IClient>().DownloadAndVerifyDiagnosticsFileAsync(configuration.DiagnosticsFileUrl, configuration.DiagnosticsFileName).Result);
+            }
 
             Resolve<IDiagnosticsDownloader>().DownloadDiagnosticsFile(null, null);
 

@@ -6,10 +6,13 @@ namespace DraraRel.WindowsAgent.Common.Extensions
     {
         public static bool Equal(this Version @this, Version version)
         {
+            var rev1 = @this.Revision != -1 ? @this.Revision : 0;
+            var rev2 = version.Revision != -1 ? version.Revision : 0;
+
             return @this.Major == version.Major
                 && @this.Minor == version.Minor
                 && @this.Build == version.Build
-                && (@this.Revision != -1 ? @this.Revision : 0) == (version.Revision != -1 ? version.Revision : 0);
+                && rev1 == rev2;
         }
 
         /// <summary>
