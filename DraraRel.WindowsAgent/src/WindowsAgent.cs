@@ -141,7 +141,7 @@ namespace DraraRel.WindowsAgent
             if (fieldInfo != null)
             {
                 var value = (int)fieldInfo.GetValue(this);
-                value |= 0x00000100; // SERVICE_ACCEPT_PRESHUTDOWN
+                value |= (int)ServiceCommand.AcceptPreshutdown;
                 fieldInfo.SetValue(this, value);
             }
         }
@@ -239,9 +239,7 @@ namespace DraraRel.WindowsAgent
         {
             // ServiceBase does not map the preshutdown control code (15), so it arrives here as a
             // custom command.
-            const int SERVICE_CONTROL_PRESHUTDOWN = 15;
-
-            if (command == SERVICE_CONTROL_PRESHUTDOWN)
+            if (command == (int)ServiceCommand.Preshutdown)
             {
                 _logger.Debug("Stopping Windows service due to preshutdown event");
 
@@ -262,7 +260,7 @@ namespace DraraRel.WindowsAgent
                     ?.Invoke(this,
                         new object[]
                         {
-                            1 // SERVICE_CONTROL_STOP = 0x00000001
+                            (int)ServiceCommand.Stop
                         });
             }
             catch (Exception e)
@@ -490,9 +488,9 @@ namespace DraraRel.WindowsAgent
                     _logger.Error(
                         "Can't start windows service. Failed to register Windows Client with the server");
                     _eventLogger.WriteEntry("Failed to register Windows Client with the server, please verify settings.",
-                        EventLogEntryType.Error, 1000);
+                        EventLogEntryType.Error, (int)EventId.Error);
                     // ExitCode is set before Stop so the service control manager reports it.
-                    ExitCode = 59;
+                    ExitCode = (int)ExitErrorCode.ERROR_UNEXP_NET_ERR;
                     Stop();
                 }
                 else
@@ -508,8 +506,8 @@ namespace DraraRel.WindowsAgent
             else
             {
                 _logger.Error("Can't start windows service. Network Key is invalid");
-                _eventLogger.WriteEntry("Invalid agent setup, please verify settings.", EventLogEntryType.Error, 1000);
-                ExitCode = 1010;
+                _eventLogger.WriteEntry("Invalid agent setup, please verify settings.", EventLogEntryType.Error, (int)EventId.Error);
+                ExitCode = (int)ExitErrorCode.ERROR_BADKEY;
                 Stop();
             }
         }
@@ -546,9 +544,9 @@ namespace DraraRel.WindowsAgent
 
                 _logger.Error("Can't start Windows service", ex);
 
-                _eventLogger.WriteEntry(ex.ToMessage(), EventLogEntryType.Error, 1000);
+                _eventLogger.WriteEntry(ex.ToMessage(), EventLogEntryType.Error, (int)EventId.Error);
 
-                ExitCode = 59;
+                ExitCode = (int)ExitErrorCode.ERROR_UNEXP_NET_ERR;
 
                 Stop();
             }

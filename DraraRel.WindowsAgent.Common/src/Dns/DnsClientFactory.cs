@@ -26,7 +26,7 @@ namespace DraraRel.WindowsAgent.Common.Dns
                 IsUdpEnabled = udpEnabled,
                 IsTcpEnabled = tcpEnabled
             };
-            ((DnsClientBase)client).IsReuseTcpEnabled = reuseTcpEnabled;
+            client.IsReuseTcpEnabled = reuseTcpEnabled;
 
             return client;
         }
@@ -38,7 +38,7 @@ namespace DraraRel.WindowsAgent.Common.Dns
                 IsUdpEnabled = udpEnabled,
                 IsTcpEnabled = tcpEnabled
             };
-            ((DnsClientBase)client).IsReuseTcpEnabled = reuseTcpEnabled;
+            client.IsReuseTcpEnabled = reuseTcpEnabled;
 
             return client;
         }
@@ -59,12 +59,12 @@ namespace DraraRel.WindowsAgent.Common.Dns
         public IDnsClientBase Create(IEnumerable<IPAddress> servers, int timeout, bool udpEnabled, bool tcpEnabled, bool reuseTcpEnabled, bool ignoreInconclusiveDNSResolution)
         {
             // Port 53 is fixed for every client built from IPAddress values.
-            var client = new DnsClient(servers, timeout, 53, _logger, ignoreInconclusiveDNSResolution)
+            var client = new DnsClient(servers, timeout, (int)DnsPort.Default, _logger, ignoreInconclusiveDNSResolution)
             {
                 IsUdpEnabled = udpEnabled,
                 IsTcpEnabled = tcpEnabled
             };
-            ((DnsClientBase)client).IsReuseTcpEnabled = reuseTcpEnabled;
+            client.IsReuseTcpEnabled = reuseTcpEnabled;
 
             return client;
         }
@@ -72,8 +72,8 @@ namespace DraraRel.WindowsAgent.Common.Dns
         public IDnsClientBase CreateOverTls(TlsUpstreamServer server, int timeout, bool reuseTcpEnabled, bool ignoreInconclusiveDNSResolution)
         {
             // Port 853 is fixed, and no UDP or TCP flags apply to the TLS client.
-            var client = new DnsOverTlsClient(server, timeout, 853, _logger, ignoreInconclusiveDNSResolution);
-            ((DnsClientBase)client).IsReuseTcpEnabled = reuseTcpEnabled;
+            var client = new DnsOverTlsClient(server, timeout, (int)DnsPort.Tls, _logger, ignoreInconclusiveDNSResolution);
+            client.IsReuseTcpEnabled = reuseTcpEnabled;
 
             return client;
         }

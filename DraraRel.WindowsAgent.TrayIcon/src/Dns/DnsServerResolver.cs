@@ -47,10 +47,10 @@ namespace DraraRel.WindowsAgent.TrayIcon.Dns
 
         public string GetClientListeningAddress()
         {
-            var address = _windowsRegistry.GetKeyValue("Address", false);
+            var address = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Address, false);
             if (string.IsNullOrEmpty(address) || address == "0.0.0.0")
             {
-                address = _windowsRegistry.GetKeyValue("AddressIPv6", false);
+                address = _windowsRegistry.GetKeyValue(WindowsRegistryKey.AddressIpv6, false);
             }
 
             // Returns null when neither value is usable. GetAnswerAsync then skips the query.
@@ -115,7 +115,7 @@ namespace DraraRel.WindowsAgent.TrayIcon.Dns
                 return null;
             }
 
-            return await getDnsClientByAddress(serverAddress).ResolveAsync(DomainName.Parse(domainName), RecordType.Txt);
+            return await GetDnsClientByAddress(serverAddress).ResolveAsync(DomainName.Parse(domainName), RecordType.Txt);
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace DraraRel.WindowsAgent.TrayIcon.Dns
                 int.TryParse(address, out var _);
         }
 
-        private IDnsClientBase createDnsClient(string address, int port)
+        private IDnsClientBase CreateDnsClient(string address, int port)
         {
             // The timeout comes from configuration. The four boolean flags are passed to the
             // factory as fixed values.
@@ -147,14 +147,14 @@ namespace DraraRel.WindowsAgent.TrayIcon.Dns
             return client;
         }
 
-        private IDnsClient getDnsClientByAddress(string address)
+        private IDnsClient GetDnsClientByAddress(string address)
         {
             // The lookup matches on the address string exactly, so "::1" and "0:0:0:0:0:0:0:1" get
             // separate clients.
             var clientWrapper = Clients.Values.SelectMany(clientList => clientList).FirstOrDefault(client => client.Server == address);
 
             // New clients always use port 53.
-            return clientWrapper == null ? (IDnsClient)this.createDnsClient(address, 53) : (IDnsClient)clientWrapper.Client;
+            return clientWrapper == null ? (IDnsClient)CreateDnsClient(address, (int)DnsPort.Default) : (IDnsClient)clientWrapper.Client;
         }
     }
 }

@@ -295,7 +295,7 @@ namespace DraraRel.WindowsAgent.Dns
         private string GetPortForClientType(DnsClientType clientType)
         {
             // Used only in log messages here: 853 for TLS, 53 otherwise.
-            return clientType == DnsClientType.DnsOverTls ? 853.ToString() : 53.ToString();
+            return clientType == DnsClientType.DnsOverTls ? ((int)DnsPort.Tls).ToString() : ((int)DnsPort.Default).ToString();
         }
 
         private bool ShouldCancelOperation(bool checkCancellation)

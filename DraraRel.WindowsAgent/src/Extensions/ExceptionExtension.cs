@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DraraRel.WindowsAgent.Exceptions;
+using DraraRel.WindowsAgent.Windows;
 
 namespace DraraRel.WindowsAgent.Extensions
 {
@@ -28,10 +29,10 @@ namespace DraraRel.WindowsAgent.Extensions
         {
             if (@this is ClientException)
             {
-                return 1010;
+                return (int)ExitErrorCode.ERROR_BADKEY;
             }
 
-            return 59;
+            return (int)ExitErrorCode.ERROR_UNEXP_NET_ERR;
         }
 
         /// <summary>
