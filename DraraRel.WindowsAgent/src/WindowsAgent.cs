@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
+using DraraRel.WindowsAgent.Api;
 using DraraRel.WindowsAgent.Api.Contracts.Responses;
 using DraraRel.WindowsAgent.Clients;
 using DraraRel.WindowsAgent.Common.Extensions;
@@ -154,13 +155,13 @@ namespace DraraRel.WindowsAgent
             _logger.Info($"{_configuration.ServiceName} v{_configuration.Version.ToString(3)}");
             _logger.Info($"Operating System: {_environmentProvider.OSVersion}");
             _logger.Info($"OS Caption: {_managementInstrumentation.GetOsCaption()}");
-            _logger.Info($"Architecture: {(_environmentProvider.IsARM64CPU ? "arm64" : "x86_64")}");
+            _logger.Info($"Architecture: {(_environmentProvider.IsARM64CPU ? ArchitectureType.ARM64 : ArchitectureType.x64)}");
             _logger.Info($"White Label: {_configuration.IsWhiteLabel}");
             _logger.Info("***********************************************************************");
 
             // Version.ToString(3) gives "major.minor.build". It throws if Version defines fewer
             // than three components.
-            _windowsRegistry.SetKeyValue("Version", _configuration.Version.ToString(3));
+            _windowsRegistry.SetKeyValue(WindowsRegistryKey.Version, _configuration.Version.ToString(3));
 
             // Registration runs on a pool thread so OnStart returns without waiting on network and
             // server calls. InitializeEventLog runs after this is queued, so registration may
@@ -189,7 +190,7 @@ namespace DraraRel.WindowsAgent
             }
             else
             {
-                _windowsRegistry.SetKeyValue("Running", 0);
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.Running, 0);
             }
 
             _logger.Info("Stopped Windows service ...");
@@ -473,7 +474,7 @@ namespace DraraRel.WindowsAgent
             RestoreNetworkSettings();
             CleanAddress();
 
-            _windowsRegistry.SetKeyValue("InterfaceInfo", string.Empty);
+            _windowsRegistry.SetKeyValue(WindowsRegistryKey.InterfaceInfo, string.Empty);
 
             _autoUpdateRunner.AutoUpdateProcess(null, null);
             _diagnosticsDownloader.DownloadDiagnosticsFile(null, null);
@@ -540,7 +541,7 @@ namespace DraraRel.WindowsAgent
                 // value, and the service stops with exit code 59.
                 _dnsProxy.Stop(true);
 
-                _windowsRegistry.SetKeyValue("Address", ex.ToAddressStatus());
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.Address, ex.ToAddressStatus());
 
                 _logger.Error("Can't start Windows service", ex);
 
@@ -603,7 +604,7 @@ namespace DraraRel.WindowsAgent
             {
                 StartDnsProxy();
 
-                _windowsRegistry.SetKeyValue("Running", 1);
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.Running, 1);
             });
 
             _logger.Info("Started RC Windows threads ...");
@@ -614,12 +615,12 @@ namespace DraraRel.WindowsAgent
             // If the Running value exists, it alone decides the result. Otherwise a clean stop
             // means Address, AddressIPv6 and InterfaceInfo are all empty, and a missing value
             // counts as empty.
-            if (_windowsRegistry.ExistsKey(_windowsRegistry.DefaultWindowsRegistryKey, "Running"))
-                return _windowsRegistry.GetKeyValue<int>("Running", false) == 0;
+            if (_windowsRegistry.ExistsKey(_windowsRegistry.DefaultWindowsRegistryKey, WindowsRegistryKey.Running))
+                return _windowsRegistry.GetKeyValue<int>(WindowsRegistryKey.Running, false) == 0;
 
-            var address = _windowsRegistry.GetKeyValue("Address", false) ?? string.Empty;
-            var addressIpv6 = _windowsRegistry.GetKeyValue("AddressIPv6", false) ?? string.Empty;
-            var interfaceInfo = _windowsRegistry.GetKeyValue("InterfaceInfo", false) ?? string.Empty;
+            var address = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Address, false) ?? string.Empty;
+            var addressIpv6 = _windowsRegistry.GetKeyValue(WindowsRegistryKey.AddressIpv6, false) ?? string.Empty;
+            var interfaceInfo = _windowsRegistry.GetKeyValue(WindowsRegistryKey.InterfaceInfo, false) ?? string.Empty;
 
             return address.IsEmpty() &&
                    addressIpv6.IsEmpty() &&
@@ -628,8 +629,8 @@ namespace DraraRel.WindowsAgent
 
         private void CleanAddress()
         {
-            _windowsRegistry.SetKeyValue("Address", string.Empty);
-            _windowsRegistry.SetKeyValue("AddressIPv6", string.Empty);
+            _windowsRegistry.SetKeyValue(WindowsRegistryKey.Address, string.Empty);
+            _windowsRegistry.SetKeyValue(WindowsRegistryKey.AddressIpv6, string.Empty);
         }
 
         private void RestoreNetworkSettings()

@@ -160,7 +160,7 @@ namespace DraraRel.WindowsAgent.Clients
 
         private void RunUpdateFile(string updatePath)
         {
-            string armArg = _windowsRegistry.GetKeyValue("InstallARPSystemComponent", false);
+            string armArg = _windowsRegistry.GetKeyValue(WindowsRegistryKey.InstallARPSystemComponent, false);
             // The property is added only when the registry holds a value: "1" appends "
             // ARPSYSTEMCOMPONENT=1"; empty adds nothing.
             armArg = armArg.IsNotEmpty() ? " ARPSYSTEMCOMPONENT=" + armArg : armArg;

@@ -35,7 +35,7 @@ namespace DraraRel.WindowsAgent.Clients
             _managementInstrumentation = managementInstrumentation;
         }
 
-        public bool IsValidSetup => _windowsRegistry.GetKeyValue("NetworkKey", false).IsNotEmpty();
+        public bool IsValidSetup => _windowsRegistry.GetKeyValue(WindowsRegistryKey.NetworkKey, false).IsNotEmpty();
 
         /// <summary>
         /// Both values are needed: a GUID ClientId and a Registered flag that is neither empty nor
@@ -47,8 +47,8 @@ namespace DraraRel.WindowsAgent.Clients
             {
                 if (!IsClientValid) return false;
 
-                var isRegistered = _windowsRegistry.GetKeyValue("Registered", false);
-                if (isRegistered.IsEmpty() || isRegistered == "0")
+                var isRegistered = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Registered, false);
+                if (isRegistered.IsEmpty() || isRegistered == ClientRegistrationState.NotRegistered)
                 {
                     return false;
                 }
@@ -67,8 +67,8 @@ namespace DraraRel.WindowsAgent.Clients
             {
                 if (!IsClientValid) return false;
 
-                var isRegistered = _windowsRegistry.GetKeyValue("Registered", false);
-                if (isRegistered.IsNotEmpty() && isRegistered != "0")
+                var isRegistered = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Registered, false);
+                if (isRegistered.IsNotEmpty() && isRegistered != ClientRegistrationState.NotRegistered)
                 {
                     return false;
                 }
@@ -84,24 +84,24 @@ namespace DraraRel.WindowsAgent.Clients
         {
             get
             {
-                var clientId = _windowsRegistry.GetKeyValue("ClientId", false);
+                var clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
                 return clientId.IsNotEmpty() && Guid.TryParse(clientId, out _);
             }
         }
 
-        public string ClientId => _windowsRegistry.GetKeyValue("ClientId", false);
+        public string ClientId => _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
 
         public async Task<ValidateClientResponse> ValidateRegistrationAsync()
         {
-            var clientId = _windowsRegistry.GetKeyValue("ClientId", false);
+            var clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
             return await _apiAgent.ValidateClientAsync(clientId);
         }
 
         public async Task<RegisterClientResponse> RegisterAsync(bool gdpr, string machineId)
         {
-            var networkKey = _windowsRegistry.GetKeyValue("NetworkKey", false);
-            var tags = _windowsRegistry.GetKeyValue("Tags", false);
-            var hostname = _windowsRegistry.GetKeyValue("Hostname", false);
+            var networkKey = _windowsRegistry.GetKeyValue(WindowsRegistryKey.NetworkKey, false);
+            var tags = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Tags, false);
+            var hostname = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Hostname, false);
             var osVersion = _managementInstrumentation.GetOsCaption();
 
             return await _apiAgent.RegisterClientAsync(machineId, networkKey, tags, osVersion, hostname, gdpr);
@@ -109,21 +109,21 @@ namespace DraraRel.WindowsAgent.Clients
 
         public async Task<ReactivateClientResponse> ReactivateAsync()
         {
-            var networkKey = _windowsRegistry.GetKeyValue("NetworkKey", false);
-            var clientId = _windowsRegistry.GetKeyValue("ClientId", false);
+            var networkKey = _windowsRegistry.GetKeyValue(WindowsRegistryKey.NetworkKey, false);
+            var clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
 
             return await _apiAgent.ReactivateClientAsync(networkKey, clientId);
         }
 
         public async Task<AutoUpdateCheckResponse> GetAutoUpdateCheckAsync()
         {
-            var clientId = _windowsRegistry.GetKeyValue("ClientId", false);
+            var clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
             return await _apiAgent.GetAutoUpdateCheckAsync(clientId);
         }
 
         public async Task<HeartbeatResponse> SendHeartbeatAsync()
         {
-            var clientId = _windowsRegistry.GetKeyValue("ClientId", false);
+            var clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
             return await _apiAgent.SendHeartbeatAsync(clientId);
         }
 
@@ -244,8 +244,8 @@ namespace DraraRel.WindowsAgent.Clients
         private bool GetReportingLegacyVpnValue()
         {
             var ignoreVpnInterfacesServerValue =
-                _windowsRegistry.GetKeyValue("IgnoreVpnInterfacesServerValue", false).TryTo<bool>();
-            var ignoreVpnInterfacesAdmin = _windowsRegistry.GetKeyValue("IgnoreVpnInterfaces", false);
+                _windowsRegistry.GetKeyValue(WindowsRegistryKey.IgnoreVpnInterfacesServerValue, false).TryTo<bool>();
+            var ignoreVpnInterfacesAdmin = _windowsRegistry.GetKeyValue(WindowsRegistryKey.IgnoreVpnInterfaces, false);
             return ignoreVpnInterfacesAdmin.IsNotEmpty()
                 ? ignoreVpnInterfacesAdmin.TryTo<bool>()
                 : ignoreVpnInterfacesServerValue;
@@ -348,8 +348,8 @@ namespace DraraRel.WindowsAgent.Clients
         /// </summary>
         public async Task<bool?> SendApiBootSync(bool gdpr, string machineId)
         {
-            var clientId = _windowsRegistry.GetKeyValue("ClientId", false);
-            var hostname = _windowsRegistry.GetKeyValue("Hostname", false);
+            var clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
+            var hostname = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Hostname, false);
             var ignoreVpnInterfaces = GetReportingLegacyVpnValue();
             var osVersion = _managementInstrumentation.GetOsCaption();
             var sync = await _apiAgent.SendApiBootSyncAsync(clientId, hostname, gdpr, ignoreVpnInterfaces, machineId, osVersion);
@@ -361,11 +361,11 @@ namespace DraraRel.WindowsAgent.Clients
 
             if (sync.LegacyVPN.IsNotEmpty())
             {
-                _windowsRegistry.SetKeyValue("IgnoreVpnInterfacesServerValue", sync.LegacyVPN);
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.IgnoreVpnInterfacesServerValue, sync.LegacyVPN);
             }
 
-            _windowsRegistry.SetKeyValue("OrganizationId", sync.OrganizationId);
-            _windowsRegistry.SetKeyValue(_windowsRegistry.RegistrySecretsBasePath, "OrganizationSeed",
+            _windowsRegistry.SetKeyValue(WindowsRegistryKey.OrganizationId, sync.OrganizationId);
+            _windowsRegistry.SetKeyValue(_windowsRegistry.RegistrySecretsBasePath, WindowsRegistryKey.OrganizationSeed,
                 sync.OrganizationSeed);
 
             return sync.Gdpr;
@@ -381,12 +381,12 @@ namespace DraraRel.WindowsAgent.Clients
                 return null;
             }
 
-            var clientId = _windowsRegistry.GetKeyValue("ClientId", false);
+            var clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
             var sync = await _apiAgent.SendApiLoginSyncAsync(clientId, userInfo);
 
             if (sync is { Success: true })
             {
-                _windowsRegistry.SetKeyValue("OrganizationId", sync.OrganizationId);
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.OrganizationId, sync.OrganizationId);
                 return sync.UserId;
             }
 
@@ -395,7 +395,7 @@ namespace DraraRel.WindowsAgent.Clients
 
         public async Task<RemoteDiagnosticsStatusResponse> SendRemoteDiagnosticsStatusAsync(int reportId, string status, string errorMessage)
         {
-            var clientId = _windowsRegistry.GetKeyValue("ClientId", false);
+            var clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
             return await _apiAgent.SendRemoteDiagnosticsStatusAsync(clientId, status, reportId, errorMessage);
         }
     }

@@ -177,15 +177,15 @@ namespace DraraRel.WindowsAgent.Clients
                 {
                     if (response is RegisterClientResponse registerClientResponse)
                     {
-                        _windowsRegistry.SetKeyValue("ClientId", registerClientResponse.ClientId);
+                        _windowsRegistry.SetKeyValue(WindowsRegistryKey.ClientId, registerClientResponse.ClientId);
                     }
 
-                    _windowsRegistry.SetKeyValue("OrganizationId", response.OrganizationId);
+                    _windowsRegistry.SetKeyValue(WindowsRegistryKey.OrganizationId, response.OrganizationId);
                     // The seed is written under the secrets base path, not the default key path.
-                    _windowsRegistry.SetKeyValue(_windowsRegistry.RegistrySecretsBasePath, "OrganizationSeed", response.OrganizationSeed);
+                    _windowsRegistry.SetKeyValue(_windowsRegistry.RegistrySecretsBasePath, WindowsRegistryKey.OrganizationSeed, response.OrganizationSeed);
                 }
 
-                _windowsRegistry.SetKeyValue("Registered", "1");
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.Registered, ClientRegistrationState.Registered);
 
                 return new Response(ReturnCode.SUCCESS, "Client registration succeeded");
             }
@@ -194,8 +194,8 @@ namespace DraraRel.WindowsAgent.Clients
             // RegisterAsync.
             if (response is ReactivateClientResponse { Invalid: true })
             {
-                _windowsRegistry.SetKeyValue("ClientId", string.Empty);
-                _windowsRegistry.SetKeyValue("Registered", "0");
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.ClientId, string.Empty);
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.Registered, ClientRegistrationState.NotRegistered);
 
                 return new Response(ReturnCode.INVALID, "Invalid secret key for reactivation. Will attempt activation");
             }

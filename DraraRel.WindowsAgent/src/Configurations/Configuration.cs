@@ -388,7 +388,7 @@ namespace DraraRel.WindowsAgent.Configurations
                 // The registry value wins over configuration, but only when it yields at least one
                 // recognised protocol; otherwise it falls through to configuration and then to the
                 // default order.
-                string registryValue = GetRegistryValue("UpstreamOrder");
+                string registryValue = GetRegistryValue(WindowsRegistryKey.UpstreamOrder);
                 if (!string.IsNullOrWhiteSpace(registryValue))
                 {
                     // Names that are not valid protocol types are dropped by
@@ -487,16 +487,16 @@ namespace DraraRel.WindowsAgent.Configurations
         /// The environment's DownloadUrl is used as a prefix and must not end in '/', or the path
         /// gets a double slash.
         /// </summary>
-        public string DiagnosticsFileUrl => $"{this.Environments[this.Environment, this.IsWhiteLabel].DownloadUrl}/User_Agent/Windows/diagnostics.bat";
+        public string DiagnosticsFileUrl => $"{this.Environments[this.Environment, this.IsWhiteLabel].DownloadUrl}{DiagnosticsConfig.SCRIPT_DOWNLOAD_URL}";
 
-        public string DiagnosticsFileName => "diagnostics.bat";
+        public string DiagnosticsFileName => DiagnosticsConfig.SCRIPT_FILE_NAME;
 
-        public string DiagnosticsInfoFileName => "diagnostics_info.json";
+        public string DiagnosticsInfoFileName => DiagnosticsConfig.INFO_FILE_NAME;
 
         /// <summary>
         /// Format string with one placeholder for a caller-supplied value.
         /// </summary>
-        public string DiagnosticsTargetFileName => "diagnostics-{0}.zip";
+        public string DiagnosticsTargetFileName => DiagnosticsConfig.TARGET_FILE_NAME;
 
         /// <summary>
         /// Reuses the update-file retry default of 3 and is not configurable.

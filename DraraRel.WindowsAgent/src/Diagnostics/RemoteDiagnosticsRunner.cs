@@ -66,7 +66,7 @@ namespace DraraRel.WindowsAgent.Diagnostics
             // A run needs all three: the configuration flag, the RemoteDiagnosticsEnabled registry
             // value, and no run already in progress. Each failing condition is logged separately,
             // so every reason for a refusal shows up.
-            var diagnosticsEnabled = _windowsRegistry.GetKeyValue("RemoteDiagnosticsEnabled", false).TryTo<bool>();
+            var diagnosticsEnabled = _windowsRegistry.GetKeyValue(WindowsRegistryKey.RemoteDiagnosticsEnabled, false).TryTo<bool>();
             if (!_configuration.allow_remote_diagnostics) _logger.Debug($"Remote diagnostics run for report [{reportId}] is not allowed");
             if (!diagnosticsEnabled) _logger.Debug($"Remote diagnostics run for report [{reportId}] is disabled");
             if (_diagnosticsRunner.Running) _logger.Debug($"Skipped remote diagnostics run for report [{reportId}] due to running for report [{_diagnosticsRunner.Context?.ReportId.ToString() ?? string.Empty}]");
@@ -79,10 +79,10 @@ namespace DraraRel.WindowsAgent.Diagnostics
             var info = BuildDiagnosticsInfo();
             // Sharing the result needs both the configuration flag and the
             // DiagnosticsSharingEnabled registry value.
-            var sharingEnabled = _windowsRegistry.GetKeyValue("DiagnosticsSharingEnabled", false).TryTo<bool>();
+            var sharingEnabled = _windowsRegistry.GetKeyValue(WindowsRegistryKey.DiagnosticsSharingEnabled, false).TryTo<bool>();
             return new DiagnosticsRunContext
             {
-                ClientId = _windowsRegistry.GetKeyValue("ClientId", false),
+                ClientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false),
                 DiagnosticsFilePath = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, _configuration.DiagnosticsFileName),
                 Info = info,
                 InfoFileName = _configuration.DiagnosticsInfoFileName,
@@ -97,12 +97,12 @@ namespace DraraRel.WindowsAgent.Diagnostics
 
         private DiagnosticsInfo BuildDiagnosticsInfo()
         {
-            var hostname = _windowsRegistry.GetKeyValue("Hostname", false);
+            var hostname = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Hostname, false);
             return new DiagnosticsInfo
             {
-                ClientId = _windowsRegistry.GetKeyValue("ClientId", false),
+                ClientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false),
                 Hostname = hostname.IsNotEmpty() ? hostname : _environmentProvider.MachineName,
-                Username = _windowsRegistry.GetKeyValue("Username", false),
+                Username = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Username, false),
                 Reason = "Remotely triggered diagnostics",
                 Timestamp = DateTime.UtcNow
             };

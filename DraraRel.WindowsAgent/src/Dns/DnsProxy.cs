@@ -145,13 +145,13 @@ namespace DraraRel.WindowsAgent.Dns
 
                 ListeningDnsServerIpv4 = SetupListener(InterfaceProtocolType.Ipv4, ListeningDnsServerIpv4);
                 _stopped = false;
-                _windowsRegistry.SetKeyValue("Address", ListeningDnsServerIpv4.Address.ToString());
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.Address, ListeningDnsServerIpv4.Address.ToString());
 
                 ListeningDnsServerIpv6 = TrySetupIpv6Listener();
                 Ipv6Enabled = ListeningDnsServerIpv6 != null;
                 if (Ipv6Enabled)
                 {
-                    _windowsRegistry.SetKeyValue("AddressIPv6", ListeningDnsServerIpv6.Address.ToString());
+                    _windowsRegistry.SetKeyValue(WindowsRegistryKey.AddressIpv6, ListeningDnsServerIpv6.Address.ToString());
                 }
 
                 if (validateClient && WindowsAgent != null)
@@ -213,7 +213,7 @@ namespace DraraRel.WindowsAgent.Dns
 
                 if (registryAddressStatus != null)
                 {
-                    _windowsRegistry.SetKeyValue("Address", registryAddressStatus);
+                    _windowsRegistry.SetKeyValue(WindowsRegistryKey.Address, registryAddressStatus);
                 }
 
                 _logger.Info("DNS proxy stopped");

@@ -25,7 +25,7 @@ namespace DraraRel.WindowsAgent.Dns
         {
             get
             {
-                var value = _windowsRegistry.GetKeyValue("IgnoreInconclusiveDNSResolution", false);
+                var value = _windowsRegistry.GetKeyValue(WindowsRegistryKey.IgnoreInconclusiveDNSResolution, false);
                 // Read on every access. A registry value that does not convert to a bool yields
                 // TryTo's default for bool.
                 return value.IsNotEmpty() ? value.TryTo<bool>() : _configuration.IgnoreInconclusiveDNSResolution;

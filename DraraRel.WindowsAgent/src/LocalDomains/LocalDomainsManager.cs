@@ -97,7 +97,7 @@ namespace DraraRel.WindowsAgent.LocalDomains
 
       // Registry suffixes are merged with the configured ones, so both count as global local
       // domains from the start.
-      var domains = _windowsRegistry.GetKeyValue("DNSDomainSuffixList", false).ToList(',');
+      var domains = _windowsRegistry.GetKeyValue(WindowsRegistryKey.DNSDomainSuffixList, false).ToList(',');
       var locals = _configuration.LocalDomains(protocol).Concat(domains);  //and dnsSearchList (DNSDomainSuffixList)
 
       GlobalDomains = new LocalDomain(locals);

@@ -143,8 +143,8 @@ namespace DraraRel.WindowsAgent.LocalDomains
                 // The new creation time is saved before comparing, so each distinct
                 // DiagnosticCreatedTime is reported once, across restarts too, even when the
                 // report id turns out not positive.
-                string diagnosticsRequest = _windowsRegistry.GetKeyValue("LastRemoteDiagnosticsRequest", false);
-                _windowsRegistry.SetKeyValue("LastRemoteDiagnosticsRequest", response.DiagnosticCreatedTime);
+                string diagnosticsRequest = _windowsRegistry.GetKeyValue(WindowsRegistryKey.LastRemoteDiagnosticsRequest, false);
+                _windowsRegistry.SetKeyValue(WindowsRegistryKey.LastRemoteDiagnosticsRequest, response.DiagnosticCreatedTime);
 
                 return response.DiagnosticCreatedTime != diagnosticsRequest;
             }

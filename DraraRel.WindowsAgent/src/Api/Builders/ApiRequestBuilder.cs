@@ -56,7 +56,7 @@ namespace DraraRel.WindowsAgent.Api.Builders
                     OsVersion = _environmentProvider.OSVersion.ToString(),
                     OsName = osCaption.IsNotEmpty() ? osCaption : null,
                     WhiteLabel = _configuration.IsWhiteLabel,
-                    Architecture = _environmentProvider.IsARM64CPU ? "arm64" : "x86_64",
+                    Architecture = _environmentProvider.IsARM64CPU ? ArchitectureType.ARM64 : ArchitectureType.x64,
                     Tags = tags.IsNotEmpty() ? tags.Trim() : null
                 }
             };
@@ -80,7 +80,7 @@ namespace DraraRel.WindowsAgent.Api.Builders
                     OsVersion = _environmentProvider.OSVersion.ToString(),
                     OsName = osCaption.IsNotEmpty() ? osCaption : null,
                     WhiteLabel = _configuration.IsWhiteLabel,
-                    Architecture = _environmentProvider.IsARM64CPU ? "arm64" : "x86_64",
+                    Architecture = _environmentProvider.IsARM64CPU ? ArchitectureType.ARM64 : ArchitectureType.x64,
                     LegacyVpn = legacyVpn
                 }
             };

@@ -118,7 +118,7 @@ namespace DraraRel.WindowsAgent.Networks.IpVersions
         {
             var ipVersion = _configuration.UpstreamIpVersion;
 
-            var keyValue = _windowsRegistry.GetKeyValue("UpstreamIpVersion", false);
+            var keyValue = _windowsRegistry.GetKeyValue(WindowsRegistryKey.UpstreamIpVersion, false);
             if (keyValue.IsValidIpVersion())
             {
                 ipVersion = keyValue.ToLower();
