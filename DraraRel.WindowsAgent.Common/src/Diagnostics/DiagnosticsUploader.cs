@@ -43,10 +43,10 @@ namespace DraraRel.WindowsAgent.Common.Diagnostics
             }
         }
 
-        public async Task UploadAsync(string baseUrl, string clientId, string filePath, CancellationTokenSource cancellationToken)
+        public async Task UploadAsync(string baseUrl, string clientId, string filePath, CancellationTokenSource cancellation)
         {
             var url = baseUrl.TrimEnd('/') + string.Format(UPLOAD_PATH, Uri.EscapeDataString(clientId ?? string.Empty));
-            var token = cancellationToken?.Token ?? CancellationToken.None;
+            var token = cancellation?.Token ?? CancellationToken.None;
 
             try
             {

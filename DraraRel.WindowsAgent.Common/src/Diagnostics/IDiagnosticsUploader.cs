@@ -36,5 +36,5 @@ public interface IDiagnosticsUploader
     /// Uploads a file asynchronously.
     /// </summary>
     /// <param name="filePath">File to upload.</param>
-    Task UploadAsync(string baseUrl, string clientId, string filePath, CancellationTokenSource cancellationToken);
+    Task UploadAsync(string baseUrl, string clientId, string filePath, CancellationTokenSource cancellation);
 }

@@ -11,35 +11,35 @@ namespace DraraRel.WindowsAgent.Common.Windows
   {
     public UserAccount GetUserAccount()
     {
-      var ppSessionInfo = WTSApi32.HWTSSERVER.WTS_CURRENT_SERVER_HANDLE;
+      var serverHandle = WTSApi32.HWTSSERVER.WTS_CURRENT_SERVER_HANDLE;
       var wtsInfoClass = WTSApi32.WTS_INFO_CLASS.WTSSessionInfo;
       // Lists sessions on the local server; if enumeration fails the method returns null.
-      if (WTSApi32.WTSEnumerateSessionsEx(ppSessionInfo, out WTSApi32.WTS_SESSION_INFO_1[] results))
+      if (WTSApi32.WTSEnumerateSessionsEx(serverHandle, out WTSApi32.WTS_SESSION_INFO_1[] sessions))
       {
-        var allSession = new List<WTSApi32.WTSINFO>();
+        var sessionInfos = new List<WTSApi32.WTSINFO>();
         // Only active or connected sessions are considered, so disconnected logons never become
         // the reported user.
-        foreach (var result in results.Where(o =>
+        foreach (var session in sessions.Where(o =>
             o.State == WTSApi32.WTS_CONNECTSTATE_CLASS.WTSActive ||
             o.State == WTSApi32.WTS_CONNECTSTATE_CLASS.WTSConnected))
         {
-          if (WTSApi32.WTSQuerySessionInformation(ppSessionInfo, result.SessionId, wtsInfoClass, out var ptr, out var bytes))
+          if (WTSApi32.WTSQuerySessionInformation(serverHandle, session.SessionId, wtsInfoClass, out var ptr, out var bytes))
           {
             using (ptr)
             {
               var info = ptr.ToStructure<WTSApi32.WTSINFO>(bytes);
               // The session id is copied from the enumeration entry onto the queried info so that
               // the chosen entry keeps its id.
-              info.SessionId = result.SessionId;
-              allSession.Add(info);
+              info.SessionId = session.SessionId;
+              sessionInfos.Add(info);
             }
           }
         }
 
-        if (allSession.IsNotEmpty())
+        if (sessionInfos.IsNotEmpty())
         {
           // The session with the most recent input wins when several users are signed in.
-          var mostRecent = allSession.OrderByDescending(o => o.LastInputTime).First();
+          var mostRecent = sessionInfos.OrderByDescending(o => o.LastInputTime).First();
           return new UserAccount
           {
             SessionId = (int)mostRecent.SessionId,
@@ -56,9 +56,9 @@ namespace DraraRel.WindowsAgent.Common.Windows
     /// </summary>
     public UserAccount GetUserAccount(int sessionId)
     {
-      var ppSessionInfo = WTSApi32.HWTSSERVER.WTS_CURRENT_SERVER_HANDLE;
+      var serverHandle = WTSApi32.HWTSSERVER.WTS_CURRENT_SERVER_HANDLE;
       var wtsInfoClass = WTSApi32.WTS_INFO_CLASS.WTSSessionInfo;
-      if (WTSApi32.WTSQuerySessionInformation(ppSessionInfo, (uint)sessionId, wtsInfoClass, out var ptr, out var bytes))
+      if (WTSApi32.WTSQuerySessionInformation(serverHandle, (uint)sessionId, wtsInfoClass, out var ptr, out var bytes))
       {
         using (ptr)
         {

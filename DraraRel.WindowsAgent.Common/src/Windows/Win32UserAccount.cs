@@ -37,10 +37,10 @@ namespace DraraRel.WindowsAgent.Common.Windows
     /// A SID is always required. When the flag is set nothing else is; otherwise Caption and either
     /// FullName or Name are also needed.
     /// </summary>
-    public bool IsValid(bool GdprEnabled = false)
+    public bool IsValid(bool gdprEnabled = false)
     {
       return SID.IsNotEmpty()
-             && (GdprEnabled || (Caption.IsNotEmpty()
+             && (gdprEnabled || (Caption.IsNotEmpty()
              && (FullName.IsNotEmpty() || Name.IsNotEmpty())));
     }
   }

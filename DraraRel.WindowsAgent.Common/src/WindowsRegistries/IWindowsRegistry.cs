@@ -84,7 +84,7 @@ public interface IWindowsRegistry
     /// <summary>
     /// Gets a boolean value from registry.
     /// </summary>
-    bool GetBool(string keyPath, string keyName, bool KeyValue, bool raiseException);
+    bool GetBool(string keyPath, string keyName, bool defaultValue, bool raiseException);
 
     /// <summary>
     /// Sets a number key value pair into a given registry path.

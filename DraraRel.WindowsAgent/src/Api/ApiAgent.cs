@@ -195,9 +195,9 @@ namespace DraraRel.WindowsAgent.Api
             {
                 _logger.Info("Sending reactivate client data to API ...");
 
-                var userAgent = _apiRequestBuilder.BuildReactivateClientRequest(clientId, networkKey);
+                var request = _apiRequestBuilder.BuildReactivateClientRequest(clientId, networkKey);
 
-                response = await _apiRequestor.PerformPostApiRequestAsync<ReactivateClientResponse>("/v1/user_agents/reactivate", userAgent);
+                response = await _apiRequestor.PerformPostApiRequestAsync<ReactivateClientResponse>("/v1/user_agents/reactivate", request);
 
                 _logger.Info("Reactivate client data sent");
             }

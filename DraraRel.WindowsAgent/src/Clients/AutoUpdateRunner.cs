@@ -160,17 +160,17 @@ namespace DraraRel.WindowsAgent.Clients
 
         private void RunUpdateFile(string updatePath)
         {
-            string armArg = _windowsRegistry.GetKeyValue(WindowsRegistryKey.InstallARPSystemComponent, false);
+            string arpSystemComponentArg = _windowsRegistry.GetKeyValue(WindowsRegistryKey.InstallARPSystemComponent, false);
             // The property is added only when the registry holds a value: "1" appends "
             // ARPSYSTEMCOMPONENT=1"; empty adds nothing.
-            armArg = armArg.IsNotEmpty() ? " ARPSYSTEMCOMPONENT=" + armArg : armArg;
+            arpSystemComponentArg = arpSystemComponentArg.IsNotEmpty() ? " ARPSYSTEMCOMPONENT=" + arpSystemComponentArg : arpSystemComponentArg;
 
             try
             {
                 _logger.Info("Launching silent installer ...");
 
                 // msiexec: /i installs the package and /qn runs it with no UI.
-                string args = "/qn /i \"" + updatePath + "\"" + armArg;
+                string args = "/qn /i \"" + updatePath + "\"" + arpSystemComponentArg;
                 try
                 {
                     string logFolder = System.IO.Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "logs");

@@ -102,9 +102,9 @@ namespace DraraRel.WindowsAgent.Clients
             var networkKey = _windowsRegistry.GetKeyValue(WindowsRegistryKey.NetworkKey, false);
             var tags = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Tags, false);
             var hostname = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Hostname, false);
-            var osVersion = _managementInstrumentation.GetOsCaption();
+            var osCaption = _managementInstrumentation.GetOsCaption();
 
-            return await _apiAgent.RegisterClientAsync(machineId, networkKey, tags, osVersion, hostname, gdpr);
+            return await _apiAgent.RegisterClientAsync(machineId, networkKey, tags, osCaption, hostname, gdpr);
         }
 
         public async Task<ReactivateClientResponse> ReactivateAsync()
@@ -351,8 +351,8 @@ namespace DraraRel.WindowsAgent.Clients
             var clientId = _windowsRegistry.GetKeyValue(WindowsRegistryKey.ClientId, false);
             var hostname = _windowsRegistry.GetKeyValue(WindowsRegistryKey.Hostname, false);
             var ignoreVpnInterfaces = GetReportingLegacyVpnValue();
-            var osVersion = _managementInstrumentation.GetOsCaption();
-            var sync = await _apiAgent.SendApiBootSyncAsync(clientId, hostname, gdpr, ignoreVpnInterfaces, machineId, osVersion);
+            var osCaption = _managementInstrumentation.GetOsCaption();
+            var sync = await _apiAgent.SendApiBootSyncAsync(clientId, hostname, gdpr, ignoreVpnInterfaces, machineId, osCaption);
 
             if (sync is not { Success: true })
             {

@@ -57,7 +57,7 @@ namespace DraraRel.WindowsAgent.Clients
 
             do
             {
-                var delay = CalculateExponentialBackoffDelay(retryCounter);
+                var delay = CalculateBackoffDelay(retryCounter);
 
                 // Reactivation is checked first. An INVALID reactivation clears ClientId, which
                 // makes IsReactivationNeeded and IsRegistered both false on the next pass, and
@@ -124,7 +124,7 @@ namespace DraraRel.WindowsAgent.Clients
             ValidateClientResponse validateResponse = new ValidateClientResponse();
             do
             {
-                var delay = CalculateExponentialBackoffDelay(retryCounter);
+                var delay = CalculateBackoffDelay(retryCounter);
                 _logger.Info("Client already registered. Validating it...");
                 validateResponse =
                     Task.Run(async () => await _client.ValidateRegistrationAsync()).Result;
@@ -154,11 +154,11 @@ namespace DraraRel.WindowsAgent.Clients
         }
 
         /// <summary>
-        /// The delay grows linearly, not exponentially, and is capped at 120 seconds. For example,
+        /// The delay grows linearly and is capped at 120 seconds. For example,
         /// with DelayBetweenApiRequests 15, attempt 3 waits 45 s and attempt 9 or later waits 120
         /// s.
         /// </summary>
-        private TimeSpan CalculateExponentialBackoffDelay(int retryCount)
+        private TimeSpan CalculateBackoffDelay(int retryCount)
         {
             return TimeSpan.FromSeconds(Math.Min(_configuration.DelayBetweenApiRequests * retryCount, 120));
         }

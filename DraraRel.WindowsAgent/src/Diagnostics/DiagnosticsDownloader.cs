@@ -53,12 +53,12 @@ namespace DraraRel.WindowsAgent.Diagnostics
             Stop();
 
             // Failures are caught per attempt inside, so Start is always reached.
-            DownloadDiagnosticsFileAsync();
+            DownloadDiagnosticsFileWithRetries();
 
             Start();
         }
 
-        private void DownloadDiagnosticsFileAsync()
+        private void DownloadDiagnosticsFileWithRetries()
         {
             // With zero or fewer retries configured the loop never runs and only the final error
             // is logged.

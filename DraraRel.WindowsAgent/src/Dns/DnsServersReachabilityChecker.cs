@@ -107,7 +107,7 @@ namespace DraraRel.WindowsAgent.Dns
 
         private IEnumerable<DnsClientWrapper> GetUdpClients(string ipVersion)
         {
-            var normalDnsServers = _configuration.IPv4DnsServers(ipVersion);
+            var normalDnsServers = _configuration.DnsServers(ipVersion);
             if (!normalDnsServers.IsNotEmpty())
                 return System.Linq.Enumerable.Empty<DnsClientWrapper>();
 
@@ -118,7 +118,7 @@ namespace DraraRel.WindowsAgent.Dns
 
         private IEnumerable<DnsClientWrapper> GetTcpClients(string ipVersion)
         {
-            var normalDnsServers = _configuration.IPv4DnsServers(ipVersion);
+            var normalDnsServers = _configuration.DnsServers(ipVersion);
             if (!normalDnsServers.IsNotEmpty())
                 return System.Linq.Enumerable.Empty<DnsClientWrapper>();
 
@@ -225,7 +225,7 @@ namespace DraraRel.WindowsAgent.Dns
         {
             var question = DomainName.Parse(_configuration.PingDnsRequest);
 
-            var localHost = new Edns0Info
+            var eDns0Info = new Edns0Info
             {
                 HostInfo = LocalHostManager.HostInfo,
                 LocalIpAddresses = LocalHostManager.LocalIpAddresses,
@@ -235,7 +235,7 @@ namespace DraraRel.WindowsAgent.Dns
             // The options built for UDP are sent over every transport. Their UnknownOption entries
             // are what IsValidResponse expects to be echoed back.
             var options = _eDns0OptionsProvider.GetEdns0Options(
-                DnsClientType.Udp, localHost, true);
+                DnsClientType.Udp, eDns0Info, true);
             var currentClientType = (DnsClientType)LocalHostManager.HostInfo[EDns0LocalOptionType.AvailableDnsClientType];
 
             // The transport in use is tried first. A success keeps it without probing the others.
@@ -309,71 +309,68 @@ namespace DraraRel.WindowsAgent.Dns
             _logger.Info($"Proxy DNS client set to use fallback DNS servers");
         }
 
-        /// <summary>
-        /// dnsClientType is the type currently in use; protocolOrder is the transport being probed.
-        /// </summary>
         private bool CheckDnsServerByClients(
-            DnsClientType dnsClientType,
-            DnsClientType protocolOrder,
+            DnsClientType currentType,
+            DnsClientType targetType,
             DomainName question, DnsQueryOptions options,
             string portText)
         {
-            _logger.Debug($"Check DNS server reachability using {protocolOrder.ToFriendlyString()} protocol on port {portText} ...");
+            _logger.Debug($"Check DNS server reachability using {targetType.ToFriendlyString()} protocol on port {portText} ...");
 
-            if (Clients.TryGetValue(protocolOrder, out List<DnsClientWrapper> clients))
+            if (Clients.TryGetValue(targetType, out List<DnsClientWrapper> clients))
             {
                 // Blocks until every client of this transport has answered or timed out. An
                 // exception from any client ends the probe, and CheckDnsServerAvailability reports
                 // the transport as failed.
                 Parallel.ForEach(clients, client =>
-                    CheckDnsServerReachabilityPerProtocol(client, protocolOrder, question, options, portText).Wait());
+                    CheckDnsServerReachabilityPerProtocol(client, targetType, question, options, portText).Wait());
 
                 var isReachable = clients.Any(o => o.Reachable);
                 if (isReachable)
                 {
-                    if (dnsClientType != protocolOrder)
+                    if (currentType != targetType)
                     {
-                        LocalHostManager.HostInfo[EDns0LocalOptionType.AvailableDnsClientType] = protocolOrder;
-                        _logger.Info($"Proxy DNS client set to use {protocolOrder.ToFriendlyString()} protocol on port {portText}");
+                        LocalHostManager.HostInfo[EDns0LocalOptionType.AvailableDnsClientType] = targetType;
+                        _logger.Info($"Proxy DNS client set to use {targetType.ToFriendlyString()} protocol on port {portText}");
 
                     }
                     else
                     {
-                        _logger.Debug($"{protocolOrder.ToFriendlyString()} servers replied successfully, it is the same as current, no change needed");
+                        _logger.Debug($"{targetType.ToFriendlyString()} servers replied successfully, it is the same as current, no change needed");
                     }
                 }
-                else _logger.Info($"Failed to query any DNS servers using {protocolOrder.ToFriendlyString()} protocol on port {portText}");
+                else _logger.Info($"Failed to query any DNS servers using {targetType.ToFriendlyString()} protocol on port {portText}");
                 
                 return isReachable;
             }
             
-            _logger.Error($"No clients present for {protocolOrder.ToFriendlyString()} protocol on port {portText}");
+            _logger.Error($"No clients present for {targetType.ToFriendlyString()} protocol on port {portText}");
             return false;
         }
 
         private async Task CheckDnsServerReachabilityPerProtocol(
             DnsClientWrapper client,
-            DnsClientType protocolOrder, 
+            DnsClientType clientType, 
             DomainName question, DnsQueryOptions options,
             string portText)
         {
-            _logger.Debug($"Checking Reachability {client.Server} server using {protocolOrder.ToFriendlyString()} protocol on port {portText} ...");
+            _logger.Debug($"Checking Reachability {client.Server} server using {clientType.ToFriendlyString()} protocol on port {portText} ...");
 
             // Number of custom EDNS options sent; a genuine filtering server echoes the same
             // number back.
             var edns0OptionsCount = options.EDnsOptions.Options.Count(o => o is UnknownOption);
             DnsMessage answer = null;
 
-            if (protocolOrder == DnsClientType.Udp ||
-                protocolOrder == DnsClientType.Tcp ||
-                protocolOrder == DnsClientType.DnsOverTls)
+            if (clientType == DnsClientType.Udp ||
+                clientType == DnsClientType.Tcp ||
+                clientType == DnsClientType.DnsOverTls)
             {
                 answer = await client.Client.ResolveAsync(question, RecordType.Txt, options: options);
             }
 
             client.Reachable = IsValidResponse(answer, edns0OptionsCount);
-            if (client.Reachable) _logger.Debug($"{client.Server} server replied successfully using {protocolOrder.ToFriendlyString()} protocol on port {portText}");
-            else _logger.Info($"Failed to query {client.Server} DNS server using {protocolOrder.ToFriendlyString()} protocol on port {portText}");
+            if (client.Reachable) _logger.Debug($"{client.Server} server replied successfully using {clientType.ToFriendlyString()} protocol on port {portText}");
+            else _logger.Info($"Failed to query {client.Server} DNS server using {clientType.ToFriendlyString()} protocol on port {portText}");
         }
 
         private bool IsValidResponse(DnsMessage answer, int expectedEdns0OptionsCount)

@@ -39,10 +39,10 @@ namespace DraraRel.WindowsAgent.Extensions
             return null;
         }
 
-        // return a collection of valid ipv4 dns servers based on ip version 
-        public static IEnumerable<IPAddress> IPv4DnsServers(this IConfiguration @this, string ipVersion)
+        // return a collection of valid dns servers based on ip version
+        public static IEnumerable<IPAddress> DnsServers(this IConfiguration @this, string ipVersion)
         {
-            // Despite the name, "ipv6" returns the IPv6 list. Matching is case-sensitive, and
+            // "ipv6" returns the IPv6 list. Matching is case-sensitive, and
             // "ipv6-ipv4" or any other value returns null.
             switch (ipVersion)
             {

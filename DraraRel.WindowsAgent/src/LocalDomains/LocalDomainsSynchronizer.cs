@@ -115,9 +115,9 @@ namespace DraraRel.WindowsAgent.LocalDomains
                         RemoteDiagnosticsRequested?.Invoke(this, new RemoteDiagnosticsRequestedEventArgs(reportId));
                     }
                 }
-            } catch (Exception ec)
+            } catch (Exception ex)
             {
-                _logger.Debug("Local domains and resolvers synchronization process", ec);
+                _logger.Debug("Local domains and resolvers synchronization process", ex);
             }
 
             Start();

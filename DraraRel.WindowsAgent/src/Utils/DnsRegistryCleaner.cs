@@ -65,14 +65,14 @@ namespace DraraRel.WindowsAgent.Utils
 
             try
             {
-                foreach (var configuration in _managementObjectProvider.FindManagementObjects("SELECT * FROM Win32_NetworkAdapterConfiguration"))
+                foreach (var adapterConfiguration in _managementObjectProvider.FindManagementObjects("SELECT * FROM Win32_NetworkAdapterConfiguration"))
                 {
-                    var servers = configuration.GetValueOrNull("DNSServerSearchOrder") as string[];
+                    var servers = adapterConfiguration.GetValueOrNull("DNSServerSearchOrder") as string[];
                     if (servers != null && servers.Any(o => DnsSettingsManager.IsAgentAddress(o, agentAddresses)))
                     {
                         var rest = servers.Where(o => !DnsSettingsManager.IsAgentAddress(o, agentAddresses)).ToList();
-                        var result = _managementObjectProvider.SetDnsServerSearchOrder(configuration, rest);
-                        _logger.Info($"Removed agent addresses from the DNS servers of adapter {configuration.GetValueOrNull("Description")}: '{string.Join(",", rest)}' (code {result})");
+                        var result = _managementObjectProvider.SetDnsServerSearchOrder(adapterConfiguration, rest);
+                        _logger.Info($"Removed agent addresses from the DNS servers of adapter {adapterConfiguration.GetValueOrNull("Description")}: '{string.Join(",", rest)}' (code {result})");
                     }
                 }
             }
