@@ -19,8 +19,6 @@ namespace ARSoft.Tools.Net
 
         public string[] Labels { get; }
 
-        public int LabelCount => Labels.Length;
-
         public static DomainName Parse(string name)
         {
             if (!TryParse(name, out var result))
@@ -59,20 +57,6 @@ namespace ARSoft.Tools.Net
 
             domainName = new DomainName(labels);
             return true;
-        }
-
-        /// <summary>
-        /// True when this name equals <paramref name="domainName"/> or lies under it.
-        /// </summary>
-        public bool IsSubDomainOf(DomainName domainName)
-        {
-            if (domainName == null || domainName.LabelCount > LabelCount)
-            {
-                return false;
-            }
-
-            var skip = LabelCount - domainName.LabelCount;
-            return Labels.Skip(skip).SequenceEqual(domainName.Labels, StringComparer.OrdinalIgnoreCase);
         }
 
         public override string ToString() => string.Join(".", Labels);

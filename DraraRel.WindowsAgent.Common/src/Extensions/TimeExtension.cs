@@ -11,8 +11,7 @@ namespace DraraRel.WindowsAgent.Common.Extensions
         public static string ToText(this int @this)
         {
             var timeSpan = TimeSpan.FromSeconds(@this);
-            var result = string.Empty;
-            result = timeSpan.Seconds != 0 ? $"{timeSpan.Seconds} {(timeSpan.Seconds == 1 ? "second" : "seconds")}" : string.Empty;
+            var result = timeSpan.Seconds != 0 ? $"{timeSpan.Seconds} {(timeSpan.Seconds == 1 ? "second" : "seconds")}" : string.Empty;
             result = timeSpan.Minutes != 0 ? $"{timeSpan.Minutes} {(timeSpan.Minutes == 1 ? "minute" : "minutes")} {result}".Trim() : result;
             result = timeSpan.Hours != 0 ? $"{timeSpan.Hours} {(timeSpan.Hours == 1 ? "hour" : "hours")} {result}".Trim() : result;
 

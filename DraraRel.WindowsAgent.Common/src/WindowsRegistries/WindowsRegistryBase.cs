@@ -45,12 +45,11 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
         {
             try
             {
-                var value = default(T);
                 // The default of T is passed as the fallback, so a missing value yields default(T)
                 // before conversion. The key is opened and closed on each read, so values another
                 // process wrote since are seen.
                 using (var key = GetRegistryKey(keyPath))
-                    return (T)(key == null ? null : key.GetValue(keyName, value)).To<T>();
+                    return (key == null ? null : key.GetValue(keyName, default(T))).To<T>();
             }
             catch
             {
@@ -124,7 +123,7 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
             {
                 // Convert.ToInt64 accepts DWORD ints and numeric strings alike; values it cannot
                 // convert fall back to defaultValue.
-                return (long)Convert.ToInt64(Registry.GetValue(keyPath, keyName, defaultValue));
+                return Convert.ToInt64(Registry.GetValue(keyPath, keyName, defaultValue));
             }
             catch
             {

@@ -303,13 +303,11 @@ namespace DraraRel.WindowsAgent.Api
         /// </summary>
         private T HandleWebExceptionStatus<T>(WebException ex) where T : ApiResponse, new()
         {
-            var response = new T
+            return new T
             {
                 Errors = new[] { $"Retriable Web Exception: {ex.Status}" },
                 ErrorCode = ReturnCode.RETRY
             };
-
-            return response;
         }
 
         /// <summary>

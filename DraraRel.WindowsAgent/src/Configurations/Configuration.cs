@@ -614,9 +614,7 @@ namespace DraraRel.WindowsAgent.Configurations
 
             // RemoveEmptyEntries runs before Trim, so a piece made only of spaces survives the
             // split and comes out as an empty string after trimming.
-            var strings = input.Split(_configDelimiters, StringSplitOptions.RemoveEmptyEntries).Select(value => value.Trim()).ToList();
-
-            return strings;
+            return input.Split(_configDelimiters, StringSplitOptions.RemoveEmptyEntries).Select(value => value.Trim()).ToList();
         }
     }
 }

@@ -290,8 +290,7 @@ namespace DraraRel.WindowsAgent.LocalDomains
       }
 
       // Shortest first, then alphabetical, so the output order does not depend on insertion order.
-      var domains = _domains.OrderBy(o => o.Length).ThenBy(o => o);
-      return domains;
+      return _domains.OrderBy(o => o.Length).ThenBy(o => o);
     }
   }
 }

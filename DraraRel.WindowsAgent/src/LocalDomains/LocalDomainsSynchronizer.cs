@@ -102,8 +102,7 @@ namespace DraraRel.WindowsAgent.LocalDomains
 
                 if (IsSyncRequire(response))
                 {
-                    string updatedTime = response.UpdatedTime;
-                    ConfigurationChanged?.Invoke(this, new LocalDomainsConfigEventArgs(updatedTime));
+                    ConfigurationChanged?.Invoke(this, new LocalDomainsConfigEventArgs(response.UpdatedTime));
                 }
 
                 if(IsDiagnosticsRequire(response))

@@ -21,15 +21,6 @@ namespace ARSoft.Tools.Net.Dns
         public bool IsRecursionDesired { get; set; } = true;
         public bool IsCheckingDisabled { get; set; }
 
-        /// <summary>
-        /// True when EDnsOptions is set; setting true creates an empty OptRecord, false removes it.
-        /// </summary>
-        public bool IsEDnsEnabled
-        {
-            get => EDnsOptions != null;
-            set => EDnsOptions = value ? EDnsOptions ?? new OptRecord() : null;
-        }
-
         public OptRecord EDnsOptions { get; set; }
     }
 
@@ -43,8 +34,6 @@ namespace ARSoft.Tools.Net.Dns
         /// Sends a prepared query under a fresh transaction id; the answer carries the query's id.
         /// </summary>
         Task<DnsMessage> SendMessageAsync(DnsMessage message, CancellationToken token = default);
-
-        DnsMessage SendMessage(DnsMessage message);
     }
 
     public interface IDnsClient : IDnsClientBase
@@ -133,8 +122,6 @@ namespace ARSoft.Tools.Net.Dns
 
             return answer;
         }
-
-        public DnsMessage SendMessage(DnsMessage message) => SendMessageAsync(message).GetAwaiter().GetResult();
 
         /// <summary>
         /// Wraps a connected TCP stream; DNS over TLS puts an SslStream around it.
@@ -435,16 +422,6 @@ namespace ARSoft.Tools.Net.Dns
     /// </summary>
     public class TlsUpstreamServer
     {
-        public TlsUpstreamServer()
-        {
-        }
-
-        public TlsUpstreamServer(IPAddress ipAddress, string authName)
-        {
-            IPAddress = ipAddress;
-            AuthName = authName;
-        }
-
         public IPAddress IPAddress { get; set; }
 
         /// <summary>

@@ -280,15 +280,6 @@ namespace ARSoft.Tools.Net.Dns
             set => RecordClass = (RecordClass)value;
         }
 
-        /// <summary>
-        /// The DO flag in the extended flags.
-        /// </summary>
-        public bool IsDnsSecOk
-        {
-            get => (TimeToLive & 0x8000) != 0;
-            set => TimeToLive = value ? TimeToLive | 0x8000 : TimeToLive & ~0x8000;
-        }
-
         public List<EDnsOptionBase> Options { get; set; }
 
         internal override byte[] EncodeRData()

@@ -329,7 +329,7 @@ namespace ARSoft.Tools.Net.Dns
         /// </summary>
         private static DnsMessage Truncate(DnsMessage response)
         {
-            var result = new DnsMessage
+            return new DnsMessage
             {
                 TransactionID = response.TransactionID,
                 IsQuery = false,
@@ -343,7 +343,6 @@ namespace ARSoft.Tools.Net.Dns
                 Questions = response.Questions,
                 AdditionalRecords = new List<DnsRecordBase>(response.AdditionalRecords.OfType<OptRecord>())
             };
-            return result;
         }
 
         private async Task OnExceptionAsync(Exception exception)

@@ -34,9 +34,7 @@ namespace DraraRel.WindowsAgent.Common.Serialization.Converters
             if (jToken.Type != JTokenType.Array)
             {
                 // A single value is wrapped in a one-element array, e.g. 5 becomes [5].
-                IEnumerable<T> list = new[] { jToken.Value<T>() };
-
-                return list;
+                return new[] { jToken.Value<T>() };
             }
 
             // The Select is lazy, so items are converted only when the result is enumerated.

@@ -30,12 +30,10 @@ namespace DraraRel.WindowsAgent.Api.Builders
         /// </summary>
         public ValidateClientRequest BuildValidateClientRequest(string clientId)
         {
-            ValidateClientRequest request = new ValidateClientRequest
+            return new ValidateClientRequest
             {
                 ClientId = clientId
             };
-
-            return request;
         }
 
         /// <summary>
@@ -44,7 +42,7 @@ namespace DraraRel.WindowsAgent.Api.Builders
         /// </summary>
         public RegisterClientRequest BuildRegisterClientRequest(string machineId, string networkKey, string tags, string osCaption, string hostname, bool gdpr)
         {
-            RegisterClientRequest request = new RegisterClientRequest
+            return new RegisterClientRequest
             {
                 NetworkKey = networkKey,
                 UserAgent = new UserAgentRequest
@@ -60,8 +58,6 @@ namespace DraraRel.WindowsAgent.Api.Builders
                     Tags = tags.IsNotEmpty() ? tags.Trim() : null
                 }
             };
-
-            return request;
         }
 
         /// <summary>
@@ -69,7 +65,7 @@ namespace DraraRel.WindowsAgent.Api.Builders
         /// </summary>
         public BootSyncRequest BuildBootSyncRequest(string machineId, string hostname, bool gdpr, bool legacyVpn, string osCaption)
         {
-            BootSyncRequest request = new BootSyncRequest
+            return new BootSyncRequest
             {
                 UserAgent = new UserAgentRequest()
                 {
@@ -84,8 +80,6 @@ namespace DraraRel.WindowsAgent.Api.Builders
                     LegacyVpn = legacyVpn
                 }
             };
-
-            return request;
         }
 
         /// <summary>
@@ -93,7 +87,7 @@ namespace DraraRel.WindowsAgent.Api.Builders
         /// </summary>
         public LoginSyncRequest BuildLoginSyncRequest(string uuid, string login, string name)
         {
-            LoginSyncRequest request = new LoginSyncRequest
+            return new LoginSyncRequest
             {
                 UserAgent = new LoginUserAgentRequest()
                 {
@@ -102,15 +96,11 @@ namespace DraraRel.WindowsAgent.Api.Builders
                     CurrentUserName = name
                 }
             };
-
-            return request;
         }
 
         public AutoUpdateCheckRequest BuildAutoUpdateCheckRequest()
         {
-            var request = new AutoUpdateCheckRequest();
-
-            return request;
+            return new AutoUpdateCheckRequest();
         }
 
         public ReactivateClientRequest BuildReactivateClientRequest(string clientId, string networkKey)

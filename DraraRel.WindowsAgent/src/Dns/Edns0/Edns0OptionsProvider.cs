@@ -88,7 +88,7 @@ namespace DraraRel.WindowsAgent.Dns.Edns0
             }
 
             var optRecord = new OptRecord();
-            optRecord.Options.AddRange(values.Select(o => (EDnsOptionBase)new UnknownOption((EDnsOptionType)(ushort)o.Key, o.Value)));
+            optRecord.Options.AddRange(values.Select(o => new UnknownOption((EDnsOptionType)(ushort)o.Key, o.Value)));
             options.EDnsOptions = optRecord;
 
             return options;

@@ -243,7 +243,7 @@ namespace DraraRel.WindowsAgent.Dns.Queries
         private DnsMessage BuildTxtResponse(DnsMessage query, DomainName name, IEnumerable<string> texts)
         {
             var answer = new DnsMessage { IsAuthoritiveAnswer = true, ReturnCode = ReturnCode.NoError };
-            answer.AnswerRecords.AddRange(texts.Select(o => (DnsRecordBase)new TxtRecord(name, LocalAnswerTimeToLive, o)));
+            answer.AnswerRecords.AddRange(texts.Select(o => new TxtRecord(name, LocalAnswerTimeToLive, o)));
 
             return BuildQueryResponse(query, answer, null);
         }

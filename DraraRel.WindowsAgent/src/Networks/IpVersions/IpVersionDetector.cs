@@ -59,7 +59,6 @@ namespace DraraRel.WindowsAgent.Networks.IpVersions
             if (Configuration._systemIsSleeping)
             {
                 _logger.Debug("System is sleeping, skipping changing protocol type....");
-                DetectedIpVersion = DetectedIpVersion;
                 return;
             }
 
