@@ -16,7 +16,7 @@ using Xunit;
 namespace DraraRel.WindowsAgent.Tests
 {
     /// <summary>
-    /// The agent's jobs that run beside the proxy: heartbeat, remote diagnostics, auto update,
+    /// The agent's tasks that run beside the proxy: heartbeat, remote diagnostics, auto update,
     /// diagnostics script download and user login sync.
     /// </summary>
     public class AgentServicesTests : AgentTestBase

@@ -23,8 +23,8 @@ using ReturnCode = DraraRel.WindowsAgent.Api.Contracts.Responses.ReturnCode;
 namespace DraraRel.WindowsAgent.Tests
 {
     /// <summary>
-    /// Rules the jobs rest on: settings defaults and precedence, API error mapping, local domain
-    /// matching and user lookup.
+    /// Rules the agent and the tray rest on: settings defaults and precedence, API error mapping,
+    /// local domain matching and user lookup.
     /// </summary>
     public class RulesTests : AgentTestBase
     {

@@ -5,7 +5,7 @@ using System.Management;
 namespace DraraRel.WindowsAgent.Common.Utils
 {
     /// <summary>
-    /// Class defines a manager class for WMI (Windows Managemement Instrumentation) objects.
+    /// Class defines a manager class for WMI (Windows Management Instrumentation) objects.
     /// </summary>
     public interface IManagementObjectProvider
     {
